@@ -164,7 +164,7 @@ class FfiConverterTypeUsbDeviceInfo : FfiConverterRustBuffer<UsbDeviceInfo> {
 /// Address kind of a Bluetooth device. Its C# values start at 0 but the stream tags start at 1, so
 /// the converter maps them explicitly and reordering members does not change the tags.
 /// </summary>
-enum BluetoothAddressType {
+public enum BluetoothAddressType {
     Public,
     Random
 }
@@ -214,7 +214,7 @@ class FfiConverterTypeBluetoothAddressType : FfiConverterRustBuffer<BluetoothAdd
 /// Bluetooth device kind. Each wire tag is the member's declaration index plus one; for example,
 /// LowEnergy (C# value 2) is written as 3.
 /// </summary>
-enum BluetoothDeviceType {
+public enum BluetoothDeviceType {
     Unknown,
     Classic,
     LowEnergy,
@@ -418,7 +418,7 @@ class FfiConverterTypePrinterErrorFFI : FfiConverterRustBuffer<PrinterErrorFfi>,
 /// <summary>
 /// Printer command language. It is tagged 1 for EscPos and 2 for Fgl in the stream.
 /// </summary>
-enum PrinterProtocol {
+public enum PrinterProtocol {
     EscPos,
     Fgl
 }

@@ -1,6 +1,6 @@
 /*
- * Declares interop types for the native printing core: a byte-buffer struct, enums mirrored from
- * the core, the printer stream handle contract, and an error-lifting contract.
+ * Declares interop types for the native printing core: a byte-buffer struct,
+ * the printer stream handle contract, and an error-lifting contract.
  */
 namespace uniffi.printcore;
 
@@ -18,34 +18,6 @@ struct ForeignBytes
 	public int length;
     public IntPtr data;
 }
-
-public enum BluetoothAddressType {
-    
-    Public,
-    Random
-}
-
-public enum BluetoothDeviceType {
-    
-    Unknown,
-    Classic,
-    LowEnergy,
-    Dual
-}
-
-public enum PaperWidth {
-    
-    Mm57,
-    Mm80,
-    Native
-}
-
-public enum PrinterProtocol {
-    
-    EscPos,
-    Fgl
-}
-
 
 public interface IPrinterStreamHandle {
     

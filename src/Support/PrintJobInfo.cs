@@ -1,5 +1,5 @@
 /*
- * Records one FGL print job's outcome as a failure flag plus an optional reason.
+ * Records one print job's outcome as a failure flag plus an optional reason.
  */
 namespace BrineRex.Support;
 
@@ -9,7 +9,7 @@ namespace BrineRex.Support;
 /// <remarks>Use this class to track the status and outcome of a print operation performed with an FGL printer.
 /// If the print job fails, inspect the FailedReason property for additional details about the failure. This information
 /// can be used to provide feedback to users or for diagnostics in automated printing workflows.</remarks>
-public class FglPrintJobInfo : IPrintJobInfo
+public class PrintJobInfo : IPrintJobInfo
 {
     public bool Failed { get; set; }
     /// <summary>
