@@ -14,7 +14,6 @@ using Support;
 using uniffi.printcore;
 
 [XamlCompilation (XamlCompilationOptions.Compile)]
-[global::Microsoft.Maui.Controls.Xaml.XamlFilePath ("AddNewUsbPrinter.xaml")]
 public partial class AddNewUsbPrinter : ContentView {
     readonly ISqliteLogger _logger;
 

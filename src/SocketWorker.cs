@@ -12,6 +12,7 @@ using BrineRex.ChannelData;
 using BrineRex.DTO;
 using BrineRex.Support;
 using SocketIO.Serializer.Core;
+using SocketIO.Serializer.MessagePack;
 using SocketIOClient;
 using System.Collections.Concurrent;
 using System.Linq;

@@ -18,23 +18,23 @@ public static class BocaStatusExtensions
     /// <summary>
     /// An empty reply returns false.
     /// </summary>
-    public static bool ValidBocaStatusResponse(byte[] status) => status.Length > 0 && Array.TrueForAll(status, IsBocaStatusByte);
+    public static bool ValidBocaStatusResponse(this byte[] status) => status.Length > 0 && Array.TrueForAll(status, IsBocaStatusByte);
 
-    public static bool IsReady(byte status) => status == (byte)BocaStatus.POWER_UP_AND_TICKET_READY || status == (byte)BocaStatus.TICKET_READY_ON_PRESENTER;
+    public static bool IsReady(this byte status) => status == (byte)BocaStatus.Ready || status == (byte)BocaStatus.PowerOn;
 
-    public static bool IsPaperJam(byte status) => status == (byte)BocaStatus.PRESENTER_MOTOR_EXTENDED || status == (byte)BocaStatus.PRESENTER_MOTOR_RETRACTED || status == (byte)BocaStatus.PAPER_JAM_OTHER;
+    public static bool IsPaperJam(this byte status) => status == (byte)BocaStatus.PaperJamPaper1 || status == (byte)BocaStatus.PaperJamPaper2 || status == (byte)BocaStatus.PaperJam;
 
-    public static bool IsOutOfPaper(byte status) => status == (byte)BocaStatus.OUT_OF_PAPER;
+    public static bool IsOutOfPaper(this byte status) => status == (byte)BocaStatus.OutOfPaper;
 
-    public static bool IsCutterJam(byte status) => status == (byte)BocaStatus.CUTTER_JAM;
+    public static bool IsCutterJam(this byte status) => status == (byte)BocaStatus.CutterJam;
 
-    public static bool IsTicketAck(byte status) => status == (byte)BocaStatus.CMD_OK || status == (byte)BocaStatus.CMD_OK_ERROR_TIMEOUT;
+    public static bool IsTicketAck(this byte status) => status == (byte)BocaStatus.TicketAck || status == (byte)BocaStatus.TestTicketAck;
 
-    public static bool IsHardError(byte status) => 
-        status == (byte)BocaStatus.SYNTAX_ERROR || 
-        status == (byte)BocaStatus.OUT_OF_BOUNDS || 
-        status == (byte)BocaStatus.OUT_OF_BOUNDS_CMD_CONTINUED || 
-        status == (byte)BocaStatus.MAX_CHARACTERS_LINE_1_REACHED || 
-        status == (byte)BocaStatus.MAX_CHARACTERS_LINE_2_REACHED || 
-        status == (byte)BocaStatus.FLASH_VERIFY_FAILED;
+    public static bool IsHardError(this byte status) => 
+        status == (byte)BocaStatus.BinaryRejectedError || 
+        status == (byte)BocaStatus.IllegalData || 
+        status == (byte)BocaStatus.PrintCommandRejected || 
+        status == (byte)BocaStatus.FlashMemoryCorrupted || 
+        status == (byte)BocaStatus.PowerUpProblem || 
+        status == (byte)BocaStatus.DownloadError;
 }

@@ -12,7 +12,7 @@ public interface ISqliteLogger
     Task LogAsync(LogLevel level, string message, Exception? exception = null,
         CancellationToken cancellationToken = default);
 
-    Task<List<LogEntry>> GetLogsAsync(int count = 20, int offset = 0, LogLevel? minLevel = LogLevel.Warning, CancellationToken cancellationToken = default);
+    Task<List<LogEntry>> GetLogsAsync(int limit = 20, int offset = 0, LogLevel? minLevel = LogLevel.Warning, CancellationToken cancellationToken = default);
 
     Task ClearLogsAsync(TimeSpan? maxAge = null, CancellationToken cancellationToken = default);
 
