@@ -1,0 +1,151 @@
+/*
+ * Stand-in for the MAUI platform host (the Windows/Android app shell), which does not exist for
+ * plain net10.0. It does only the platform's part: it puts working Essentials implementations
+ * behind the static calls that throw here (Preferences kept in a JSON file so settings survive a
+ * restart; DeviceInfo, AppInfo, DeviceDisplay, Connectivity, FileSystem, Browser, FilePicker and
+ * Share log or record what they are asked), runs a main thread with a dispatcher, builds
+ * MauiProgram.CreateMauiApp(), creates the App's window and starts it the way the platform does,
+ * and runs until the app quits (App.QuitAll, or Ctrl+C, which stops the app's worker hosts).
+ * BRINEREX_DATA names the data folder (default: ~/.local/share/BrineRex).
+ */
+using System.Collections.Concurrent;
+using System.Reflection;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Dispatching;
+using BrineRex;
+using BrineRex.Host;
+
+var dataDir = Environment.GetEnvironmentVariable("BRINEREX_DATA") is { Length: > 0 } d
+    ? d : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrineRex");
+Directory.CreateDirectory(dataDir);
+
+var loop = new MainLoop();
+SetEssential(typeof(Preferences), new FilePreferences(Path.Combine(dataDir, "preferences.json")));
+SetEssential(typeof(DeviceInfo), new HostDeviceInfo());
+SetEssential(typeof(AppInfo), new HostAppInfo());
+SetEssential(typeof(DeviceDisplay), new HostDeviceDisplay());
+SetEssential(typeof(Connectivity), new HostConnectivity());
+SetEssential(typeof(FileSystem), new HostFileSystem(dataDir));
+SetEssential(typeof(Browser), new HostBrowser());
+SetEssential(typeof(FilePicker), new HostFilePicker());
+SetEssential(typeof(Share), new HostShare());
+typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!
+    .Invoke(null, [(Func<bool>)(() => loop.IsMainThread), (Action<Action>)(a => loop.Post(_ => a(), null))]);
+DispatcherProvider.SetCurrent(new HostDispatcherProvider(loop));
+
+loop.Post(_ =>
+{
+    var mauiApp = MauiProgram.CreateMauiApp();
+    var application = mauiApp.Services.GetRequiredService<IApplication>();
+    // The platform gives the application a handler; here it only carries the quit request.
+    ((Application)application).Handler = new QuitHandler(loop);
+    var window = application.CreateWindow(new ActivationState(new MauiContext(mauiApp.Services)));
+    window.Created();
+    window.Activated();
+    Console.WriteLine("host: window created, app started");
+}, null);
+loop.Run();
+Console.WriteLine("host: app quit");
+
+static void SetEssential(Type type, object implementation)
+{
+    var setter = type.GetMethods(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
+        .First(m => m.Name is "SetCurrent" or "SetDefault");
+    setter.Invoke(null, [implementation]);
+}
+
+namespace BrineRex.Host
+{
+    /// <summary>The platform's UI thread: a queue of callbacks run on the thread that calls Run.</summary>
+    public sealed class MainLoop : SynchronizationContext
+    {
+        private readonly BlockingCollection<(SendOrPostCallback, object?)> _queue = new();
+        private int _threadId;
+
+        public bool IsMainThread => Environment.CurrentManagedThreadId == _threadId;
+
+        public override void Post(SendOrPostCallback d, object? state) => _queue.Add((d, state));
+
+        public override void Send(SendOrPostCallback d, object? state)
+        {
+            if (IsMainThread) { d(state); return; }
+            using var done = new ManualResetEventSlim();
+            Post(s => { try { d(s); } finally { done.Set(); } }, state);
+            done.Wait();
+        }
+
+        public void Stop() => _queue.CompleteAdding();
+
+        public void Run()
+        {
+            _threadId = Environment.CurrentManagedThreadId;
+            SetSynchronizationContext(this);
+            foreach (var (callback, state) in _queue.GetConsumingEnumerable())
+            {
+                try { callback(state); }
+                catch (Exception ex) { Console.Error.WriteLine($"host: unhandled on main thread: {ex}"); }
+            }
+        }
+    }
+
+    public sealed class HostDispatcherProvider(MainLoop loop) : IDispatcherProvider
+    {
+        private readonly HostDispatcher _dispatcher = new(loop);
+        public IDispatcher? GetForCurrentThread() => _dispatcher;
+    }
+
+    public sealed class HostDispatcher(MainLoop loop) : IDispatcher
+    {
+        public bool IsDispatchRequired => !loop.IsMainThread;
+        public bool Dispatch(Action action) { loop.Post(_ => action(), null); return true; }
+        public bool DispatchDelayed(TimeSpan delay, Action action)
+        {
+            _ = Task.Delay(delay).ContinueWith(_ => Dispatch(action));
+            return true;
+        }
+        public IDispatcherTimer CreateTimer() => new HostDispatcherTimer(this);
+    }
+
+    public sealed class HostDispatcherTimer(HostDispatcher dispatcher) : IDispatcherTimer
+    {
+        private Timer? _timer;
+        public TimeSpan Interval { get; set; }
+        public bool IsRepeating { get; set; } = true;
+        public bool IsRunning => _timer is not null;
+        public event EventHandler? Tick;
+
+        public void Start()
+        {
+            Stop();
+            _timer = new Timer(_ => dispatcher.Dispatch(() =>
+            {
+                if (!IsRepeating) Stop();
+                Tick?.Invoke(this, EventArgs.Empty);
+            }), null, Interval, IsRepeating ? Interval : Timeout.InfiniteTimeSpan);
+        }
+
+        public void Stop()
+        {
+            _timer?.Dispose();
+            _timer = null;
+        }
+    }
+
+    /// <summary>The application handler: Application.Quit sends it Terminate, which ends the main loop.</summary>
+    public sealed class QuitHandler(MainLoop loop) : IElementHandler
+    {
+        public object? PlatformView => null;
+        public IElement? VirtualView { get; private set; }
+        public IMauiContext? MauiContext { get; private set; }
+        public void SetMauiContext(IMauiContext mauiContext) => MauiContext = mauiContext;
+        public void SetVirtualView(IElement view) => VirtualView = view;
+        public void UpdateValue(string property) { }
+        public void DisconnectHandler() { }
+
+        public void Invoke(string command, object? args = null)
+        {
+            if (command == "Terminate")
+                loop.Stop();
+        }
+    }
+}
