@@ -37,15 +37,27 @@ loop.Post(_ =>
 {
     var mauiApp = MauiProgram.CreateMauiApp();
     var application = mauiApp.Services.GetRequiredService<IApplication>();
-    // The platform gives the application a handler; here it only carries the quit request.
-    ((Application)application).Handler = new QuitHandler(loop);
-    var window = application.CreateWindow(new ActivationState(new MauiContext(mauiApp.Services)));
+    // The platform gives the application and the window handlers; here they only carry the
+    // services (pages are built from them) and the quit request.
+    var context = new MauiContext(mauiApp.Services);
+    ((Application)application).Handler = new QuitHandler(loop, context);
+    var window = application.CreateWindow(new ActivationState(context));
+    ((Window)window).Handler = new QuitHandler(loop, context);
     window.Created();
     window.Activated();
+    // The platform then shows the shell's first page, which raises its Appearing and Loaded.
+    var shell = (Shell)((Window)window).Page!;
+    ShowPage(((IShellContentController)shell.CurrentItem.CurrentItem.CurrentItem).GetOrCreateContent());
     Console.WriteLine("host: window created, app started");
 }, null);
 loop.Run();
 Console.WriteLine("host: app quit");
+
+static void ShowPage(Page page)
+{
+    ((IPageController)page).SendAppearing();
+    typeof(VisualElement).GetMethod("SendLoaded", BindingFlags.Instance | BindingFlags.NonPublic, Type.EmptyTypes)!.Invoke(page, null);
+}
 
 static void SetEssential(Type type, object implementation)
 {
@@ -132,11 +144,11 @@ namespace BrineRex.Host
     }
 
     /// <summary>The application handler: Application.Quit sends it Terminate, which ends the main loop.</summary>
-    public sealed class QuitHandler(MainLoop loop) : IElementHandler
+    public sealed class QuitHandler(MainLoop loop, IMauiContext context) : IElementHandler
     {
         public object? PlatformView => null;
         public IElement? VirtualView { get; private set; }
-        public IMauiContext? MauiContext { get; private set; }
+        public IMauiContext? MauiContext { get; private set; } = context;
         public void SetMauiContext(IMauiContext mauiContext) => MauiContext = mauiContext;
         public void SetVirtualView(IElement view) => VirtualView = view;
         public void UpdateValue(string property) { }

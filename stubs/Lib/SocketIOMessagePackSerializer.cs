@@ -42,7 +42,9 @@ public class SocketIOMessagePackSerializer : ISerializer
 
     static List<SerializedItem> Packet(int type, string? nsp, object? data, int? id)
     {
-        var packet = new Dictionary<string, object?> { ["type"] = type, ["nsp"] = string.IsNullOrEmpty(nsp) ? "/" : nsp, ["data"] = data };
+        var packet = new Dictionary<string, object?> { ["type"] = type, ["nsp"] = string.IsNullOrEmpty(nsp) ? "/" : nsp };
+        // The parser takes a missing data key, not nil, as "no payload".
+        if (data is not null) packet["data"] = data;
         if (id is > 0) packet["id"] = id;
         return [new SerializedItem { Type = SerializedMessageType.Binary, Binary = MessagePackSerializer.Serialize(packet, Options) }];
     }
@@ -113,8 +115,13 @@ public class SocketIOMessagePackSerializer : ISerializer
         {
             case Connect:
                 message.Type = MessageType.Connected;
-                if (!data.IsEmpty && MessagePackSerializer.Deserialize<Dictionary<string, object>>(data, Options) is { } info)
-                    message.Sid = info.GetValueOrDefault("sid") as string;
+                // Read by hand: the server's notepack writes undefined values (pid) as extension 0.
+                var info = new MessagePackReader(data);
+                for (var n = data.IsEmpty || info.TryReadNil() ? 0 : info.ReadMapHeader(); n > 0; n--)
+                {
+                    if (info.ReadString() == "sid") message.Sid = info.ReadString();
+                    else info.Skip();
+                }
                 break;
             case Disconnect:
                 message.Type = MessageType.Disconnected;
