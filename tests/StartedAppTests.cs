@@ -1,0 +1,95 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using Xunit;
+
+namespace BrineRex.Tests;
+
+/// <summary>Runs stubs/start.sh, the README's start, on a fresh data folder and reads what the
+/// stand-in server and printer print.</summary>
+public sealed class StartedApp : IDisposable
+{
+    private readonly Process _process;
+    private readonly BlockingCollection<string> _lines = new();
+    public readonly string DataDir;
+
+    public StartedApp(string printerArgs = "", string serverArgs = "", string? dataDir = null)
+    {
+        DataDir = dataDir ?? Directory.CreateTempSubdirectory("brinerex-").FullName;
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "stubs", "start.sh"))) root = Path.GetDirectoryName(root)!;
+        var start = new ProcessStartInfo(Path.Combine(root, "stubs", "start.sh"))
+        { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.Environment["BRINEREX_DATA"] = DataDir;
+        start.Environment["PRINTER_ARGS"] = printerArgs;
+        start.Environment["SERVER_ARGS"] = serverArgs;
+        _process = Process.Start(start)!;
+        _process.OutputDataReceived += (_, e) => { if (e.Data is not null) _lines.Add(e.Data); };
+        _process.ErrorDataReceived += (_, e) => { if (e.Data is not null) _lines.Add(e.Data); };
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+    }
+
+    /// <summary>The next line holding all the parts, waiting up to a minute and a half.</summary>
+    public string WaitFor(params string[] parts)
+    {
+        var until = DateTime.UtcNow.AddSeconds(90);
+        while (_lines.TryTake(out var line, until - DateTime.UtcNow))
+            if (parts.All(line.Contains)) return line;
+        throw new TimeoutException(string.Join(" ", parts));
+    }
+
+    public Task<string> SendJob(string query) =>
+        new HttpClient().GetStringAsync("http://127.0.0.1:8089/print?printer=standin-fgl&" + query);
+
+    public void Dispose()
+    {
+        _process.Kill(entireProcessTree: true);
+        _process.WaitForExit();
+    }
+}
+
+public class StartedAppTests
+{
+    [Fact]
+    public async Task ServerJobsArePrintedOrRefusedAsSocketWorkerSaysAndSettingsSurviveARestart()
+    {
+        var app = new StartedApp();
+        var deviceUid = app.WaitFor("[server]", "register from").Split("register from ")[1][..36];
+        app.WaitFor("[server]", "connect_instance standin-print-room-0000000000001");
+        app.WaitFor("[server]", "info_changed", "\"printer_uid\":\"standin-fgl\"");
+        app.WaitFor("[printer]", "connection closed: 2 page(s)");
+        app.WaitFor("[server]", "print_success");
+
+        await app.SendJob("token=t-held&order=o1&page_index=1&page_count=2");
+        await app.SendJob("token=t-first&order=o1&page_index=0&page_count=2");
+        app.WaitFor("[server]", "print_success", "t-first");
+        app.WaitFor("[server]", "print_success", "t-held");
+
+        await app.SendJob("token=t-first");
+        app.WaitFor("Ignoring duplicate print job t-first");
+        await app.SendJob("token=t-http&file=http://local.printhub.example/files/tickets.pdf");
+        app.WaitFor("[server]", "print_fail", "t-http", "invalid url protocol");
+        await app.SendJob("token=t-other&file=https://other.example/files/tickets.pdf");
+        app.WaitFor("[server]", "print_fail", "t-other", "unsafe url host");
+        await app.SendJob("token=t-unknown&printer=nope");
+        app.WaitFor("[server]", "print_fail", "t-unknown", "no such printer");
+        app.Dispose();
+
+        // After a restart the device uid and the saved printer are still there.
+        using var restarted = new StartedApp(serverArgs: "--no-auto", dataDir: app.DataDir);
+        restarted.WaitFor("[server]", "connect_instance " + deviceUid);
+        restarted.WaitFor("[server]", "info_changed", "\"printer_uid\":\"standin-fgl\"");
+    }
+
+    [Fact]
+    public void PrinterFaultsRaiseAWarningAndSilenceFailsTheJob()
+    {
+        using (var app = new StartedApp("--paper-out 2"))
+        {
+            app.WaitFor("[server]", "print_warning", "\"paused\":true");
+            app.WaitFor("[server]", "print_success");
+        }
+        using (var app = new StartedApp("--silent"))
+            app.WaitFor("[server]", "print_fail");
+    }
+}
