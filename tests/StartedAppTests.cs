@@ -53,30 +53,33 @@ public class StartedAppTests
     [Fact]
     public async Task ServerJobsArePrintedOrRefusedAsSocketWorkerSaysAndSettingsSurviveARestart()
     {
-        var app = new StartedApp();
-        var deviceUid = app.WaitFor("[server]", "register from").Split("register from ")[1][..36];
-        app.WaitFor("[server]", "connect_instance standin-print-room-0000000000001");
-        app.WaitFor("[server]", "info_changed", "\"printer_uid\":\"standin-fgl\"");
-        app.WaitFor("[printer]", "connection closed: 2 page(s)");
-        app.WaitFor("[server]", "print_success");
+        string dataDir, deviceUid;
+        using (var app = new StartedApp())
+        {
+            dataDir = app.DataDir;
+            deviceUid = app.WaitFor("[server]", "register from").Split("register from ")[1][..36];
+            app.WaitFor("[server]", "connect_instance standin-print-room-0000000000001");
+            app.WaitFor("[server]", "info_changed", "\"printer_uid\":\"standin-fgl\"");
+            app.WaitFor("[printer]", "connection closed: 2 page(s)");
+            app.WaitFor("[server]", "print_success");
 
-        await app.SendJob("token=t-held&order=o1&page_index=1&page_count=2");
-        await app.SendJob("token=t-first&order=o1&page_index=0&page_count=2");
-        app.WaitFor("[server]", "print_success", "t-first");
-        app.WaitFor("[server]", "print_success", "t-held");
+            await app.SendJob("token=t-held&order=o1&page_index=1&page_count=2");
+            await app.SendJob("token=t-first&order=o1&page_index=0&page_count=2");
+            app.WaitFor("[server]", "print_success", "t-first");
+            app.WaitFor("[server]", "print_success", "t-held");
 
-        await app.SendJob("token=t-first");
-        app.WaitFor("Ignoring duplicate print job t-first");
-        await app.SendJob("token=t-http&file=http://local.printhub.example/files/tickets.pdf");
-        app.WaitFor("[server]", "print_fail", "t-http", "invalid url protocol");
-        await app.SendJob("token=t-other&file=https://other.example/files/tickets.pdf");
-        app.WaitFor("[server]", "print_fail", "t-other", "unsafe url host");
-        await app.SendJob("token=t-unknown&printer=nope");
-        app.WaitFor("[server]", "print_fail", "t-unknown", "no such printer");
-        app.Dispose();
+            await app.SendJob("token=t-first");
+            app.WaitFor("Ignoring duplicate print job t-first");
+            await app.SendJob("token=t-http&file=http://local.printhub.example/files/tickets.pdf");
+            app.WaitFor("[server]", "print_fail", "t-http", "invalid url protocol");
+            await app.SendJob("token=t-other&file=https://other.example/files/tickets.pdf");
+            app.WaitFor("[server]", "print_fail", "t-other", "unsafe url host");
+            await app.SendJob("token=t-unknown&printer=nope");
+            app.WaitFor("[server]", "print_fail", "t-unknown", "no such printer");
+        }
 
         // After a restart the device uid and the saved printer are still there.
-        using var restarted = new StartedApp(serverArgs: "--no-auto", dataDir: app.DataDir);
+        using var restarted = new StartedApp(serverArgs: "--no-auto", dataDir: dataDir);
         restarted.WaitFor("[server]", "connect_instance " + deviceUid);
         restarted.WaitFor("[server]", "info_changed", "\"printer_uid\":\"standin-fgl\"");
     }

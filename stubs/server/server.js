@@ -15,6 +15,7 @@
 const fs = require('fs');
 const path = require('path');
 const http = require('http');
+const net = require('net');
 const https = require('https');
 const crypto = require('crypto');
 const { execFileSync } = require('child_process');
@@ -72,15 +73,15 @@ const site = https.createServer({ key: fs.readFileSync(keyFile), cert: fs.readFi
   });
 
 const io = new Server(site, { path: '/socket', parser: msgpackParser });
-let client = null;
+let deviceUid = null;
 let jobSent = !!args['no-auto'];
 
 function sendPrintJob(query) {
-  if (!client) return null;
+  if (!deviceUid) return null;
   const file = query.file || `https://${host}/files/${encodeURIComponent(path.basename(pdf || 'none.pdf'))}`;
   const job = {
     sender_uid: 'standin-server',
-    receiver_uid: client.deviceUid,
+    receiver_uid: deviceUid,
     printer_uid: query.printer,
     file,
     file_name: query.file_name || path.basename(file),
@@ -98,7 +99,7 @@ function sendPrintJob(query) {
     },
   };
   log('send print', JSON.stringify(job));
-  io.to(client.deviceUid).emit('server_message', 'print', job);
+  io.to(deviceUid).emit('server_message', 'print', job);
   return job;
 }
 
@@ -110,7 +111,7 @@ io.on('connection', (socket) => {
     rooms.push(room);
     log('connect_instance', room);
     // The client joins its print room first and its device uid second.
-    if (rooms.length === 2) client = { socket, printRoom: rooms[0], deviceUid: rooms[1] };
+    if (rooms.length === 2) deviceUid = rooms[1];
   });
   socket.on('push_instance', (target, event, payload) => {
     log('push_instance', target, event, JSON.stringify(payload));
@@ -141,7 +142,7 @@ site.listen(0, '127.0.0.1', () => {
       socket.end('HTTP/1.1 403 Forbidden\r\n\r\n');
       return;
     }
-    const upstream = require('net').connect(sitePort, '127.0.0.1', () => {
+    const upstream = net.connect(sitePort, '127.0.0.1', () => {
       socket.write('HTTP/1.1 200 Connection Established\r\n\r\n');
       if (head.length) upstream.write(head);
       upstream.pipe(socket);
