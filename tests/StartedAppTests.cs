@@ -95,4 +95,19 @@ public class StartedAppTests
         using (var app = new StartedApp("--silent"))
             app.WaitFor("[server]", "print_fail");
     }
+
+    [Fact]
+    public void AnEscPosNetworkPrinterGetsTheServersPdfThroughPrintcore()
+    {
+        var dataDir = Directory.CreateTempSubdirectory("brinerex-").FullName;
+        File.WriteAllText(Path.Combine(dataDir, "preferences.json"), """
+            {"DirectUrl":"https://local.printhub.example/?printRoom=standin-print-room-0000000000001",
+             "SharedPrinters":"standin-escpos",
+             "SavedFGLPrinters":"[{\"uid\":\"standin-escpos\",\"name_id\":\"standin-escpos\",\"name\":\"ESC/POS\",\"model\":\"ESC/POS\",\"color\":false,\"print_protocol\":\"escpos\",\"driver\":{\"ip\":\"127.0.0.1\",\"port\":9100},\"dpi_x\":203.2,\"dpi_y\":203.2,\"native_width\":576,\"native_height\":800,\"offset_x\":0,\"offset_y\":0}]"}
+            """);
+        using var app = new StartedApp(dataDir: dataDir);
+        // The status checks connect too; the job is the connection that got ESC @ and the PDF.
+        while (!File.ReadAllText(app.WaitFor("[printer]", "connection closed").Split(" in ")[1]).StartsWith("\u001b@%PDF")) { }
+        app.WaitFor("[server]", "print_success");
+    }
 }

@@ -1,6 +1,6 @@
 /*
  * Stand-in for a BOCA/FGL ticket printer (and a raw ESC/POS network printer), which is a device
- * not present here. Listens on 127.0.0.1:--port, appends everything it receives to
+ * not present here. Listens on 127.0.0.1:--port, writes everything it receives to
  * <--out>/received-<n>.bin (one file per connection) and answers the FGL status request <S1>:
  * 0x11 (ready) when idle, 0x06 (ticket ack) once a page (raster commands ended by a form feed)
  * has been taken. --paper-out N / --jam N make the first N replies after a page report out of
@@ -29,6 +29,7 @@ let connections = 0;
 net.createServer((socket) => {
   const id = ++connections;
   const file = path.join(out, `received-${id}.bin`);
+  fs.writeFileSync(file, '');
   let pending = Buffer.alloc(0);
   let pageTaken = false;
   let pages = 0;

@@ -1,0 +1,57 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using uniffi.printcore;
+using Xunit;
+
+namespace BrineRex.Tests;
+
+/// <summary>The printcore bindings over the native stand-in, against the stand-in printer.</summary>
+public class PrintcoreTests
+{
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
+
+    private static readonly PrintOptions Options = PrintcoreMethods.ConstructPrintOptions(203, PaperWidth.Mm80);
+
+    [Fact]
+    public void TestPageAndOnlineStatusFollowTheStandInPrinter()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "stubs", "start.sh"))) root = Path.GetDirectoryName(root)!;
+        var output = Directory.CreateTempSubdirectory("printcore-").FullName;
+        var start = new ProcessStartInfo("node", $"{root}/stubs/printer/printer.js --port 9111 --out {output}")
+        { RedirectStandardOutput = true };
+        using var driver = PrintcoreMethods.ConstructDriverOptionsIp("127.0.0.1", 9111, PrinterProtocol.EscPos);
+
+        using (var printer = Process.Start(start)!)
+        {
+            printer.StandardOutput.ReadLine(); // listening
+            Assert.True(PrintcoreMethods.GetPrinterOnlineStatus(driver));
+            PrintcoreMethods.PrintTestPage(driver, Options);
+            while (!printer.StandardOutput.ReadLine()!.Contains("received-2.bin")) { }
+            printer.Kill();
+        }
+
+        Assert.Contains("printcore test page\n203 dpi, 575 x 0 px",
+            File.ReadAllText(Path.Combine(output, "received-2.bin")));
+        Assert.False(PrintcoreMethods.GetPrinterOnlineStatus(driver));
+        Assert.Throws<PrinterErrorFfi.Io>(() => PrintcoreMethods.PrintPdf(driver, [1, 2], Options));
+    }
+
+    [Fact]
+    public void DevicesComeFromTheSettingsFileAndABadAddressIsAnInputError()
+    {
+        var devices = Path.GetTempFileName();
+        File.WriteAllLines(devices, ["usb 0x0a43 0x0001 - Stand-in USB", "bluetooth 00:11:22:33:44:55 - Stand-in BT"]);
+        setenv("BRINEREX_PRINTCORE_DEVICES", devices, 1);
+
+        var usb = Assert.Single(PrintcoreMethods.ListUsbDevices());
+        Assert.Equal(((ushort)0x0a43, (ushort)0x0001, "Stand-in USB"), (usb.VendorId, usb.ProductId, usb.Name));
+        var bluetooth = Assert.Single(PrintcoreMethods.ListBluetoothDevices());
+        Assert.Equal(("00:11:22:33:44:55", "Stand-in BT"), (bluetooth.Address, bluetooth.Name));
+
+        using var bad = PrintcoreMethods.ConstructDriverOptionsIp("999.1.1.1", 9100, PrinterProtocol.EscPos);
+        Assert.Throws<PrinterErrorFfi.Input>(() => PrintcoreMethods.PrintTestPage(bad, Options));
+        Assert.Throws<PrinterErrorFfi.Input>(() => PrintcoreMethods.GetPrinterOnlineStatus(bad));
+    }
+}
