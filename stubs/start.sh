@@ -5,7 +5,7 @@
 # A data folder without preferences.json is first given the stand-in server's direct URL and one
 # FGL printer pointed at the stand-in printer; existing settings are kept as they are.
 #   BRINEREX_DATA (default run/data)  PDF (default stubs/server/tickets.pdf)
-#   PRINTER_ARGS (e.g. "--paper-out 2")  SERVER_ARGS (e.g. "--no-auto")
+#   PRINTER_ARGS (e.g. "--paper-out 2")  SERVER_ARGS (e.g. "--no-auto")  NO_HOST
 set -e
 cd "$(dirname "$0")/.."
 RUN=$PWD/run
@@ -31,5 +31,7 @@ node stubs/server/server.js --dir "$RUN/server" --proxy-port 8089 --pdf "${PDF:-
 while [ ! -s "$RUN/server/cert.pem" ]; do sleep 0.2; done
 sleep 1
 
+# NO_HOST=1 starts the stand-ins only, for a host that runs elsewhere (the tests run one in-process).
+[ -n "$NO_HOST" ] && { echo "stand-ins ready"; wait; }
 SSL_CERT_FILE=$RUN/server/cert.pem HTTPS_PROXY=http://127.0.0.1:8089 NO_PROXY=127.0.0.1,localhost \
   dotnet stubs/Host/bin/Debug/net10.0/BrineRex.Host.dll

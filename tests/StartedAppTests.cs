@@ -1,5 +1,11 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Net;
+using System.Runtime.InteropServices;
+using BrineRex.ChannelData;
+using BrineRex.Support;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace BrineRex.Tests;
@@ -10,18 +16,20 @@ public sealed class StartedApp : IDisposable
 {
     private readonly Process _process;
     private readonly BlockingCollection<string> _lines = new();
-    public readonly string DataDir;
+    public readonly string DataDir, Root;
 
-    public StartedApp(string printerArgs = "", string serverArgs = "", string? dataDir = null)
+    public StartedApp(string printerArgs = "", string serverArgs = "", string? dataDir = null, bool host = true)
     {
         DataDir = dataDir ?? Directory.CreateTempSubdirectory("brinerex-").FullName;
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "stubs", "start.sh"))) root = Path.GetDirectoryName(root)!;
+        Root = root;
         var start = new ProcessStartInfo(Path.Combine(root, "stubs", "start.sh"))
         { RedirectStandardOutput = true, RedirectStandardError = true };
         start.Environment["BRINEREX_DATA"] = DataDir;
         start.Environment["PRINTER_ARGS"] = printerArgs;
         start.Environment["SERVER_ARGS"] = serverArgs;
+        start.Environment["NO_HOST"] = host ? "" : "1";
         _process = Process.Start(start)!;
         _process.OutputDataReceived += (_, e) => { if (e.Data is not null) _lines.Add(e.Data); };
         _process.ErrorDataReceived += (_, e) => { if (e.Data is not null) _lines.Add(e.Data); };
@@ -50,6 +58,48 @@ public sealed class StartedApp : IDisposable
 
 public class StartedAppTests
 {
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
+
+    [Fact]
+    public async Task GuiChannelJobsAreAnsweredAtTheServerAndTheStoredLogIsReadAndUploaded()
+    {
+        using var app = new StartedApp(serverArgs: "--no-auto", host: false);
+        app.WaitFor("stand-ins ready");
+        // The host runs in this process, as start.sh would run it, so the test can write to the GUI channel.
+        Environment.SetEnvironmentVariable("BRINEREX_DATA", app.DataDir);
+        setenv("SSL_CERT_FILE", Path.Combine(app.Root, "run", "server", "cert.pem"), 1);
+        HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:8089", BypassOnLocal: true);
+        new Thread(() => typeof(BrineRex.Host.FilePreferences).Assembly.EntryPoint!.Invoke(null, [Array.Empty<string>()]))
+        { IsBackground = true }.Start();
+        app.WaitFor("[server]", "info_changed", "standin-fgl");
+
+        PrintJobRequest Request(string printer, string token)
+        {
+            var file = Path.Combine(app.DataDir, token + ".pdf");
+            File.Copy(Path.Combine(app.Root, "stubs", "server", "tickets.pdf"), file);
+            return new PrintJobRequest
+            {
+                FilePath = file, FileName = "tickets.pdf", SenderUid = "gui-test", ReceiverUid = "r",
+                PrinterUid = printer, IdempotencyToken = token, Options = new PrintJobRequestOptions
+                {
+                    PageProgress = false, MonochromeAa = "auto", ResizeMode = "center", OverrideWidth = null,
+                    OverrideHeight = null, SuccessCallUrl = "", DualSidePrint = false
+                }
+            };
+        }
+        MauiProgram.ChannelManager.GuiChannel.Writer.TryWrite(Request("standin-fgl", "t-gui"));
+        app.WaitFor("[server]", "print_success", "t-gui");
+        MauiProgram.ChannelManager.GuiChannel.Writer.TryWrite(Request("nope", "t-gui-unknown"));
+        app.WaitFor("[server]", "print_fail", "t-gui-unknown", "no such printer");
+
+        // App.Print logged a warning; it is read back from SQLite as ErrorsPage reads it.
+        var logs = await new SqliteLogger(NullLogger<SqliteLogger>.Instance).GetLogsAsync(limit: 10, offset: 0, minLevel: LogLevel.Warning);
+        Assert.Contains(logs, entry => entry.Message == "received print job for nope, but no such printer is known");
+        // The log upload worker sends the stored log a minute after the start.
+        app.WaitFor("[server]", "log upload from", "entries");
+    }
+
     [Fact]
     public async Task ServerJobsArePrintedOrRefusedAsSocketWorkerSaysAndSettingsSurviveARestart()
     {
