@@ -62,12 +62,22 @@ public class StartedAppTests
     private static extern int setenv(string name, string value, int overwrite);
 
     [Fact]
-    public async Task GuiChannelJobsAreAnsweredAtTheServerAndTheStoredLogIsReadAndUploaded()
+    public async Task GuiChannelJobsPrintOnTheListedPrintersAndTheStoredLogIsReadAndUploaded()
     {
-        using var app = new StartedApp(serverArgs: "--no-auto", host: false);
+        var dataDir = Directory.CreateTempSubdirectory("brinerex-").FullName;
+        File.WriteAllText(Path.Combine(dataDir, "preferences.json"), """
+            {"DirectUrl":"https://local.printhub.example/?printRoom=standin-print-room-0000000000001",
+             "SharedPrinters":"standin-fgl",
+             "SavedFGLPrinters":"[{\"uid\":\"standin-fgl\",\"name\":\"FGL\",\"print_protocol\":\"fgl\",\"driver\":{\"ip\":\"127.0.0.1\",\"port\":9100},\"dpi_x\":203.2,\"dpi_y\":203.2,\"native_width\":406,\"native_height\":1118,\"offset_x\":0,\"offset_y\":0}]",
+             "SavedUsbPrinters":"[{\"uid\":\"usb-1\",\"name\":\"USB\",\"print_protocol\":\"escpos\",\"driver\":{\"usb_vendor_id\":2627,\"usb_product_id\":1,\"print_protocol\":\"escpos\"},\"offset_x\":0,\"offset_y\":0}]",
+             "SavedBlePrinters":"[{\"uid\":\"ble-1\",\"name\":\"BLE\",\"print_protocol\":\"escpos\",\"driver\":{\"bluetooth\":\"00:11:22:33:44:55\",\"print_protocol\":\"escpos\"},\"offset_x\":0,\"offset_y\":0}]"}
+            """);
+        using var app = new StartedApp(serverArgs: "--no-auto", dataDir: dataDir, host: false);
         app.WaitFor("stand-ins ready");
         // The host runs in this process, as start.sh would run it, so the test can write to the GUI channel.
         Environment.SetEnvironmentVariable("BRINEREX_DATA", app.DataDir);
+        Environment.SetEnvironmentVariable("BRINEREX_SPOOLER_QUEUES", "Office:600:816:1056;Microsoft Print to PDF:600:816:1056;Fax:200:816:1056");
+        Environment.SetEnvironmentVariable("BRINEREX_SPOOLER_DIR", app.DataDir);
         setenv("SSL_CERT_FILE", Path.Combine(app.Root, "run", "server", "cert.pem"), 1);
         HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:8089", BypassOnLocal: true);
         new Thread(() => typeof(BrineRex.Host.FilePreferences).Assembly.EntryPoint!.Invoke(null, [Array.Empty<string>()]))
@@ -90,6 +100,16 @@ public class StartedAppTests
         }
         MauiProgram.ChannelManager.GuiChannel.Writer.TryWrite(Request("standin-fgl", "t-gui"));
         app.WaitFor("[server]", "print_success", "t-gui");
+
+        // The printer list holds the system queue (the virtual ones blocklisted) and the saved printers.
+        var printers = MauiProgram.SettingsManager.AllPrinters.ToList();
+        Assert.Equal(["Office", "FGL", "USB", "BLE"], printers.Select(printer => printer.Name));
+        MauiProgram.ChannelManager.GuiChannel.Writer.TryWrite(Request(printers[0].PrinterUid, "t-xps"));
+        app.WaitFor("[server]", "print_success", "t-xps");
+        using (var xps = System.IO.Compression.ZipFile.OpenRead(Path.Combine(app.DataDir, "Office", "t-xps.xps")))
+            Assert.Equal(2, xps.Entries.Count(entry => entry.FullName.EndsWith(".fpage")));
+        Assert.Contains("600", File.ReadAllText(Path.Combine(app.DataDir, "Office", "t-xps.ticket.json")));
+
         MauiProgram.ChannelManager.GuiChannel.Writer.TryWrite(Request("nope", "t-gui-unknown"));
         app.WaitFor("[server]", "print_fail", "t-gui-unknown", "no such printer");
 

@@ -1,35 +1,68 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using BrineRex.BOCA;
 using uniffi.printcore;
 using Xunit;
 
 namespace BrineRex.Tests;
 
-/// <summary>The printcore bindings over the native stand-in, against the stand-in printer.</summary>
-public class PrintcoreTests
+/// <summary>The printcore bindings over the native stand-in and the measuring driver, against the stand-in printer.</summary>
+public class StandInPrinterTests
 {
     [DllImport("libc")]
     private static extern int setenv(string name, string value, int overwrite);
 
     private static readonly PrintOptions Options = PrintcoreMethods.ConstructPrintOptions(203, PaperWidth.Mm80);
 
-    [Fact]
-    public void TestPageAndOnlineStatusFollowTheStandInPrinter()
+    private static Process StartPrinter(int port, string output)
     {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "stubs", "start.sh"))) root = Path.GetDirectoryName(root)!;
+        var printer = Process.Start(new ProcessStartInfo("node", $"{root}/stubs/printer/printer.js --port {port} --out {output}")
+        { RedirectStandardOutput = true })!;
+        printer.StandardOutput.ReadLine(); // listening
+        return printer;
+    }
+
+    private static void Stop(Process printer)
+    {
+        printer.Kill();
+        printer.WaitForExit();
+    }
+
+    [Fact]
+    public async Task MeasuringDriverTimesAStatusRequest()
+    {
+        using var printer = StartPrinter(9113, Directory.CreateTempSubdirectory("measure-").FullName);
+        try
+        {
+            // The driver first asks Essentials whether the network is up, as the host answers it.
+            typeof(Connectivity).GetMethod("SetCurrent", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!
+                .Invoke(null, [new BrineRex.Host.HostConnectivity()]);
+            using var driver = new MeasureTcpDriver();
+            await driver.ConnectAsync("127.0.0.1", 9113);
+            driver.Write("<S1>"u8.ToArray());
+            Assert.True((await driver.ReadAsync(64)).ValidBocaStatusResponse());
+            Assert.True(driver.GetAverageConnectionMilliseconds() >= 0 && driver.GetAverageReadMilliseconds() >= 0);
+        }
+        finally { Stop(printer); }
+    }
+
+    [Fact]
+    public void TestPageAndOnlineStatusFollowTheStandInPrinter()
+    {
         var output = Directory.CreateTempSubdirectory("printcore-").FullName;
-        var start = new ProcessStartInfo("node", $"{root}/stubs/printer/printer.js --port 9111 --out {output}")
-        { RedirectStandardOutput = true };
         using var driver = PrintcoreMethods.ConstructDriverOptionsIp("127.0.0.1", 9111, PrinterProtocol.EscPos);
 
-        using (var printer = Process.Start(start)!)
+        using (var printer = StartPrinter(9111, output))
         {
-            printer.StandardOutput.ReadLine(); // listening
-            Assert.True(PrintcoreMethods.GetPrinterOnlineStatus(driver));
-            PrintcoreMethods.PrintTestPage(driver, Options);
-            while (!printer.StandardOutput.ReadLine()!.Contains("received-2.bin")) { }
-            printer.Kill();
+            try
+            {
+                Assert.True(PrintcoreMethods.GetPrinterOnlineStatus(driver));
+                PrintcoreMethods.PrintTestPage(driver, Options);
+                while (!printer.StandardOutput.ReadLine()!.Contains("received-2.bin")) { }
+            }
+            finally { Stop(printer); }
         }
 
         Assert.Contains("printcore test page\n203 dpi, 575 x 0 px",
