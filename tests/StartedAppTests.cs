@@ -116,6 +116,17 @@ public class StartedAppTests
         // App.Print logged a warning; it is read back from SQLite as ErrorsPage reads it.
         var logs = await new SqliteLogger(NullLogger<SqliteLogger>.Instance).GetLogsAsync(limit: 10, offset: 0, minLevel: LogLevel.Warning);
         Assert.Contains(logs, entry => entry.Message == "received print job for nope, but no such printer is known");
+        // The pages that Shell opens show the logged errors and the libraries.
+        static Page Open(string route) => MainThread.InvokeOnMainThreadAsync(async () =>
+        {
+            await Shell.Current.GoToAsync(route);
+            return ((IShellContentController)Shell.Current.CurrentItem.CurrentItem.CurrentItem).GetOrCreateContent();
+        }).Result;
+        var errorsPage = (ErrorsPage)Open("//ErrorsPage");
+        for (var i = 0; i < 50 && errorsPage.Logs.Count == 0; i++) await Task.Delay(100);
+        Assert.Contains(errorsPage.Logs, entry => entry.Message == "received print job for nope, but no such printer is known");
+        Assert.NotEmpty(((OpenSourceLibraries)Open("//OpenSourceLibraries")).Libraries);
+
         // The log upload worker sends the stored log a minute after the start.
         app.WaitFor("[server]", "log upload from", "entries");
     }

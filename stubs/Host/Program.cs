@@ -47,11 +47,15 @@ loop.Post(_ =>
     window.Activated();
     // The platform then shows the shell's first page, which raises its Appearing and Loaded.
     var shell = (Shell)((Window)window).Page!;
-    ShowPage(((IShellContentController)shell.CurrentItem.CurrentItem.CurrentItem).GetOrCreateContent());
+    ShowPage(CurrentContent(shell));
+    // After each Shell navigation the platform shows the page it reached.
+    shell.Navigated += (_, _) => ShowPage(CurrentContent(shell));
     Console.WriteLine("host: window created, app started");
 }, null);
 loop.Run();
 Console.WriteLine("host: app quit");
+
+static Page CurrentContent(Shell shell) => ((IShellContentController)shell.CurrentItem.CurrentItem.CurrentItem).GetOrCreateContent();
 
 static void ShowPage(Page page)
 {
