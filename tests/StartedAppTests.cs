@@ -4,8 +4,6 @@ using System.Net;
 using System.Runtime.InteropServices;
 using BrineRex.ChannelData;
 using BrineRex.Support;
-using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace BrineRex.Tests;
@@ -62,7 +60,7 @@ public class StartedAppTests
     private static extern int setenv(string name, string value, int overwrite);
 
     [Fact]
-    public async Task GuiChannelJobsPrintOnTheListedPrintersAndTheStoredLogIsReadAndUploaded()
+    public async Task GuiChannelJobsPrintOnTheListedPrintersAndThePagesShowLogsPrintersAndJobs()
     {
         var dataDir = Directory.CreateTempSubdirectory("brinerex-").FullName;
         File.WriteAllText(Path.Combine(dataDir, "preferences.json"), """
@@ -113,10 +111,8 @@ public class StartedAppTests
         MauiProgram.ChannelManager.GuiChannel.Writer.TryWrite(Request("nope", "t-gui-unknown"));
         app.WaitFor("[server]", "print_fail", "t-gui-unknown", "no such printer");
 
-        // App.Print logged a warning; it is read back from SQLite as ErrorsPage reads it.
-        var logs = await new SqliteLogger(NullLogger<SqliteLogger>.Instance).GetLogsAsync(limit: 10, offset: 0, minLevel: LogLevel.Warning);
-        Assert.Contains(logs, entry => entry.Message == "received print job for nope, but no such printer is known");
-        // The pages that Shell opens show the logged errors and the libraries.
+        // The pages that Shell opens: ErrorsPage reads App.Print's warning back from SQLite, the others
+        // list the libraries, the printers and the queued job.
         static Page Open(string route) => MainThread.InvokeOnMainThreadAsync(async () =>
         {
             await Shell.Current.GoToAsync(route);
@@ -126,6 +122,15 @@ public class StartedAppTests
         for (var i = 0; i < 50 && errorsPage.Logs.Count == 0; i++) await Task.Delay(100);
         Assert.Contains(errorsPage.Logs, entry => entry.Message == "received print job for nope, but no such printer is known");
         Assert.NotEmpty(((OpenSourceLibraries)Open("//OpenSourceLibraries")).Libraries);
+        var mainPage = Open("//MainPage");
+        Assert.Equal(["Office", "FGL", "USB", "BLE"], new[] { "Os", "Network", "Usb", "Bluetooth" }.SelectMany(kind =>
+            BindableLayout.GetItemsSource(mainPage.FindByName<StackLayout>(kind + "PrinterCollection")).Cast<IPrinter>().Select(printer => printer.Name)));
+        var jobs = Open("//PrintQueue").FindByName<CollectionView>("JobsView");
+        MauiProgram.ChannelManager.GuiChannel.Writer.TryWrite(Request("standin-fgl", "t-queued"));
+        IEnumerable<PrintWorkerPrintJob> Listed() => (IEnumerable<PrintWorkerPrintJob>)jobs.ItemsSource;
+        for (var i = 0; i < 50 && !Listed().Any(); i++) await Task.Delay(20);
+        Assert.Equal("t-queued", Listed().Single().Request.IdempotencyToken);
+        app.WaitFor("[server]", "print_success", "t-queued");
 
         // The log upload worker sends the stored log a minute after the start.
         app.WaitFor("[server]", "log upload from", "entries");
