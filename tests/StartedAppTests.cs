@@ -78,8 +78,9 @@ public class StartedAppTests
         Environment.SetEnvironmentVariable("BRINEREX_SPOOLER_DIR", app.DataDir);
         setenv("SSL_CERT_FILE", Path.Combine(app.Root, "run", "server", "cert.pem"), 1);
         HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:8089", BypassOnLocal: true);
-        new Thread(() => typeof(BrineRex.Host.FilePreferences).Assembly.EntryPoint!.Invoke(null, [Array.Empty<string>()]))
-        { IsBackground = true }.Start();
+        var host = new Thread(() => typeof(BrineRex.Host.FilePreferences).Assembly.EntryPoint!.Invoke(null, [Array.Empty<string>()]))
+        { IsBackground = true };
+        host.Start();
         app.WaitFor("[server]", "info_changed", "standin-fgl");
 
         PrintJobRequest Request(string printer, string token)
@@ -132,8 +133,36 @@ public class StartedAppTests
         Assert.Equal("t-queued", Listed().Single().Request.IdempotencyToken);
         app.WaitFor("[server]", "print_success", "t-queued");
 
+        // SettingsPage: Reset frees the direct URL, a bad one is not taken, a good one is saved and
+        // the socket worker joins its print room.
+        var settings = Open("//SettingsPage");
+        var directUrl = settings.FindByName<Entry>("DirectUrl");
+        var room = "standin-print-room-0000000000002";
+        await MainThread.InvokeOnMainThreadAsync(() =>
+        {
+            ((IButtonController)settings.GetVisualTreeDescendants().OfType<Button>().First(button => button.Text == "Reset")).SendClicked();
+            directUrl.Text = "https://other.example/?printRoom=" + room;
+        });
+        Assert.True(directUrl.IsEnabled);
+        Assert.False(Preferences.ContainsKey("DirectUrl"));
+        await MainThread.InvokeOnMainThreadAsync(() => directUrl.Text = "https://local.printhub.example/?printRoom=" + room);
+        Assert.False(directUrl.IsEnabled);
+        Assert.Equal("https://local.printhub.example/?printRoom=" + room, Preferences.Get("DirectUrl", ""));
+        app.WaitFor("[server]", "connect_instance " + room);
+
         // The log upload worker sends the stored log a minute after the start.
         app.WaitFor("[server]", "log upload from", "entries");
+
+        // The tray menu shows the window and quits the app through App.QuitAll.
+        var tray = (MenuFlyout)FlyoutBase.GetContextFlyout((BindableObject)mainPage.Resources["TrayIcon"]);
+        await MainThread.InvokeOnMainThreadAsync(() =>
+        {
+            Application.Current!.Windows[0].Page!.IsVisible = false;
+            ((MenuFlyoutItem)tray.First(item => item is MenuFlyoutItem { Text: "Show Window" })).Command.Execute(null);
+        });
+        Assert.True(Application.Current!.Windows[0].Page!.IsVisible);
+        await MainThread.InvokeOnMainThreadAsync(() => ((MenuFlyoutItem)tray.Last()).Command.Execute(null));
+        Assert.True(host.Join(TimeSpan.FromSeconds(30)));
     }
 
     [Fact]
