@@ -133,6 +133,37 @@ public class StartedAppTests
         Assert.Equal("t-queued", Listed().Single().Request.IdempotencyToken);
         app.WaitFor("[server]", "print_success", "t-queued");
 
+        // AddNewNetworkPrinter, opened from MainPage: a missing address is refused with its message, the
+        // stand-in printer answers the connection test, and the saved printer joins the list.
+        static void Click(Element view, string text) =>
+            ((IButtonController)view.GetVisualTreeDescendants().OfType<Button>().First(button => button.Text == text)).SendClicked();
+        static async Task Alerted(string text)
+        {
+            for (var i = 0; i < 100 && !BrineRex.Host.HostAlerts.Shown.Contains(text); i++) await Task.Delay(100);
+            Assert.Contains(text, BrineRex.Host.HostAlerts.Shown);
+        }
+        await MainThread.InvokeOnMainThreadAsync(() => Click(mainPage, "+ Hinzufügen"));
+        var form = (ContentPage)mainPage.Navigation.NavigationStack.Last();
+        var fields = (AddNewNetworkPrinter)form.Content;
+        await MainThread.InvokeOnMainThreadAsync(() =>
+        {
+            fields.FindByName<Picker>("ProtocolPicker").SelectedIndex = 0;
+            fields.FindByName<Entry>("PrinterNameEntry").Text = "Added";
+            Click(form, "Drucker hinzufügen");
+        });
+        await Alerted("Validierungsfehler: IP Adresse ist erforderlich");
+        await MainThread.InvokeOnMainThreadAsync(() =>
+        {
+            fields.FindByName<Entry>("IpAddressEntry").Text = "127.0.0.1";
+            Click(form, "Verbindung Prüfen");
+        });
+        await Alerted("Verbindung hergestellt: Die Verbindung zum Drucker wurde erfolgreich hergestellt");
+        await MainThread.InvokeOnMainThreadAsync(() => Click(form, "Drucker hinzufügen"));
+        for (var i = 0; i < 50 && !MauiProgram.SettingsManager.NetworkPrinters.Any(printer => printer.Name == "Added"); i++) await Task.Delay(100);
+        Assert.Contains("\"Added\"", Preferences.Get("SavedFGLPrinters", ""));
+        Assert.Contains(BindableLayout.GetItemsSource(mainPage.FindByName<StackLayout>("NetworkPrinterCollection")).Cast<IPrinter>(),
+            printer => printer.Name == "Added");
+
         // SettingsPage: Reset frees the direct URL, a bad one is not taken, a good one is saved and
         // the socket worker joins its print room.
         var settings = Open("//SettingsPage");

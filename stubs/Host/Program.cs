@@ -5,12 +5,15 @@
  * restart; DeviceInfo, AppInfo, DeviceDisplay, Connectivity, FileSystem, Browser, FilePicker and
  * Share log or record what they are asked), runs a main thread with a dispatcher, builds
  * MauiProgram.CreateMauiApp(), creates the App's window and starts it the way the platform does,
- * and runs until the app quits (App.QuitAll, or Ctrl+C, which stops the app's worker hosts).
+ * shows each page that Shell navigation reaches, answers a page's alerts by printing them and
+ * recording them in HostAlerts (the first button is not pressed), and runs until the app quits
+ * (App.QuitAll, or Ctrl+C, which stops the app's worker hosts).
  * BRINEREX_DATA names the data folder (default: ~/.local/share/BrineRex).
  */
 using System.Collections.Concurrent;
 using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Dispatching;
 using BrineRex;
 using BrineRex.Host;
@@ -39,17 +42,22 @@ loop.Post(_ =>
     var application = mauiApp.Services.GetRequiredService<IApplication>();
     // The platform gives the application and the window handlers; here they only carry the
     // services (pages are built from them) and the quit request.
-    var context = new MauiContext(mauiApp.Services);
+    var context = new MauiContext(new HostServices(mauiApp.Services));
     ((Application)application).Handler = new QuitHandler(loop, context);
     var window = application.CreateWindow(new ActivationState(context));
     ((Window)window).Handler = new QuitHandler(loop, context);
+    // The platform's window handler subscribes the window to its pages' alerts and gives each page
+    // that enters the window a handler, so that its alerts are shown.
+    var alerts = typeof(Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
+    alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null);
+    ((Window)window).DescendantAdded += (_, e) => { if (e.Element is Page page) page.Handler ??= new HostPageHandler(context); };
     window.Created();
     window.Activated();
     // The platform then shows the shell's first page, which raises its Appearing and Loaded.
     var shell = (Shell)((Window)window).Page!;
-    ShowPage(CurrentContent(shell));
+    ShowPage(CurrentContent(shell), context);
     // After each Shell navigation the platform shows the page it reached.
-    shell.Navigated += (_, _) => ShowPage(CurrentContent(shell));
+    shell.Navigated += (_, _) => ShowPage(CurrentContent(shell), context);
     Console.WriteLine("host: window created, app started");
 }, null);
 loop.Run();
@@ -57,8 +65,10 @@ Console.WriteLine("host: app quit");
 
 static Page CurrentContent(Shell shell) => ((IShellContentController)shell.CurrentItem.CurrentItem.CurrentItem).GetOrCreateContent();
 
-static void ShowPage(Page page)
+static void ShowPage(Page page, IMauiContext context)
 {
+    // A page with a handler counts as shown on the platform, so its alerts are sent at once.
+    page.Handler ??= new HostPageHandler(context);
     ((IPageController)page).SendAppearing();
     typeof(VisualElement).GetMethod("SendLoaded", BindingFlags.Instance | BindingFlags.NonPublic, Type.EmptyTypes)!.Invoke(page, null);
 }
@@ -145,6 +155,49 @@ namespace BrineRex.Host
             _timer?.Dispose();
             _timer = null;
         }
+    }
+
+    /// <summary>What the pages' alerts said, as "title: message", in order.</summary>
+    public static class HostAlerts
+    {
+        public static readonly ConcurrentQueue<string> Shown = new();
+    }
+
+    /// <summary>The app's services, plus the alert that the platform shows (looked up by its key).</summary>
+    public sealed class HostServices(IServiceProvider services) : IKeyedServiceProvider
+    {
+        private static readonly Func<Page, AlertArguments, Task<bool>> Alert = (_, alert) =>
+        {
+            HostAlerts.Shown.Enqueue($"{alert.Title}: {alert.Message}");
+            Console.WriteLine($"host: alert {alert.Title}: {alert.Message} [{alert.Cancel}]");
+            return Task.FromResult(false);
+        };
+
+        public object? GetService(Type serviceType) => services.GetService(serviceType);
+
+        public object? GetKeyedService(Type serviceType, object? serviceKey) =>
+            serviceKey is "Microsoft.Maui.Controls.DisplayAlert" ? Alert : services.GetKeyedService(serviceType, serviceKey);
+
+        public object GetRequiredKeyedService(Type serviceType, object? serviceKey) =>
+            GetKeyedService(serviceType, serviceKey) ?? throw new InvalidOperationException($"no service {serviceType} for {serviceKey}");
+    }
+
+    /// <summary>The handler of a shown page; there is no platform view to lay out.</summary>
+    public sealed class HostPageHandler(IMauiContext context) : IViewHandler
+    {
+        public object? PlatformView => null;
+        public object? ContainerView => null;
+        public bool HasContainer { get; set; }
+        public IView? VirtualView { get; private set; }
+        IElement? IElementHandler.VirtualView => VirtualView;
+        public IMauiContext? MauiContext { get; private set; } = context;
+        public void SetMauiContext(IMauiContext mauiContext) => MauiContext = mauiContext;
+        public void SetVirtualView(IElement view) => VirtualView = (IView)view;
+        public void UpdateValue(string property) { }
+        public void Invoke(string command, object? args = null) { }
+        public void DisconnectHandler() { }
+        public Size GetDesiredSize(double widthConstraint, double heightConstraint) => Size.Zero;
+        public void PlatformArrange(Rect frame) { }
     }
 
     /// <summary>The application handler: Application.Quit sends it Terminate, which ends the main loop.</summary>
