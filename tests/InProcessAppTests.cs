@@ -1,0 +1,213 @@
+using System.Net;
+using System.Runtime.InteropServices;
+using BrineRex.ChannelData;
+using BrineRex.Host;
+using BrineRex.Support;
+using Xunit;
+
+namespace BrineRex.Tests;
+
+/// <summary>The stand-in server and printer (start.sh with NO_HOST=1) and the host running in this
+/// process, as start.sh would run it, so the tests reach the app's channels and pages. Saved are an
+/// FGL, a USB and a Bluetooth printer; the spooler has one real and two virtual queues.</summary>
+public sealed class InProcessApp : IDisposable
+{
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
+
+    public readonly StartedApp App;
+    private readonly Thread _host;
+
+    public InProcessApp()
+    {
+        var dataDir = Directory.CreateTempSubdirectory("brinerex-").FullName;
+        File.WriteAllText(Path.Combine(dataDir, "preferences.json"), """
+            {"DirectUrl":"https://local.printhub.example/?printRoom=standin-print-room-0000000000001",
+             "SharedPrinters":"standin-fgl",
+             "SavedFGLPrinters":"[{\"uid\":\"standin-fgl\",\"name\":\"FGL\",\"print_protocol\":\"fgl\",\"driver\":{\"ip\":\"127.0.0.1\",\"port\":9100},\"dpi_x\":203.2,\"dpi_y\":203.2,\"native_width\":406,\"native_height\":1118,\"offset_x\":0,\"offset_y\":0}]",
+             "SavedUsbPrinters":"[{\"uid\":\"usb-1\",\"name\":\"USB\",\"print_protocol\":\"escpos\",\"driver\":{\"usb_vendor_id\":2627,\"usb_product_id\":1,\"print_protocol\":\"escpos\"},\"offset_x\":0,\"offset_y\":0}]",
+             "SavedBlePrinters":"[{\"uid\":\"ble-1\",\"name\":\"BLE\",\"print_protocol\":\"escpos\",\"driver\":{\"bluetooth\":\"00:11:22:33:44:55\",\"print_protocol\":\"escpos\"},\"offset_x\":0,\"offset_y\":0}]"}
+            """);
+        App = new StartedApp(serverArgs: "--no-auto", dataDir: dataDir, host: false);
+        App.WaitFor("stand-ins ready");
+        Environment.SetEnvironmentVariable("BRINEREX_DATA", dataDir);
+        Environment.SetEnvironmentVariable("BRINEREX_SPOOLER_QUEUES", "Office:600:816:1056;Microsoft Print to PDF:600:816:1056;Fax:200:816:1056");
+        Environment.SetEnvironmentVariable("BRINEREX_SPOOLER_DIR", dataDir);
+        setenv("SSL_CERT_FILE", Path.Combine(App.Root, "run", "server", "cert.pem"), 1);
+        HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:8089", BypassOnLocal: true);
+        _host = new Thread(() => typeof(FilePreferences).Assembly.EntryPoint!.Invoke(null, [Array.Empty<string>()]))
+        { IsBackground = true };
+        _host.Start();
+        App.WaitFor("[server]", "info_changed", "standin-fgl");
+    }
+
+    public PrintJobRequest Request(string printer, string token)
+    {
+        var file = Path.Combine(App.DataDir, token + ".pdf");
+        File.Copy(Path.Combine(App.Root, "stubs", "server", "tickets.pdf"), file);
+        return new PrintJobRequest
+        {
+            FilePath = file, FileName = "tickets.pdf", SenderUid = "gui-test", ReceiverUid = "r",
+            PrinterUid = printer, IdempotencyToken = token, Options = new PrintJobRequestOptions
+            {
+                PageProgress = false, MonochromeAa = "auto", ResizeMode = "center", OverrideWidth = null,
+                OverrideHeight = null, SuccessCallUrl = "", DualSidePrint = false
+            }
+        };
+    }
+
+    public void Send(string printer, string token) =>
+        MauiProgram.ChannelManager.GuiChannel.Writer.TryWrite(Request(printer, token));
+
+    /// <summary>Navigates Shell to the route and gives the page that the host shows there.</summary>
+    public static Page Open(string route) => MainThread.InvokeOnMainThreadAsync(async () =>
+    {
+        await Shell.Current.GoToAsync(route);
+        return ((IShellContentController)Shell.Current.CurrentItem.CurrentItem.CurrentItem).GetOrCreateContent();
+    }).Result;
+
+    public static Task OnMain(Action action) => MainThread.InvokeOnMainThreadAsync(action);
+
+    public static void Click(Element view, string text) =>
+        ((IButtonController)view.GetVisualTreeDescendants().OfType<Button>().First(button => button.Text == text)).SendClicked();
+
+    public static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(100);
+    }
+
+    public static async Task Alerted(string text)
+    {
+        await Until(() => HostAlerts.Shown.Contains(text));
+        Assert.Contains(text, HostAlerts.Shown);
+    }
+
+    public static MenuFlyout Tray() =>
+        (MenuFlyout)FlyoutBase.GetContextFlyout((BindableObject)Open("//MainPage").Resources["TrayIcon"]);
+
+    /// <summary>The tray menu's Exit quits the app through App.QuitAll, which ends the host.</summary>
+    public void Dispose()
+    {
+        var tray = Tray();
+        OnMain(() => ((MenuFlyoutItem)tray.Last()).Command.Execute(null)).Wait();
+        var quit = _host.Join(TimeSpan.FromSeconds(30));
+        App.Dispose();
+        if (!quit) throw new TimeoutException("the tray menu's Exit did not end the host");
+    }
+}
+
+[Collection("stand-ins")]
+public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
+{
+    [Fact]
+    public void GuiChannelJobsAreAnsweredAtTheServer()
+    {
+        app.Send("standin-fgl", "t-gui");
+        app.App.WaitFor("[server]", "print_success", "t-gui");
+        app.Send("nope", "t-gui-unknown");
+        app.App.WaitFor("[server]", "print_fail", "t-gui-unknown", "no such printer");
+    }
+
+    [Fact]
+    public void SystemQueueJobIsSubmittedAsXpsAndTheListHoldsEveryKind()
+    {
+        // The virtual queues are blocklisted by name.
+        var printers = MauiProgram.SettingsManager.AllPrinters.ToList();
+        Assert.Equal(["Office", "FGL", "USB", "BLE"], printers.Select(printer => printer.Name));
+        app.Send(printers[0].PrinterUid, "t-xps");
+        app.App.WaitFor("[server]", "print_success", "t-xps");
+        using (var xps = System.IO.Compression.ZipFile.OpenRead(Path.Combine(app.App.DataDir, "Office", "t-xps.xps")))
+            Assert.Equal(2, xps.Entries.Count(entry => entry.FullName.EndsWith(".fpage")));
+        Assert.Contains("600", File.ReadAllText(Path.Combine(app.App.DataDir, "Office", "t-xps.ticket.json")));
+    }
+
+    [Fact]
+    public async Task PagesShowTheLoggedWarningTheLibrariesThePrintersAndTheQueuedJob()
+    {
+        app.Send("nope", "t-logged");
+        app.App.WaitFor("[server]", "print_fail", "t-logged");
+        var errorsPage = (ErrorsPage)InProcessApp.Open("//ErrorsPage");
+        await InProcessApp.OnMain(() => InProcessApp.Click(errorsPage, "Refresh"));
+        await InProcessApp.Until(() => errorsPage.Logs.Any(entry => entry.Message == "received print job for nope, but no such printer is known"));
+        Assert.Contains(errorsPage.Logs, entry => entry.Message == "received print job for nope, but no such printer is known");
+
+        Assert.NotEmpty(((OpenSourceLibraries)InProcessApp.Open("//OpenSourceLibraries")).Libraries);
+        var mainPage = InProcessApp.Open("//MainPage");
+        Assert.Equal(["Office", "FGL", "USB", "BLE"], new[] { "Os", "Network", "Usb", "Bluetooth" }.SelectMany(kind =>
+            BindableLayout.GetItemsSource(mainPage.FindByName<StackLayout>(kind + "PrinterCollection")).Cast<IPrinter>().Select(printer => printer.Name)));
+
+        var jobs = InProcessApp.Open("//PrintQueue").FindByName<CollectionView>("JobsView");
+        IEnumerable<PrintWorkerPrintJob> Listed() => (IEnumerable<PrintWorkerPrintJob>)jobs.ItemsSource;
+        app.Send("standin-fgl", "t-queued");
+        await InProcessApp.Until(() => Listed().Any());
+        Assert.Equal("t-queued", Listed().Single().Request.IdempotencyToken);
+        app.App.WaitFor("[server]", "print_success", "t-queued");
+    }
+
+    [Fact]
+    public async Task NetworkPrinterIsRefusedWithoutAddressTestedAndSaved()
+    {
+        var mainPage = InProcessApp.Open("//MainPage");
+        await InProcessApp.OnMain(() => InProcessApp.Click(mainPage, "+ Hinzufügen"));
+        var form = (ContentPage)mainPage.Navigation.NavigationStack.Last();
+        var fields = (AddNewNetworkPrinter)form.Content;
+        await InProcessApp.OnMain(() =>
+        {
+            fields.FindByName<Picker>("ProtocolPicker").SelectedIndex = 0;
+            fields.FindByName<Entry>("PrinterNameEntry").Text = "Added";
+            InProcessApp.Click(form, "Drucker hinzufügen");
+        });
+        await InProcessApp.Alerted("Validierungsfehler: IP Adresse ist erforderlich");
+        await InProcessApp.OnMain(() =>
+        {
+            fields.FindByName<Entry>("IpAddressEntry").Text = "127.0.0.1";
+            InProcessApp.Click(form, "Verbindung Prüfen");
+        });
+        await InProcessApp.Alerted("Verbindung hergestellt: Die Verbindung zum Drucker wurde erfolgreich hergestellt");
+        await InProcessApp.OnMain(() => InProcessApp.Click(form, "Drucker hinzufügen"));
+        await InProcessApp.Until(() => MauiProgram.SettingsManager.NetworkPrinters.Any(printer => printer.Name == "Added"));
+        Assert.Contains("\"Added\"", Preferences.Get("SavedFGLPrinters", ""));
+        Assert.Contains(BindableLayout.GetItemsSource(mainPage.FindByName<StackLayout>("NetworkPrinterCollection")).Cast<IPrinter>(),
+            printer => printer.Name == "Added");
+    }
+
+    [Fact]
+    public async Task SettingsPageTakesOnlyAGoodDirectUrlAndTheAppJoinsItsRoom()
+    {
+        var settings = InProcessApp.Open("//SettingsPage");
+        var directUrl = settings.FindByName<Entry>("DirectUrl");
+        var room = "standin-print-room-0000000000002";
+        await InProcessApp.OnMain(() =>
+        {
+            InProcessApp.Click(settings, "Reset");
+            directUrl.Text = "https://other.example/?printRoom=" + room;
+        });
+        Assert.True(directUrl.IsEnabled);
+        Assert.False(Preferences.ContainsKey("DirectUrl"));
+        await InProcessApp.OnMain(() => directUrl.Text = "https://local.printhub.example/?printRoom=" + room);
+        Assert.False(directUrl.IsEnabled);
+        Assert.Equal("https://local.printhub.example/?printRoom=" + room, Preferences.Get("DirectUrl", ""));
+        app.App.WaitFor("[server]", "connect_instance " + room);
+    }
+
+    [Fact]
+    public async Task LogUploadWorkerSendsTheStoredLogAMinuteAfterTheStart()
+    {
+        static bool Uploaded(string line) => line.Contains("[server]") && line.Contains("log upload from");
+        for (var i = 0; i < 90 && !app.App.Seen.Any(Uploaded); i++) await Task.Delay(1000);
+        Assert.Contains(app.App.Seen, Uploaded);
+    }
+
+    [Fact]
+    public async Task TrayMenuShowsTheWindow()
+    {
+        var page = Application.Current!.Windows[0].Page!;
+        var tray = InProcessApp.Tray();
+        await InProcessApp.OnMain(() =>
+        {
+            page.IsVisible = false;
+            ((MenuFlyoutItem)tray.First(item => item is MenuFlyoutItem { Text: "Show Window" })).Command.Execute(null);
+        });
+        Assert.True(page.IsVisible);
+    }
+}
