@@ -34,6 +34,9 @@ public sealed class InProcessApp : IDisposable
         Environment.SetEnvironmentVariable("BRINEREX_SPOOLER_QUEUES", "Office:600:816:1056;Microsoft Print to PDF:600:816:1056;Fax:200:816:1056");
         Environment.SetEnvironmentVariable("BRINEREX_SPOOLER_DIR", dataDir);
         setenv("SSL_CERT_FILE", Path.Combine(App.Root, "run", "server", "cert.pem"), 1);
+        var devices = Path.Combine(dataDir, "devices.txt");
+        File.WriteAllText(devices, "usb 0x0a43 0x0001 127.0.0.1:9100 Stand-in USB\n");
+        setenv("BRINEREX_PRINTCORE_DEVICES", devices, 1);
         HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:8089", BypassOnLocal: true);
         _host = new Thread(() => typeof(FilePreferences).Assembly.EntryPoint!.Invoke(null, [Array.Empty<string>()]))
         { IsBackground = true };
@@ -68,8 +71,8 @@ public sealed class InProcessApp : IDisposable
 
     public static Task OnMain(Action action) => MainThread.InvokeOnMainThreadAsync(action);
 
-    public static void Click(Element view, string text) =>
-        ((IButtonController)view.GetVisualTreeDescendants().OfType<Button>().First(button => button.Text == text)).SendClicked();
+    public static void Click(Element view, string text, int index = 0) =>
+        ((IButtonController)view.GetVisualTreeDescendants().OfType<Button>().Where(button => button.Text == text).ElementAt(index)).SendClicked();
 
     public static async Task Until(Func<bool> condition)
     {
@@ -112,7 +115,8 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
     public void SystemQueueJobIsSubmittedAsXpsAndTheListHoldsEveryKind()
     {
         // The virtual queues are blocklisted by name.
-        var printers = MauiProgram.SettingsManager.AllPrinters.ToList();
+        // (Other tests add printers named "Added ...".)
+        var printers = MauiProgram.SettingsManager.AllPrinters.Where(printer => !printer.Name!.StartsWith("Added")).ToList();
         Assert.Equal(["Office", "FGL", "USB", "BLE"], printers.Select(printer => printer.Name));
         app.Send(printers[0].PrinterUid, "t-xps");
         app.App.WaitFor("[server]", "print_success", "t-xps");
@@ -134,14 +138,21 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
         Assert.NotEmpty(((OpenSourceLibraries)InProcessApp.Open("//OpenSourceLibraries")).Libraries);
         var mainPage = InProcessApp.Open("//MainPage");
         Assert.Equal(["Office", "FGL", "USB", "BLE"], new[] { "Os", "Network", "Usb", "Bluetooth" }.SelectMany(kind =>
-            BindableLayout.GetItemsSource(mainPage.FindByName<StackLayout>(kind + "PrinterCollection")).Cast<IPrinter>().Select(printer => printer.Name)));
+            BindableLayout.GetItemsSource(mainPage.FindByName<StackLayout>(kind + "PrinterCollection")).Cast<IPrinter>()
+                .Select(printer => printer.Name).Where(name => !name!.StartsWith("Added"))));
 
+        // The job is listed while it waits or prints; every list the page shows is recorded.
         var jobs = InProcessApp.Open("//PrintQueue").FindByName<CollectionView>("JobsView");
-        IEnumerable<PrintWorkerPrintJob> Listed() => (IEnumerable<PrintWorkerPrintJob>)jobs.ItemsSource;
+        var listed = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        jobs.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(jobs.ItemsSource))
+                foreach (var job in (IEnumerable<PrintWorkerPrintJob>)jobs.ItemsSource) listed.Enqueue(job.Request.IdempotencyToken);
+        };
         app.Send("standin-fgl", "t-queued");
-        await InProcessApp.Until(() => Listed().Any());
-        Assert.Equal("t-queued", Listed().Single().Request.IdempotencyToken);
         app.App.WaitFor("[server]", "print_success", "t-queued");
+        await InProcessApp.Until(() => listed.Contains("t-queued"));
+        Assert.Contains("t-queued", listed);
     }
 
     [Fact]
@@ -169,6 +180,36 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
         Assert.Contains("\"Added\"", Preferences.Get("SavedFGLPrinters", ""));
         Assert.Contains(BindableLayout.GetItemsSource(mainPage.FindByName<StackLayout>("NetworkPrinterCollection")).Cast<IPrinter>(),
             printer => printer.Name == "Added");
+    }
+
+    [Fact]
+    public async Task UsbPrinterIsRefusedWithoutNamePickedFromTheDevicesSavedAndTestPrinted()
+    {
+        var mainPage = InProcessApp.Open("//MainPage");
+        await InProcessApp.OnMain(() => InProcessApp.Click(mainPage, "+ Hinzufügen", 1));
+        var form = (ContentPage)mainPage.Navigation.NavigationStack.Last();
+        var fields = (AddNewUsbPrinter)form.Content;
+        var device = ((IList<UsbPrinter>)fields.FindByName<Picker>("UsbPicker").ItemsSource).Single();
+        Assert.Equal("Stand-in USB", device.Name);
+        await InProcessApp.OnMain(() => InProcessApp.Click(form, "Drucker hinzufügen"));
+        await InProcessApp.Alerted("Validierungsfehler: Drucker Protokol ist erforderlich\nDrucker Name ist erforderlich");
+        await InProcessApp.OnMain(() =>
+        {
+            fields.FindByName<Picker>("UsbPicker").SelectedItem = device;
+            fields.FindByName<Picker>("ProtocolPicker").SelectedIndex = 0;
+            fields.FindByName<Entry>("PrinterNameEntry").Text = "Added USB";
+            fields.FindByName<Entry>("DpiEntry").Text = "203,2";
+            fields.FindByName<Entry>("NativeWidthEntry").Text = "406";
+            fields.FindByName<Entry>("NativeHeightEntry").Text = "1118";
+            InProcessApp.Click(form, "Drucker hinzufügen");
+        });
+        await InProcessApp.Until(() => MauiProgram.SettingsManager.UsbPrinters.Any(printer => printer.Name == "Added USB"));
+        Assert.Contains("\"Added USB\"", Preferences.Get("SavedUsbPrinters", ""));
+
+        // Its FGL test print goes through a printcore stream to the device's connection, the stand-in printer.
+        await InProcessApp.OnMain(() => ((IButtonController)mainPage.GetVisualTreeDescendants().OfType<Button>()
+            .First(button => button.Text == "Testdruck" && button.BindingContext is IPrinter { Name: "Added USB" })).SendClicked());
+        app.App.WaitFor("[printer]", "connection closed: 1 page(s)");
     }
 
     [Fact]
