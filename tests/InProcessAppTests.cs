@@ -35,8 +35,10 @@ public sealed class InProcessApp : IDisposable
         Environment.SetEnvironmentVariable("BRINEREX_SPOOLER_DIR", dataDir);
         setenv("SSL_CERT_FILE", Path.Combine(App.Root, "run", "server", "cert.pem"), 1);
         var devices = Path.Combine(dataDir, "devices.txt");
-        File.WriteAllText(devices, "usb 0x0a43 0x0001 127.0.0.1:9100 Stand-in USB\n");
+        File.WriteAllText(devices, "usb 0x0a43 0x0001 127.0.0.1:9100 Stand-in USB\nbluetooth 00:11:22:33:44:66 127.0.0.1:9100 Stand-in BT\n");
         setenv("BRINEREX_PRINTCORE_DEVICES", devices, 1);
+        File.WriteAllText(Path.Combine(dataDir, "ble.txt"), "00:11:22:33:44:66 Stand-in BT\n");
+        Environment.SetEnvironmentVariable("BRINEREX_BLE_DEVICES", Path.Combine(dataDir, "ble.txt"));
         HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:8089", BypassOnLocal: true);
         _host = new Thread(() => typeof(FilePreferences).Assembly.EntryPoint!.Invoke(null, [Array.Empty<string>()]))
         { IsBackground = true };
@@ -68,6 +70,14 @@ public sealed class InProcessApp : IDisposable
         await Shell.Current.GoToAsync(route);
         return ((IShellContentController)Shell.Current.CurrentItem.CurrentItem.CurrentItem).GetOrCreateContent();
     }).Result;
+
+    /// <summary>MainPage and the page that its index-th "+ Hinzufügen" button pushes.</summary>
+    public static async Task<(Page MainPage, ContentPage Form)> OpenAddPage(int index)
+    {
+        var mainPage = Open("//MainPage");
+        await OnMain(() => Click(mainPage, "+ Hinzufügen", index));
+        return (mainPage, (ContentPage)mainPage.Navigation.NavigationStack.Last());
+    }
 
     public static Task OnMain(Action action) => MainThread.InvokeOnMainThreadAsync(action);
 
@@ -158,9 +168,7 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
     [Fact]
     public async Task NetworkPrinterIsRefusedWithoutAddressTestedAndSaved()
     {
-        var mainPage = InProcessApp.Open("//MainPage");
-        await InProcessApp.OnMain(() => InProcessApp.Click(mainPage, "+ Hinzufügen"));
-        var form = (ContentPage)mainPage.Navigation.NavigationStack.Last();
+        var (mainPage, form) = await InProcessApp.OpenAddPage(0);
         var fields = (AddNewNetworkPrinter)form.Content;
         await InProcessApp.OnMain(() =>
         {
@@ -185,9 +193,7 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
     [Fact]
     public async Task UsbPrinterIsRefusedWithoutNamePickedFromTheDevicesSavedAndTestPrinted()
     {
-        var mainPage = InProcessApp.Open("//MainPage");
-        await InProcessApp.OnMain(() => InProcessApp.Click(mainPage, "+ Hinzufügen", 1));
-        var form = (ContentPage)mainPage.Navigation.NavigationStack.Last();
+        var (mainPage, form) = await InProcessApp.OpenAddPage(1);
         var fields = (AddNewUsbPrinter)form.Content;
         var device = ((IList<UsbPrinter>)fields.FindByName<Picker>("UsbPicker").ItemsSource).Single();
         Assert.Equal("Stand-in USB", device.Name);
@@ -203,13 +209,40 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
             fields.FindByName<Entry>("NativeHeightEntry").Text = "1118";
             InProcessApp.Click(form, "Drucker hinzufügen");
         });
-        await InProcessApp.Until(() => MauiProgram.SettingsManager.UsbPrinters.Any(printer => printer.Name == "Added USB"));
-        Assert.Contains("\"Added USB\"", Preferences.Get("SavedUsbPrinters", ""));
+        await SavedAndTestPrinted(mainPage, "Added USB", "SavedUsbPrinters", () => MauiProgram.SettingsManager.UsbPrinters);
+    }
 
-        // Its FGL test print goes through a printcore stream to the device's connection, the stand-in printer.
+    /// <summary>The printer is saved, listed and its FGL test print from MainPage goes through a
+    /// printcore stream to the device's connection, the stand-in printer.</summary>
+    private async Task SavedAndTestPrinted(Page mainPage, string name, string preference, Func<IEnumerable<IPrinter>> listed)
+    {
+        await InProcessApp.Until(() => listed().Any(printer => printer.Name == name));
+        Assert.Contains($"\"{name}\"", Preferences.Get(preference, ""));
         await InProcessApp.OnMain(() => ((IButtonController)mainPage.GetVisualTreeDescendants().OfType<Button>()
-            .First(button => button.Text == "Testdruck" && button.BindingContext is IPrinter { Name: "Added USB" })).SendClicked());
+            .First(button => button.Text == "Testdruck" && button.BindingContext is IPrinter printer && printer.Name == name)).SendClicked());
         app.App.WaitFor("[printer]", "connection closed: 1 page(s)");
+    }
+
+    [Fact]
+    public async Task BluetoothPrinterIsFoundByAScanRefusedWithoutNameSavedAndTestPrinted()
+    {
+        var (mainPage, form) = await InProcessApp.OpenAddPage(2);
+        var fields = (AddNewBluetoothPrinter)form.Content;
+        var picker = fields.FindByName<Picker>("BluetoothPicker");
+        // The page scans when it loads.
+        await InProcessApp.Until(() => picker.ItemsSource?.Cast<BluetoothPrinter>().Any() == true);
+        var device = picker.ItemsSource!.Cast<BluetoothPrinter>().Single();
+        Assert.Equal("Stand-in BT", device.Name);
+        await InProcessApp.OnMain(() => InProcessApp.Click(form, "Drucker hinzufügen"));
+        await InProcessApp.Alerted("Validierungsfehler: Drucker Protokol ist erforderlich\nDrucker Name ist erforderlich");
+        await InProcessApp.OnMain(() =>
+        {
+            picker.SelectedItem = device;
+            fields.FindByName<Picker>("ProtocolPicker").SelectedIndex = 0;
+            fields.FindByName<Entry>("PrinterNameEntry").Text = "Added BT";
+            InProcessApp.Click(form, "Drucker hinzufügen");
+        });
+        await SavedAndTestPrinted(mainPage, "Added BT", "SavedBlePrinters", () => MauiProgram.SettingsManager.BluetoothPrinters);
     }
 
     [Fact]
