@@ -265,6 +265,28 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
     }
 
     [Fact]
+    public async Task SettingsPageSavesABackupFileAndDeletesTheLogs()
+    {
+        var saved = Directory.CreateDirectory(Path.Combine(app.App.DataDir, "saved")).FullName;
+        Environment.SetEnvironmentVariable("BRINEREX_SAVE_DIR", saved);
+        var settings = InProcessApp.Open("//SettingsPage");
+        await InProcessApp.OnMain(() => InProcessApp.Click(settings, "Backup der Einstellungen als Datei speichern"));
+        await InProcessApp.Until(() => Directory.GetFiles(saved, "*.ba").Length > 0);
+        var backup = File.ReadAllText(Directory.GetFiles(saved, "*.ba").Single());
+        Assert.Contains("standin-fgl", backup);
+        // A backup from the same minor version is taken back; its build number is not compared.
+        Assert.True(MauiProgram.SettingsManager.RestoreSettingsFromJson(backup.Replace("\"app_version\":\"1.0.0.0\"", "\"app_version\":\"1.0.5.0\"")));
+
+        app.Send("nope", "t-deleted");
+        app.App.WaitFor("[server]", "print_fail", "t-deleted");
+        await InProcessApp.OnMain(() => InProcessApp.Click(settings, "Fehlermeldungen löschen"));
+        var errorsPage = (ErrorsPage)InProcessApp.Open("//ErrorsPage");
+        await InProcessApp.OnMain(() => InProcessApp.Click(errorsPage, "Refresh"));
+        await InProcessApp.Until(() => !errorsPage.Logs.Any(entry => entry.Message.Contains("for nope")));
+        Assert.DoesNotContain(errorsPage.Logs, entry => entry.Message.Contains("for nope"));
+    }
+
+    [Fact]
     public async Task LogUploadWorkerSendsTheStoredLogAMinuteAfterTheStart()
     {
         static bool Uploaded(string line) => line.Contains("[server]") && line.Contains("log upload from");

@@ -208,7 +208,7 @@ namespace BrineRex.Support
             minVersion = parts.Length switch
             {
               3 => new Version(parts[0], parts[1], parts[2]),
-              4 => new Version(parts[0], parts[2], parts[3]),
+              4 => new Version(parts[0], parts[1], parts[2]),
               _ => minVersion
             };
           }
