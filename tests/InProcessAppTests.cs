@@ -166,6 +166,23 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
     }
 
     [Fact]
+    public async Task ErrorsPagePagesThroughTheLogTenAtATime()
+    {
+        for (var i = 0; i < 11; i++) app.Send("nope", "t-page-" + i);
+        app.App.WaitFor("[server]", "print_fail", "t-page-10");
+        var errorsPage = (ErrorsPage)InProcessApp.Open("//ErrorsPage");
+        await InProcessApp.OnMain(() => InProcessApp.Click(errorsPage, "Refresh"));
+        await InProcessApp.Until(() => errorsPage.Logs.Count == 10 && errorsPage.CanLoadNext);
+        var newest = errorsPage.Logs.Select(entry => entry.Id).ToList();
+        await InProcessApp.OnMain(() => InProcessApp.Click(errorsPage, "Weiter →"));
+        await InProcessApp.Until(() => errorsPage.CanLoadPrevious && !errorsPage.IsLoading);
+        Assert.All(errorsPage.Logs, entry => Assert.True(entry.Id < newest.Min()));
+        await InProcessApp.OnMain(() => InProcessApp.Click(errorsPage, "← Zurück"));
+        await InProcessApp.Until(() => !errorsPage.CanLoadPrevious && !errorsPage.IsLoading);
+        Assert.Contains(newest[0], errorsPage.Logs.Select(entry => entry.Id));
+    }
+
+    [Fact]
     public async Task NetworkPrinterIsRefusedWithoutAddressTestedAndSaved()
     {
         var (mainPage, form) = await InProcessApp.OpenAddPage(0);
