@@ -1,5 +1,4 @@
 using System.Net;
-using System.Runtime.InteropServices;
 using BrineRex.ChannelData;
 using BrineRex.Host;
 using BrineRex.Support;
@@ -12,9 +11,6 @@ namespace BrineRex.Tests;
 /// FGL, a USB and a Bluetooth printer; the spooler has one real and two virtual queues.</summary>
 public sealed class InProcessApp : IDisposable
 {
-    [DllImport("libc")]
-    private static extern int setenv(string name, string value, int overwrite);
-
     public readonly StartedApp App;
     private readonly Thread _host;
 
@@ -33,10 +29,10 @@ public sealed class InProcessApp : IDisposable
         Environment.SetEnvironmentVariable("BRINEREX_DATA", dataDir);
         Environment.SetEnvironmentVariable("BRINEREX_SPOOLER_QUEUES", "Office:600:816:1056;Microsoft Print to PDF:600:816:1056;Fax:200:816:1056");
         Environment.SetEnvironmentVariable("BRINEREX_SPOOLER_DIR", dataDir);
-        setenv("SSL_CERT_FILE", Path.Combine(App.Root, "run", "server", "cert.pem"), 1);
+        StartedApp.SetNativeEnvironment("SSL_CERT_FILE", Path.Combine(StartedApp.Root, "run", "server", "cert.pem"));
         var devices = Path.Combine(dataDir, "devices.txt");
         File.WriteAllText(devices, "usb 0x0a43 0x0001 127.0.0.1:9100 Stand-in USB\nbluetooth 00:11:22:33:44:66 127.0.0.1:9100 Stand-in BT\n");
-        setenv("BRINEREX_PRINTCORE_DEVICES", devices, 1);
+        StartedApp.SetNativeEnvironment("BRINEREX_PRINTCORE_DEVICES", devices);
         File.WriteAllText(Path.Combine(dataDir, "ble.txt"), "00:11:22:33:44:66 Stand-in BT\n");
         Environment.SetEnvironmentVariable("BRINEREX_BLE_DEVICES", Path.Combine(dataDir, "ble.txt"));
         HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:8089", BypassOnLocal: true);
@@ -49,7 +45,7 @@ public sealed class InProcessApp : IDisposable
     public PrintJobRequest Request(string printer, string token)
     {
         var file = Path.Combine(App.DataDir, token + ".pdf");
-        File.Copy(Path.Combine(App.Root, "stubs", "server", "tickets.pdf"), file);
+        File.Copy(Path.Combine(StartedApp.Root, "stubs", "server", "tickets.pdf"), file);
         return new PrintJobRequest
         {
             FilePath = file, FileName = "tickets.pdf", SenderUid = "gui-test", ReceiverUid = "r",

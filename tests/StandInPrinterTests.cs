@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using BrineRex.BOCA;
 using uniffi.printcore;
 using Xunit;
@@ -9,16 +8,11 @@ namespace BrineRex.Tests;
 /// <summary>The printcore bindings over the native stand-in and the measuring driver, against the stand-in printer.</summary>
 public class StandInPrinterTests
 {
-    [DllImport("libc")]
-    private static extern int setenv(string name, string value, int overwrite);
-
     private static readonly PrintOptions Options = PrintcoreMethods.ConstructPrintOptions(203, PaperWidth.Mm80);
 
     private static Process StartPrinter(int port, string output)
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "stubs", "start.sh"))) root = Path.GetDirectoryName(root)!;
-        var printer = Process.Start(new ProcessStartInfo("node", $"{root}/stubs/printer/printer.js --port {port} --out {output}")
+        var printer = Process.Start(new ProcessStartInfo("node", $"{StartedApp.Root}/stubs/printer/printer.js --port {port} --out {output}")
         { RedirectStandardOutput = true })!;
         printer.StandardOutput.ReadLine(); // listening
         return printer;
@@ -76,7 +70,7 @@ public class StandInPrinterTests
     {
         var devices = Path.GetTempFileName();
         File.WriteAllLines(devices, ["usb 0x0a43 0x0001 - Stand-in USB", "bluetooth 00:11:22:33:44:55 - Stand-in BT"]);
-        setenv("BRINEREX_PRINTCORE_DEVICES", devices, 1);
+        StartedApp.SetNativeEnvironment("BRINEREX_PRINTCORE_DEVICES", devices);
 
         var usb = Assert.Single(PrintcoreMethods.ListUsbDevices());
         Assert.Equal(((ushort)0x0a43, (ushort)0x0001, "Stand-in USB"), (usb.VendorId, usb.ProductId, usb.Name));

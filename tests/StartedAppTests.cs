@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using Xunit;
 
 namespace BrineRex.Tests;
@@ -12,15 +13,22 @@ public sealed class StartedApp : IDisposable
     private readonly BlockingCollection<string> _lines = new();
     /// <summary>Every line so far, also those that WaitFor passed over.</summary>
     public readonly ConcurrentQueue<string> Seen = new();
-    public readonly string DataDir, Root;
+    public readonly string DataDir;
+
+    /// <summary>The repository root, found upward from the test binaries.</summary>
+    public static readonly string Root = FindRoot(AppContext.BaseDirectory);
+
+    private static string FindRoot(string folder) =>
+        File.Exists(Path.Combine(folder, "stubs", "start.sh")) ? folder : FindRoot(Path.GetDirectoryName(folder)!);
+
+    /// <summary>Sets a variable in the process environment that native code (OpenSSL, printcore) reads.</summary>
+    [DllImport("libc", EntryPoint = "setenv")]
+    public static extern int SetNativeEnvironment(string name, string value, int overwrite = 1);
 
     public StartedApp(string printerArgs = "", string serverArgs = "", string? dataDir = null, bool host = true)
     {
         DataDir = dataDir ?? Directory.CreateTempSubdirectory("brinerex-").FullName;
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "stubs", "start.sh"))) root = Path.GetDirectoryName(root)!;
-        Root = root;
-        var start = new ProcessStartInfo(Path.Combine(root, "stubs", "start.sh"))
+        var start = new ProcessStartInfo(Path.Combine(Root, "stubs", "start.sh"))
         { RedirectStandardOutput = true, RedirectStandardError = true };
         start.Environment["BRINEREX_DATA"] = DataDir;
         start.Environment["PRINTER_ARGS"] = printerArgs;

@@ -55,9 +55,9 @@ loop.Post(_ =>
     window.Activated();
     // The platform then shows the shell's first page, which raises its Appearing and Loaded.
     var shell = (Shell)((Window)window).Page!;
-    ShowPage(CurrentContent(shell), context);
+    ShowPage(CurrentContent(shell));
     // After each Shell navigation the platform shows the page it reached.
-    shell.Navigated += (_, _) => ShowPage(CurrentContent(shell), context);
+    shell.Navigated += (_, _) => ShowPage(CurrentContent(shell));
     Console.WriteLine("host: window created, app started");
 }, null);
 loop.Run();
@@ -65,10 +65,8 @@ Console.WriteLine("host: app quit");
 
 static Page CurrentContent(Shell shell) => ((IShellContentController)shell.CurrentItem.CurrentItem.CurrentItem).GetOrCreateContent();
 
-static void ShowPage(Page page, IMauiContext context)
+static void ShowPage(Page page)
 {
-    // A page with a handler counts as shown on the platform, so its alerts are sent at once.
-    page.Handler ??= new HostPageHandler(context);
     ((IPageController)page).SendAppearing();
     typeof(VisualElement).GetMethod("SendLoaded", BindingFlags.Instance | BindingFlags.NonPublic, Type.EmptyTypes)!.Invoke(page, null);
 }
