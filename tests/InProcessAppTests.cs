@@ -162,6 +162,31 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
     }
 
     [Fact]
+    public async Task TapsShowALoggedExceptionAndOpenALicenceLink()
+    {
+        var request = app.Request("standin-fgl", "t-missing");
+        File.Delete(request.FilePath);
+        MauiProgram.ChannelManager.GuiChannel.Writer.TryWrite(request);
+        app.App.WaitFor("[server]", "print_fail", "t-missing");
+        var errorsPage = (ErrorsPage)InProcessApp.Open("//ErrorsPage");
+        await InProcessApp.OnMain(() => InProcessApp.Click(errorsPage, "Refresh"));
+        Grid Item() => errorsPage.GetVisualTreeDescendants().OfType<Grid>()
+            .FirstOrDefault(grid => grid.BindingContext is LogEntry { Message: "failed to print document: tickets.pdf, token: t-missing" })!;
+        await InProcessApp.Until(() => Item() is not null);
+        var toggle = Item().FindByName<Label>("ExceptionToggle");
+        Assert.True(toggle.IsVisible);
+        await InProcessApp.OnMain(() => HostItems.Tap(toggle));
+        Assert.True(Item().FindByName<Label>("ExceptionText").IsVisible);
+        Assert.Equal("▼ Details ausblenden", toggle.Text);
+
+        var libraries = (OpenSourceLibraries)InProcessApp.Open("//OpenSourceLibraries");
+        var link = libraries.GetVisualTreeDescendants().OfType<Label>().First(label => label.GestureRecognizers.Count > 0);
+        await InProcessApp.OnMain(() => HostItems.Tap(link));
+        await InProcessApp.Until(() => !HostBrowser.Opened.IsEmpty);
+        Assert.Equal(new Uri(((OpenSourceLibrary)link.BindingContext).LicenceUrl!), HostBrowser.Opened.Single());
+    }
+
+    [Fact]
     public async Task ErrorsPagePagesThroughTheLogTenAtATime()
     {
         for (var i = 0; i < 11; i++) app.Send("nope", "t-page-" + i);

@@ -2,6 +2,7 @@
  * Stand-ins for the MAUI Essentials platform implementations, which throw on plain net10.0.
  * Preferences are kept in a JSON file; the others report this machine or log what they are asked.
  */
+using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
@@ -84,10 +85,14 @@ public sealed class HostFileSystem(string dataDir) : IFileSystem
     public Task<bool> AppPackageFileExistsAsync(string filename) => Task.FromResult(File.Exists(PackagePath(filename)));
 }
 
+/// <summary>Records and prints the address it is asked to open.</summary>
 public sealed class HostBrowser : IBrowser
 {
+    public static readonly ConcurrentQueue<Uri> Opened = new();
+
     public Task<bool> OpenAsync(Uri uri, BrowserLaunchOptions options)
     {
+        Opened.Enqueue(uri);
         Console.WriteLine($"host: browser opens {uri}");
         return Task.FromResult(true);
     }

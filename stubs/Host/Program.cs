@@ -5,12 +5,15 @@
  * restart; DeviceInfo, AppInfo, DeviceDisplay, Connectivity, FileSystem, Browser, FilePicker and
  * Share log or record what they are asked), runs a main thread with a dispatcher, builds
  * MauiProgram.CreateMauiApp(), creates the App's window and starts it the way the platform does,
- * shows each page that Shell navigation reaches, answers a page's alerts by printing them and
+ * shows each page that Shell navigation reaches and the items of its items views (HostItems, which
+ * also taps a view the way a user's tap does), answers a page's alerts by printing them and
  * recording them in HostAlerts (the first button is not pressed), and runs until the app quits
  * (App.QuitAll, or Ctrl+C, which stops the app's worker hosts).
  * BRINEREX_DATA names the data folder (default: ~/.local/share/BrineRex).
  */
 using System.Collections.Concurrent;
+using System.Collections.Specialized;
+using System.Runtime.CompilerServices;
 using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Internals;
@@ -35,6 +38,7 @@ SetEssential(typeof(Share), new HostShare());
 typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!
     .Invoke(null, [(Func<bool>)(() => loop.IsMainThread), (Action<Action>)(a => loop.Post(_ => a(), null))]);
 DispatcherProvider.SetCurrent(new HostDispatcherProvider(loop));
+DependencyService.RegisterSingleton<IFontNamedSizeService>(new HostFontSizes());
 
 loop.Post(_ =>
 {
@@ -47,10 +51,15 @@ loop.Post(_ =>
     var window = application.CreateWindow(new ActivationState(context));
     ((Window)window).Handler = new QuitHandler(loop, context);
     // The platform's window handler subscribes the window to its pages' alerts and gives each page
-    // that enters the window a handler, so that its alerts are shown.
+    // that enters the window a handler, so that its alerts are shown; each items view that enters
+    // it shows its items.
     var alerts = typeof(Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
     alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null);
-    ((Window)window).DescendantAdded += (_, e) => { if (e.Element is Page page) page.Handler ??= new HostPageHandler(context); };
+    ((Window)window).DescendantAdded += (_, e) =>
+    {
+        if (e.Element is Page page) page.Handler ??= new HostPageHandler(context);
+        if (e.Element is ItemsView items) HostItems.Show(items);
+    };
     window.Created();
     window.Activated();
     // The platform then shows the shell's first page, which raises its Appearing and Loaded.
@@ -153,6 +162,54 @@ namespace BrineRex.Host
             _timer?.Dispose();
             _timer = null;
         }
+    }
+
+    /// <summary>The platform's items view handler: builds a view for each item from the item
+    /// template, again whenever the items change; and the platform's tap on a view.</summary>
+    public static class HostItems
+    {
+        private static readonly ConditionalWeakTable<ItemsView, object> Shown = new();
+
+        public static void Show(ItemsView view)
+        {
+            if (!Shown.TryAdd(view, view)) return;
+            List<Element> built = [];
+            INotifyCollectionChanged? source = null;
+            void Build()
+            {
+                foreach (var element in built) view.RemoveLogicalChild(element);
+                built = view.ItemTemplate is null ? [] : (view.ItemsSource?.Cast<object>() ?? []).Select(item =>
+                {
+                    var content = (Element)view.ItemTemplate.CreateContent();
+                    content.BindingContext = item;
+                    return content;
+                }).ToList();
+                foreach (var element in built) view.AddLogicalChild(element);
+            }
+            void Changed(object? sender, NotifyCollectionChangedEventArgs e) => Build();
+            void Watch()
+            {
+                if (source is not null) source.CollectionChanged -= Changed;
+                source = view.ItemsSource as INotifyCollectionChanged;
+                if (source is not null) source.CollectionChanged += Changed;
+                Build();
+            }
+            view.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(ItemsView.ItemsSource)) Watch(); };
+            Watch();
+        }
+
+        public static void Tap(View view)
+        {
+            foreach (var tap in view.GestureRecognizers.OfType<TapGestureRecognizer>())
+                typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(tap, [view, null]);
+        }
+    }
+
+    /// <summary>The platform's named font sizes ("Small" and the like).</summary>
+    public sealed class HostFontSizes : IFontNamedSizeService
+    {
+        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) =>
+            size switch { NamedSize.Micro => 10, NamedSize.Small => 12, NamedSize.Large => 22, _ => 14 };
     }
 
     /// <summary>What the pages' alerts said, as "title: message", in order.</summary>
