@@ -8,7 +8,8 @@ namespace BrineRex.Tests;
 
 /// <summary>The stand-in server and printer (start.sh with NO_HOST=1) and the host running in this
 /// process, as start.sh would run it, so the tests reach the app's channels and pages. Saved are an
-/// FGL, a USB and a Bluetooth printer; the spooler has one real and two virtual queues.</summary>
+/// FGL, a USB and a Bluetooth printer, and a spare of each ("Added spare") to edit and delete; the
+/// spooler has one real and two virtual queues.</summary>
 public sealed class InProcessApp : IDisposable
 {
     public readonly StartedApp App;
@@ -20,9 +21,9 @@ public sealed class InProcessApp : IDisposable
         File.WriteAllText(Path.Combine(dataDir, "preferences.json"), """
             {"DirectUrl":"https://local.printhub.example/?printRoom=standin-print-room-0000000000001",
              "SharedPrinters":"standin-fgl",
-             "SavedFGLPrinters":"[{\"uid\":\"standin-fgl\",\"name\":\"FGL\",\"print_protocol\":\"fgl\",\"driver\":{\"ip\":\"127.0.0.1\",\"port\":9100},\"dpi_x\":203.2,\"dpi_y\":203.2,\"native_width\":406,\"native_height\":1118,\"offset_x\":0,\"offset_y\":0}]",
-             "SavedUsbPrinters":"[{\"uid\":\"usb-1\",\"name\":\"USB\",\"print_protocol\":\"escpos\",\"driver\":{\"usb_vendor_id\":2627,\"usb_product_id\":1,\"print_protocol\":\"escpos\"},\"offset_x\":0,\"offset_y\":0}]",
-             "SavedBlePrinters":"[{\"uid\":\"ble-1\",\"name\":\"BLE\",\"print_protocol\":\"escpos\",\"driver\":{\"bluetooth\":\"00:11:22:33:44:55\",\"print_protocol\":\"escpos\"},\"offset_x\":0,\"offset_y\":0}]"}
+             "SavedFGLPrinters":"[{\"uid\":\"standin-fgl\",\"name\":\"FGL\",\"print_protocol\":\"fgl\",\"driver\":{\"ip\":\"127.0.0.1\",\"port\":9100},\"dpi_x\":203.2,\"dpi_y\":203.2,\"native_width\":406,\"native_height\":1118,\"offset_x\":0,\"offset_y\":0},{\"uid\":\"spare-fgl\",\"name\":\"Added spare\",\"print_protocol\":\"fgl\",\"driver\":{\"ip\":\"127.0.0.1\",\"port\":9100},\"dpi_x\":203.2,\"dpi_y\":203.2,\"native_width\":406,\"native_height\":1118,\"offset_x\":0,\"offset_y\":0}]",
+             "SavedUsbPrinters":"[{\"uid\":\"usb-1\",\"name\":\"USB\",\"print_protocol\":\"escpos\",\"vendor_id\":2627,\"product_id\":1,\"offset_x\":0,\"offset_y\":0},{\"uid\":\"spare-usb\",\"name_id\":\"Stand-in USB\",\"name\":\"Added spare\",\"print_protocol\":\"escpos\",\"vendor_id\":2627,\"product_id\":1,\"offset_x\":0,\"offset_y\":0}]",
+             "SavedBlePrinters":"[{\"uid\":\"ble-1\",\"name\":\"BLE\",\"print_protocol\":\"escpos\",\"bluetooth\":\"00:11:22:33:44:55\",\"offset_x\":0,\"offset_y\":0},{\"uid\":\"spare-ble\",\"name_id\":\"00:11:22:33:44:66\",\"name\":\"Added spare\",\"print_protocol\":\"escpos\",\"bluetooth\":\"00:11:22:33:44:66\",\"offset_x\":0,\"offset_y\":0}]"}
             """);
         App = new StartedApp(serverArgs: "--no-auto", dataDir: dataDir, host: false);
         App.WaitFor("stand-ins ready");
@@ -74,6 +75,11 @@ public sealed class InProcessApp : IDisposable
         await OnMain(() => Click(mainPage, "+ Hinzufügen", index));
         return (mainPage, (ContentPage)mainPage.Navigation.NavigationStack.Last());
     }
+
+    /// <summary>Clicks the button with that text in the row of the printer with that name.</summary>
+    public static void Click(Page mainPage, string text, string printerName, string kind) =>
+        ((IButtonController)mainPage.FindByName<StackLayout>(kind + "PrinterCollection").GetVisualTreeDescendants().OfType<Button>()
+            .First(button => button.Text == text && button.BindingContext is IPrinter printer && printer.Name == printerName)).SendClicked();
 
     public static Task OnMain(Action action) => MainThread.InvokeOnMainThreadAsync(action);
 
@@ -184,6 +190,45 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
         await InProcessApp.OnMain(() => HostItems.Tap(link));
         await InProcessApp.Until(() => !HostBrowser.Opened.IsEmpty);
         Assert.Equal(new Uri(((OpenSourceLibrary)link.BindingContext).LicenceUrl!), HostBrowser.Opened.Single());
+    }
+
+    [Fact]
+    public async Task MainPageSharesAndLocksAPrinter()
+    {
+        var mainPage = InProcessApp.Open("//MainPage");
+        var office = MauiProgram.SettingsManager.AllPrinters.First(printer => printer.Name == "Office");
+        await InProcessApp.OnMain(() => InProcessApp.Click(mainPage, "Freigeben", "Office", "Os"));
+        app.App.WaitFor("[server]", "info_changed", office.PrinterUid);
+        Assert.Contains(office.PrinterUid, Preferences.Get("SharedPrinters", ""));
+        await InProcessApp.OnMain(() => InProcessApp.Click(mainPage, "Sperren", "Office", "Os"));
+        Assert.DoesNotContain(office.PrinterUid, Preferences.Get("SharedPrinters", ""));
+    }
+
+    [Theory]
+    [InlineData("Network", "SavedFGLPrinters")]
+    [InlineData("Usb", "SavedUsbPrinters")]
+    [InlineData("Bluetooth", "SavedBlePrinters")]
+    public async Task MainPageEditsAndDeletesASavedPrinter(string kind, string preference)
+    {
+        var mainPage = InProcessApp.Open("//MainPage");
+        IEnumerable<string?> Listed() => BindableLayout.GetItemsSource(mainPage.FindByName<StackLayout>(kind + "PrinterCollection"))
+            .Cast<IPrinter>().Select(printer => printer.Name);
+        await InProcessApp.OnMain(() => InProcessApp.Click(mainPage, "Bearbeiten", "Added spare", kind));
+        var form = (ContentPage)mainPage.Navigation.NavigationStack.Last();
+        await InProcessApp.OnMain(() =>
+        {
+            ((ContentView)form.Content).FindByName<Entry>("PrinterNameEntry").Text = "Added edited";
+            InProcessApp.Click(form, "Änderungen speichern");
+        });
+        await InProcessApp.Until(() => Listed().Contains("Added edited"));
+        Assert.DoesNotContain("Added spare", Listed());
+        Assert.Contains("\"Added edited\"", Preferences.Get(preference, ""));
+
+        HostAlerts.Answers.Enqueue(true);
+        await InProcessApp.OnMain(() => InProcessApp.Click(mainPage, "Löschen", "Added edited", kind));
+        await InProcessApp.Until(() => !Listed().Contains("Added edited"));
+        Assert.DoesNotContain("Added edited", Listed());
+        Assert.DoesNotContain("\"Added edited\"", Preferences.Get(preference, ""));
     }
 
     [Fact]

@@ -7,7 +7,8 @@
  * MauiProgram.CreateMauiApp(), creates the App's window and starts it the way the platform does,
  * shows each page that Shell navigation reaches and the items of its items views (HostItems, which
  * also taps a view the way a user's tap does), answers a page's alerts by printing them and
- * recording them in HostAlerts (the first button is not pressed), and runs until the app quits
+ * recording them in HostAlerts (the first button is pressed only for an answer queued in
+ * HostAlerts.Answers), and runs until the app quits
  * (App.QuitAll, or Ctrl+C, which stops the app's worker hosts).
  * BRINEREX_DATA names the data folder (default: ~/.local/share/BrineRex).
  */
@@ -212,10 +213,12 @@ namespace BrineRex.Host
             size switch { NamedSize.Micro => 10, NamedSize.Small => 12, NamedSize.Large => 22, _ => 14 };
     }
 
-    /// <summary>What the pages' alerts said, as "title: message", in order.</summary>
+    /// <summary>What the pages' alerts said, as "title: message", in order; and the user's next
+    /// answers (true presses the first button).</summary>
     public static class HostAlerts
     {
         public static readonly ConcurrentQueue<string> Shown = new();
+        public static readonly ConcurrentQueue<bool> Answers = new();
     }
 
     /// <summary>The app's services, plus the alert that the platform shows (looked up by its key).</summary>
@@ -225,7 +228,7 @@ namespace BrineRex.Host
         {
             HostAlerts.Shown.Enqueue($"{alert.Title}: {alert.Message}");
             Console.WriteLine($"host: alert {alert.Title}: {alert.Message} [{alert.Cancel}]");
-            return Task.FromResult(false);
+            return Task.FromResult(HostAlerts.Answers.TryDequeue(out var answer) && answer);
         };
 
         public object? GetService(Type serviceType) => services.GetService(serviceType);
