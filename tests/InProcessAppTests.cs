@@ -370,11 +370,29 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
     }
 
     [Fact]
+    public async Task SettingsPageSendsTheLogsAndABackupToTheServerWhichGivesTheBackupBack()
+    {
+        var settings = InProcessApp.Open("//SettingsPage");
+        await InProcessApp.OnMain(() => InProcessApp.Click(settings, "Logs an Server senden"));
+        await InProcessApp.Alerted("Erfolg: Logs erfolgreich an Server gesendet.");
+        await InProcessApp.OnMain(() => InProcessApp.Click(settings, "Backup der Einstellungen auf Server speichern"));
+        await InProcessApp.Alerted("Erfolg: Einstellungen erfolgreich auf Server gesichert.");
+        // The page's restore button ends the app after restoring, so the restore runs as it calls it.
+        var shared = Preferences.Get("SharedPrinters", "");
+        Preferences.Set("SharedPrinters", "");
+        var manager = MauiProgram.SettingsManager;
+        Assert.True(await manager.RestoreSettingsFromServerAsync(new Uri($"{manager.BaseUrl}/printapp/{manager.DeviceUid}/settings")));
+        Assert.Equal(shared, Preferences.Get("SharedPrinters", ""));
+    }
+
+    [Fact]
     public async Task LogUploadWorkerSendsTheStoredLogAMinuteAfterTheStart()
     {
-        static bool Uploaded(string line) => line.Contains("[server]") && line.Contains("log upload from");
-        for (var i = 0; i < 90 && !app.App.Seen.Any(Uploaded); i++) await Task.Delay(1000);
-        Assert.Contains(app.App.Seen, Uploaded);
+        // SettingsPage's "Logs an Server senden" uploads too, each time with its success alert.
+        bool Uploaded() => app.App.Seen.Count(line => line.Contains("[server]") && line.Contains("log upload from")) >
+            HostAlerts.Shown.Count(alert => alert == "Erfolg: Logs erfolgreich an Server gesendet.");
+        for (var i = 0; i < 90 && !Uploaded(); i++) await Task.Delay(1000);
+        Assert.True(Uploaded());
     }
 
     [Fact]

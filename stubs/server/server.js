@@ -7,7 +7,8 @@
  * same port takes control requests (GET /print?...) that send a print job to the client.
  * It joins the client into the rooms it asks for, serves the PDF given with --pdf from the same
  * origin, sends one print job to the first printer the client reports (or --printer) and prints
- * every event the client sends back and every registration and log upload it receives.
+ * every event the client sends back and every registration and log upload it receives; it keeps
+ * the last settings backup each device posts and gives it back on GET.
  *
  *   node server.js --pdf ticket.pdf [--host local.printhub.example] [--proxy-port 8089]
  *                  [--dir run] [--printer uid] [--no-auto]
@@ -46,6 +47,7 @@ const readBody = (req) => new Promise((resolve) => {
   req.on('end', () => resolve(Buffer.concat(chunks).toString()));
 });
 
+const backups = new Map();
 const site = https.createServer({ key: fs.readFileSync(keyFile), cert: fs.readFileSync(certFile) },
   async (req, res) => {
     const url = new URL(req.url, `https://${host}`);
@@ -55,6 +57,11 @@ const site = https.createServer({ key: fs.readFileSync(keyFile), cert: fs.readFi
       return fs.createReadStream(pdf).pipe(res);
     }
     const route = url.pathname.match(/^\/printapp\/([^/]+)\/(register|logs|settings)$/);
+    if (route && route[2] === 'settings' && req.method === 'GET' && backups.has(route[1])) {
+      log(`settings to ${route[1]}`);
+      res.writeHead(200, { 'Content-Type': 'application/json' });
+      return res.end(backups.get(route[1]));
+    }
     if (route && req.method === 'POST') {
       const body = await readBody(req);
       if (route[2] === 'logs') {
@@ -62,6 +69,7 @@ const site = https.createServer({ key: fs.readFileSync(keyFile), cert: fs.readFi
         log(`log upload from ${route[1]}: ${entries.length} entries`);
         for (const e of entries) log('  log', JSON.stringify(e));
       } else {
+        if (route[2] === 'settings') backups.set(route[1], body);
         log(`${route[2]} from ${route[1]}: ${body}`);
       }
       res.writeHead(200, { 'Content-Type': 'application/json' });
