@@ -193,7 +193,7 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
     }
 
     [Fact]
-    public async Task MainPageSharesAndLocksAPrinter()
+    public async Task MainPageSharesLocksAndTestPrintsASystemQueue()
     {
         var mainPage = InProcessApp.Open("//MainPage");
         var office = MauiProgram.SettingsManager.AllPrinters.First(printer => printer.Name == "Office");
@@ -202,6 +202,12 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
         Assert.Contains(office.PrinterUid, Preferences.Get("SharedPrinters", ""));
         await InProcessApp.OnMain(() => InProcessApp.Click(mainPage, "Sperren", "Office", "Os"));
         Assert.DoesNotContain(office.PrinterUid, Preferences.Get("SharedPrinters", ""));
+
+        // A page-sized queue gets the page-sized test PDF (print_test.pdf), submitted as one XPS.
+        await InProcessApp.OnMain(() => InProcessApp.Click(mainPage, "Testdruck", "Office", "Os"));
+        var officeDir = Path.Combine(app.App.DataDir, "Office");
+        await InProcessApp.Until(() => Directory.Exists(officeDir) && Directory.GetFiles(officeDir, "*.xps").Any(file => !file.EndsWith("t-xps.xps")));
+        Assert.Contains(Directory.GetFiles(officeDir, "*.xps"), file => !file.EndsWith("t-xps.xps"));
     }
 
     [Theory]
