@@ -237,6 +237,18 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
         Assert.DoesNotContain("\"Added edited\"", Preferences.Get(preference, ""));
     }
 
+    [Theory]
+    [InlineData(0)]
+    [InlineData(1)]
+    [InlineData(2)]
+    public async Task AddPageClosesOnAbbrechen(int index)
+    {
+        var (mainPage, form) = await InProcessApp.OpenAddPage(index);
+        await InProcessApp.OnMain(() => InProcessApp.Click(form, "Abbrechen"));
+        await InProcessApp.Until(() => !mainPage.Navigation.NavigationStack.Contains(form));
+        Assert.DoesNotContain(form, mainPage.Navigation.NavigationStack);
+    }
+
     [Fact]
     public async Task ErrorsPagePagesThroughTheLogTenAtATime()
     {
