@@ -48,9 +48,9 @@ loop.Post(_ =>
     // The platform gives the application and the window handlers; here they only carry the
     // services (pages are built from them) and the quit request.
     var context = new MauiContext(new HostServices(mauiApp.Services));
-    ((Application)application).Handler = new QuitHandler(loop, context);
+    ((Application)application).Handler = new HostHandler(loop, context);
     var window = application.CreateWindow(new ActivationState(context));
-    ((Window)window).Handler = new QuitHandler(loop, context);
+    ((Window)window).Handler = new HostHandler(loop, context);
     // The platform's window handler subscribes the window to its pages' alerts and gives each page
     // that enters the window a handler, so that its alerts are shown; each items view that enters
     // it shows its items.
@@ -58,7 +58,7 @@ loop.Post(_ =>
     alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null);
     ((Window)window).DescendantAdded += (_, e) =>
     {
-        if (e.Element is Page page) page.Handler ??= new HostPageHandler(context);
+        if (e.Element is Page page) page.Handler ??= new HostHandler(loop, context);
         if (e.Element is ItemsView items) HostItems.Show(items);
     };
     window.Created();
@@ -240,34 +240,23 @@ namespace BrineRex.Host
             GetKeyedService(serviceType, serviceKey) ?? throw new InvalidOperationException($"no service {serviceType} for {serviceKey}");
     }
 
-    /// <summary>The handler of a shown page; there is no platform view to lay out.</summary>
-    public sealed class HostPageHandler(IMauiContext context) : IViewHandler
+    /// <summary>The handler that the platform gives the application, the window and each shown page;
+    /// there is no platform view to lay out. Application.Quit sends it Terminate, which ends the main
+    /// loop.</summary>
+    public sealed class HostHandler(MainLoop loop, IMauiContext context) : IViewHandler
     {
         public object? PlatformView => null;
         public object? ContainerView => null;
         public bool HasContainer { get; set; }
-        public IView? VirtualView { get; private set; }
-        IElement? IElementHandler.VirtualView => VirtualView;
-        public IMauiContext? MauiContext { get; private set; } = context;
-        public void SetMauiContext(IMauiContext mauiContext) => MauiContext = mauiContext;
-        public void SetVirtualView(IElement view) => VirtualView = (IView)view;
-        public void UpdateValue(string property) { }
-        public void Invoke(string command, object? args = null) { }
-        public void DisconnectHandler() { }
-        public Size GetDesiredSize(double widthConstraint, double heightConstraint) => Size.Zero;
-        public void PlatformArrange(Rect frame) { }
-    }
-
-    /// <summary>The application handler: Application.Quit sends it Terminate, which ends the main loop.</summary>
-    public sealed class QuitHandler(MainLoop loop, IMauiContext context) : IElementHandler
-    {
-        public object? PlatformView => null;
         public IElement? VirtualView { get; private set; }
+        IView? IViewHandler.VirtualView => VirtualView as IView;
         public IMauiContext? MauiContext { get; private set; } = context;
         public void SetMauiContext(IMauiContext mauiContext) => MauiContext = mauiContext;
         public void SetVirtualView(IElement view) => VirtualView = view;
         public void UpdateValue(string property) { }
         public void DisconnectHandler() { }
+        public Size GetDesiredSize(double widthConstraint, double heightConstraint) => Size.Zero;
+        public void PlatformArrange(Rect frame) { }
 
         public void Invoke(string command, object? args = null)
         {
