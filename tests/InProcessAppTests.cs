@@ -76,6 +76,10 @@ public sealed class InProcessApp : IDisposable
         return (mainPage, (ContentPage)mainPage.Navigation.NavigationStack.Last());
     }
 
+    /// <summary>The printers that MainPage lists under that kind ("Os", "Network", "Usb", "Bluetooth").</summary>
+    public static IEnumerable<IPrinter> Printers(Page mainPage, string kind) =>
+        BindableLayout.GetItemsSource(mainPage.FindByName<StackLayout>(kind + "PrinterCollection")).Cast<IPrinter>();
+
     /// <summary>Clicks the button with that text in the row of the printer with that name.</summary>
     public static void Click(Page mainPage, string text, string printerName, string kind) =>
         ((IButtonController)mainPage.FindByName<StackLayout>(kind + "PrinterCollection").GetVisualTreeDescendants().OfType<Button>()
@@ -150,8 +154,7 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
         Assert.NotEmpty(((OpenSourceLibraries)InProcessApp.Open("//OpenSourceLibraries")).Libraries);
         var mainPage = InProcessApp.Open("//MainPage");
         Assert.Equal(["Office", "FGL", "USB", "BLE"], new[] { "Os", "Network", "Usb", "Bluetooth" }.SelectMany(kind =>
-            BindableLayout.GetItemsSource(mainPage.FindByName<StackLayout>(kind + "PrinterCollection")).Cast<IPrinter>()
-                .Select(printer => printer.Name).Where(name => !name!.StartsWith("Added"))));
+            InProcessApp.Printers(mainPage, kind).Select(printer => printer.Name).Where(name => !name!.StartsWith("Added"))));
 
         // The job is listed while it waits or prints; every list the page shows is recorded.
         var jobs = InProcessApp.Open("//PrintQueue").FindByName<CollectionView>("JobsView");
@@ -217,8 +220,7 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
     public async Task MainPageEditsAndDeletesASavedPrinter(string kind, string preference)
     {
         var mainPage = InProcessApp.Open("//MainPage");
-        IEnumerable<string?> Listed() => BindableLayout.GetItemsSource(mainPage.FindByName<StackLayout>(kind + "PrinterCollection"))
-            .Cast<IPrinter>().Select(printer => printer.Name);
+        IEnumerable<string?> Listed() => InProcessApp.Printers(mainPage, kind).Select(printer => printer.Name);
         await InProcessApp.OnMain(() => InProcessApp.Click(mainPage, "Bearbeiten", "Added spare", kind));
         var form = (ContentPage)mainPage.Navigation.NavigationStack.Last();
         await InProcessApp.OnMain(() =>
@@ -287,8 +289,7 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
         await InProcessApp.OnMain(() => InProcessApp.Click(form, "Drucker hinzufügen"));
         await InProcessApp.Until(() => MauiProgram.SettingsManager.NetworkPrinters.Any(printer => printer.Name == "Added"));
         Assert.Contains("\"Added\"", Preferences.Get("SavedFGLPrinters", ""));
-        Assert.Contains(BindableLayout.GetItemsSource(mainPage.FindByName<StackLayout>("NetworkPrinterCollection")).Cast<IPrinter>(),
-            printer => printer.Name == "Added");
+        Assert.Contains(InProcessApp.Printers(mainPage, "Network"), printer => printer.Name == "Added");
     }
 
     [Fact]
@@ -310,17 +311,16 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
             fields.FindByName<Entry>("NativeHeightEntry").Text = "1118";
             InProcessApp.Click(form, "Drucker hinzufügen");
         });
-        await SavedAndTestPrinted(mainPage, "Added USB", "SavedUsbPrinters", () => MauiProgram.SettingsManager.UsbPrinters);
+        await SavedAndTestPrinted(mainPage, "Added USB", "SavedUsbPrinters", "Usb", () => MauiProgram.SettingsManager.UsbPrinters);
     }
 
     /// <summary>The printer is saved, listed and its FGL test print from MainPage goes through a
     /// printcore stream to the device's connection, the stand-in printer.</summary>
-    private async Task SavedAndTestPrinted(Page mainPage, string name, string preference, Func<IEnumerable<IPrinter>> listed)
+    private async Task SavedAndTestPrinted(Page mainPage, string name, string preference, string kind, Func<IEnumerable<IPrinter>> listed)
     {
         await InProcessApp.Until(() => listed().Any(printer => printer.Name == name));
         Assert.Contains($"\"{name}\"", Preferences.Get(preference, ""));
-        await InProcessApp.OnMain(() => ((IButtonController)mainPage.GetVisualTreeDescendants().OfType<Button>()
-            .First(button => button.Text == "Testdruck" && button.BindingContext is IPrinter printer && printer.Name == name)).SendClicked());
+        await InProcessApp.OnMain(() => InProcessApp.Click(mainPage, "Testdruck", name, kind));
         app.App.WaitFor("[printer]", "connection closed: 1 page(s)");
     }
 
@@ -343,7 +343,7 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
             fields.FindByName<Entry>("PrinterNameEntry").Text = "Added BT";
             InProcessApp.Click(form, "Drucker hinzufügen");
         });
-        await SavedAndTestPrinted(mainPage, "Added BT", "SavedBlePrinters", () => MauiProgram.SettingsManager.BluetoothPrinters);
+        await SavedAndTestPrinted(mainPage, "Added BT", "SavedBlePrinters", "Bluetooth", () => MauiProgram.SettingsManager.BluetoothPrinters);
     }
 
     [Fact]

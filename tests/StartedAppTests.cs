@@ -35,8 +35,9 @@ public sealed class StartedApp : IDisposable
         start.Environment["SERVER_ARGS"] = serverArgs;
         start.Environment["NO_HOST"] = host ? "" : "1";
         _process = Process.Start(start)!;
-        _process.OutputDataReceived += (_, e) => { if (e.Data is not null) { _lines.Add(e.Data); Seen.Enqueue(e.Data); } };
-        _process.ErrorDataReceived += (_, e) => { if (e.Data is not null) { _lines.Add(e.Data); Seen.Enqueue(e.Data); } };
+        DataReceivedEventHandler keep = (_, e) => { if (e.Data is not null) { _lines.Add(e.Data); Seen.Enqueue(e.Data); } };
+        _process.OutputDataReceived += keep;
+        _process.ErrorDataReceived += keep;
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
     }
