@@ -352,7 +352,7 @@ public partial class MainPage : ContentPage
 
     /// <summary>
     /// Restores shared flags from the "SharedPrinters" preference, the ';'-separated id list
-    /// written by SaveSharedPrinters. Only OS and network printers are matched. Flags are only set
+    /// written by SaveSharedPrinters. Printers of all four lists are matched. Flags are only set
     /// here, never cleared. With allowUpdate false the flags change silently. With true, any match
     /// triggers OnSharedPrintersChanged, which also rewrites the preference.
     /// </summary>
@@ -378,17 +378,7 @@ public partial class MainPage : ContentPage
 
         // Matching is exact, case-sensitive string equality on PrinterUid.
         foreach (
-            IPrinter printer in _settingsManager.OsPrinters.Where(printer =>
-                printerUids.Contains(printer.PrinterUid)
-            )
-        )
-        {
-            valueChanged = true;
-            printer.Share = true;
-        }
-
-        foreach (
-            IPrinter printer in _settingsManager.NetworkPrinters.Where(printer =>
+            IPrinter printer in _settingsManager.AllPrinters.Where(printer =>
                 printerUids.Contains(printer.PrinterUid)
             )
         )

@@ -20,7 +20,7 @@ public sealed class InProcessApp : IDisposable
         var dataDir = Directory.CreateTempSubdirectory("brinerex-").FullName;
         File.WriteAllText(Path.Combine(dataDir, "preferences.json"), """
             {"DirectUrl":"https://local.printhub.example/?printRoom=standin-print-room-0000000000001",
-             "SharedPrinters":"standin-fgl",
+             "SharedPrinters":"standin-fgl;ble-1",
              "SavedFGLPrinters":"[{\"uid\":\"standin-fgl\",\"name\":\"FGL\",\"print_protocol\":\"fgl\",\"driver\":{\"ip\":\"127.0.0.1\",\"port\":9100},\"dpi_x\":203.2,\"dpi_y\":203.2,\"native_width\":406,\"native_height\":1118,\"offset_x\":0,\"offset_y\":0},{\"uid\":\"spare-fgl\",\"name\":\"Added spare\",\"print_protocol\":\"fgl\",\"driver\":{\"ip\":\"127.0.0.1\",\"port\":9100},\"dpi_x\":203.2,\"dpi_y\":203.2,\"native_width\":406,\"native_height\":1118,\"offset_x\":0,\"offset_y\":0}]",
              "SavedUsbPrinters":"[{\"uid\":\"usb-1\",\"name\":\"USB\",\"print_protocol\":\"escpos\",\"vendor_id\":2627,\"product_id\":1,\"offset_x\":0,\"offset_y\":0},{\"uid\":\"spare-usb\",\"name_id\":\"Stand-in USB\",\"name\":\"Added spare\",\"print_protocol\":\"escpos\",\"vendor_id\":2627,\"product_id\":1,\"offset_x\":0,\"offset_y\":0}]",
              "SavedBlePrinters":"[{\"uid\":\"ble-1\",\"name\":\"BLE\",\"print_protocol\":\"escpos\",\"bluetooth\":\"00:11:22:33:44:55\",\"offset_x\":0,\"offset_y\":0},{\"uid\":\"spare-ble\",\"name_id\":\"00:11:22:33:44:66\",\"name\":\"Added spare\",\"print_protocol\":\"escpos\",\"bluetooth\":\"00:11:22:33:44:66\",\"offset_x\":0,\"offset_y\":0}]"}
@@ -199,12 +199,16 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
     public async Task MainPageSharesLocksAndTestPrintsASystemQueue()
     {
         var mainPage = InProcessApp.Open("//MainPage");
+        // The Bluetooth printer shared in the fixture's preferences is shared from the start.
+        Assert.True(InProcessApp.Printers(mainPage, "Bluetooth").Single(printer => printer.PrinterUid == "ble-1").Share);
+        Assert.Contains(app.App.Seen, line => line.Contains("info_changed") && line.Contains("\"printer_uid\":\"ble-1\""));
         var office = MauiProgram.SettingsManager.AllPrinters.First(printer => printer.Name == "Office");
         await InProcessApp.OnMain(() => InProcessApp.Click(mainPage, "Freigeben", "Office", "Os"));
         app.App.WaitFor("[server]", "info_changed", office.PrinterUid);
         Assert.Contains(office.PrinterUid, Preferences.Get("SharedPrinters", ""));
         await InProcessApp.OnMain(() => InProcessApp.Click(mainPage, "Sperren", "Office", "Os"));
         Assert.DoesNotContain(office.PrinterUid, Preferences.Get("SharedPrinters", ""));
+        Assert.Contains("ble-1", Preferences.Get("SharedPrinters", ""));
 
         // A page-sized queue gets the page-sized test PDF (print_test.pdf), submitted as one XPS.
         await InProcessApp.OnMain(() => InProcessApp.Click(mainPage, "Testdruck", "Office", "Os"));
