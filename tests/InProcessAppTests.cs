@@ -318,6 +318,23 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
         await SavedAndTestPrinted(mainPage, "Added USB", "SavedUsbPrinters", "Usb", () => MauiProgram.SettingsManager.UsbPrinters);
     }
 
+    [Fact]
+    public async Task UsbEscPosPrinterIsSavedWithoutItsHiddenFields()
+    {
+        var (_, form) = await InProcessApp.OpenAddPage(1);
+        var fields = (AddNewUsbPrinter)form.Content;
+        await InProcessApp.OnMain(() =>
+        {
+            fields.FindByName<Picker>("UsbPicker").SelectedIndex = 0;
+            fields.FindByName<Picker>("ProtocolPicker").SelectedIndex = 1;
+            fields.FindByName<Picker>("PaperWidth").SelectedIndex = 1;
+            fields.FindByName<Entry>("PrinterNameEntry").Text = "Added ESC/POS USB";
+            InProcessApp.Click(form, "Drucker hinzufügen");
+        });
+        await InProcessApp.Until(() => MauiProgram.SettingsManager.UsbPrinters.Any(printer => printer.Name == "Added ESC/POS USB"));
+        Assert.Contains("\"Added ESC/POS USB\"", Preferences.Get("SavedUsbPrinters", ""));
+    }
+
     /// <summary>The printer is saved, listed and its FGL test print from MainPage goes through a
     /// printcore stream to the device's connection, the stand-in printer.</summary>
     private async Task SavedAndTestPrinted(Page mainPage, string name, string preference, string kind, Func<IEnumerable<IPrinter>> listed)
