@@ -142,6 +142,45 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
     }
 
     [Fact]
+    public void TextOfASystemQueueJobIsThresholdedWhereItStands()
+    {
+        var request = app.Request(MauiProgram.SettingsManager.OsPrinters.First().PrinterUid, "t-text");
+        // A grey box in the upper third and a line of grey text below it.
+        File.WriteAllText(request.FilePath, """
+            %PDF-1.4
+            1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj
+            2 0 obj << /Type /Pages /Kids [3 0 R] /Count 1 >> endobj
+            3 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 144 396] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >> endobj
+            4 0 obj << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> endobj
+            5 0 obj << /Length 67 >> stream
+            0.3 g 20 300 104 60 re f BT /F1 18 Tf 20 200 Td (Grey text) Tj ET
+            endstream endobj
+            trailer << /Root 1 0 R >>
+            %%EOF
+            """);
+        request.Options.MonochromeAa = "text";
+        request.Options.ResizeMode = "stretch";
+        MauiProgram.ChannelManager.GuiChannel.Writer.TryWrite(request);
+        app.App.WaitFor("[server]", "print_success", "t-text");
+        using var xps = System.IO.Compression.ZipFile.OpenRead(Path.Combine(app.App.DataDir, "Office", "t-text.xps"));
+        // The page image as the stand-in GDI+ writes it: one IDAT, every row with filter 0.
+        var png = new MemoryStream();
+        xps.Entries.First(entry => entry.FullName.EndsWith(".png")).Open().CopyTo(png);
+        var bytes = png.ToArray();
+        var width = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(16));
+        var rowLength = 1 + width * (bytes[25] == 2 ? 3 : 1);
+        var pixels = new MemoryStream();
+        new System.IO.Compression.ZLibStream(new MemoryStream(bytes, 41, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(33))),
+            System.IO.Compression.CompressionMode.Decompress).CopyTo(pixels);
+        var rows = pixels.ToArray().Chunk(rowLength).Select(row => row[1..]).ToList();
+        // The box stays grey; the text's pixels are thresholded to black and white.
+        Assert.Contains((byte)77, rows.Take(rows.Count / 3).SelectMany(row => row));
+        var text = rows.Skip(rows.Count / 3).SelectMany(row => row).ToList();
+        Assert.Contains((byte)0, text);
+        Assert.All(text, value => Assert.True(value is 0 or 255, $"grey {value}"));
+    }
+
+    [Fact]
     public async Task PagesShowTheLoggedWarningTheLibrariesThePrintersAndTheQueuedJob()
     {
         app.Send("nope", "t-logged");

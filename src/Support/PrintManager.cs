@@ -705,7 +705,7 @@ public partial class PrintManager {
         for (var glyphIndex = 0; glyphIndex < glyphCount; glyphIndex++) {
             double charLeft = 0, charTop = 0, charRight = 0, charBottom = 0;
 
-            var status = fpdf_text.FPDFTextGetCharBox(textPage, glyphIndex, ref charLeft, ref charTop, ref charRight, ref charBottom);
+            var status = fpdf_text.FPDFTextGetCharBox(textPage, glyphIndex, ref charLeft, ref charRight, ref charBottom, ref charTop);
             if (status == 0) {
                 sg.LogWarning($"could not read text position {glyphIndex} from pdf");
                 continue;
