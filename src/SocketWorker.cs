@@ -74,6 +74,12 @@ public class SocketWorker : BackgroundService
     private SocketClientState? _clientState;
 
     /// <summary>
+    /// The socket client runs its handlers concurrently; server_message takes this first, so the
+    /// messages are handled one at a time, as the page ordering state expects.
+    /// </summary>
+    private readonly SemaphoreSlim _serverMessageLock = new(1, 1);
+
+    /// <summary>
     /// Page orders that finished, were aborted or expired. A new job whose uid matches one of these
     /// is dropped, so late or repeated pages of a closed order never print. PrintAsync removes one
     /// entry per call once the queue holds more than 20.
@@ -767,6 +773,7 @@ public class SocketWorker : BackgroundService
         // payload.
         _client.On("server_message", async response =>
         {
+            await _serverMessageLock.WaitAsync().ConfigureAwait(false);
             try
             {
                 var command = response.GetValue<string>();
@@ -835,6 +842,10 @@ public class SocketWorker : BackgroundService
             catch (Exception ex)
             {
                 m_Logger.LogError($"Worker failed to handle server_message command: {ex.Message}");
+            }
+            finally
+            {
+                _serverMessageLock.Release();
             }
         });
 

@@ -77,10 +77,17 @@ public class StartedAppTests
             app.WaitFor("[printer]", "connection closed: 2 page(s)");
             app.WaitFor("[server]", "print_success");
 
-            await app.SendJob("token=t-held&order=o1&page_index=1&page_count=2");
-            await app.SendJob("token=t-first&order=o1&page_index=0&page_count=2");
+            // A plain job and two later pages of an order at once: the pages wait for page 0.
+            await app.SendJob("token=t-plain");
+            await app.SendJob("token=t-third&order=o1&page_index=2&page_count=3");
+            await app.SendJob("token=t-second&order=o1&page_index=1&page_count=3");
+            app.WaitFor("[server]", "print_success", "t-plain");
+            await Task.Delay(3000);
+            Assert.DoesNotContain(app.Seen, line => line.Contains("print_success") && line.Contains("t-second"));
+            await app.SendJob("token=t-first&order=o1&page_index=0&page_count=3");
             app.WaitFor("[server]", "print_success", "t-first");
-            app.WaitFor("[server]", "print_success", "t-held");
+            app.WaitFor("[server]", "print_success", "t-second");
+            app.WaitFor("[server]", "print_success", "t-third");
 
             await app.SendJob("token=t-first");
             app.WaitFor("Ignoring duplicate print job t-first");
