@@ -40,7 +40,7 @@ public sealed class InProcessApp : IDisposable
         _host = new Thread(() => typeof(FilePreferences).Assembly.EntryPoint!.Invoke(null, [Array.Empty<string>()]))
         { IsBackground = true };
         _host.Start();
-        App.WaitFor("[server]", "info_changed", "standin-fgl");
+        App.WaitFor("[server]", "info_", "standin-fgl");
     }
 
     public PrintJobRequest Request(string printer, string token)
@@ -230,8 +230,9 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
         var libraries = (OpenSourceLibraries)InProcessApp.Open("//OpenSourceLibraries");
         var link = libraries.GetVisualTreeDescendants().OfType<Label>().First(label => label.GestureRecognizers.Count > 0);
         await InProcessApp.OnMain(() => HostItems.Tap(link));
-        await InProcessApp.Until(() => !HostBrowser.Opened.IsEmpty);
-        Assert.Equal(new Uri(((OpenSourceLibrary)link.BindingContext).LicenceUrl!), HostBrowser.Opened.Single());
+        var licence = new Uri(((OpenSourceLibrary)link.BindingContext).LicenceUrl!);
+        await InProcessApp.Until(() => HostBrowser.Opened.Contains(licence));
+        Assert.Contains(licence, HostBrowser.Opened);
     }
 
     [Fact]
@@ -240,7 +241,7 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
         var mainPage = InProcessApp.Open("//MainPage");
         // The Bluetooth printer shared in the fixture's preferences is shared from the start.
         Assert.True(InProcessApp.Printers(mainPage, "Bluetooth").Single(printer => printer.PrinterUid == "ble-1").Share);
-        Assert.Contains(app.App.Seen, line => line.Contains("info_changed") && line.Contains("\"printer_uid\":\"ble-1\""));
+        Assert.Contains(app.App.Seen, line => line.Contains("info_") && line.Contains("\"printer_uid\":\"ble-1\""));
         var office = MauiProgram.SettingsManager.AllPrinters.First(printer => printer.Name == "Office");
         await InProcessApp.OnMain(() => InProcessApp.Click(mainPage, "Freigeben", "Office", "Os"));
         app.App.WaitFor("[server]", "info_changed", office.PrinterUid);
@@ -404,6 +405,18 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
             InProcessApp.Click(form, "Drucker hinzufügen");
         });
         await SavedAndTestPrinted(mainPage, "Added BT", "SavedBlePrinters", "Bluetooth", () => MauiProgram.SettingsManager.BluetoothPrinters);
+    }
+
+    [Fact]
+    public async Task SettingsPageShowsTheNewerVersionWhoseLinkOpensTheDownload()
+    {
+        var label = InProcessApp.Open("//SettingsPage").FindByName<Label>("NewVersionLabel");
+        await InProcessApp.Until(() => label.Text is not null);
+        Assert.Equal("Neue Version verfügbar: 1.0.1.0", label.Text);
+        await InProcessApp.OnMain(() => HostItems.Tap(label));
+        var download = new Uri("https://updates.example/download");
+        await InProcessApp.Until(() => HostBrowser.Opened.Contains(download));
+        Assert.Contains(download, HostBrowser.Opened);
     }
 
     [Fact]

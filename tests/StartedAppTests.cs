@@ -51,8 +51,10 @@ public sealed class StartedApp : IDisposable
         throw new TimeoutException(string.Join(" ", parts));
     }
 
-    public Task<string> SendJob(string query) =>
-        new HttpClient().GetStringAsync("http://127.0.0.1:8089/print?printer=standin-fgl&" + query);
+    public Task<string> SendJob(string query) => Control("print?printer=standin-fgl&" + query);
+
+    /// <summary>A control request to the stand-in server (print, info, restore).</summary>
+    public Task<string> Control(string query) => new HttpClient().GetStringAsync("http://127.0.0.1:8089/" + query);
 
     public void Dispose()
     {
@@ -73,7 +75,8 @@ public class StartedAppTests
             dataDir = app.DataDir;
             deviceUid = app.WaitFor("[server]", "register from").Split("register from ")[1][..36];
             app.WaitFor("[server]", "connect_instance standin-print-room-0000000000001");
-            app.WaitFor("[server]", "info_changed", "\"printer_uid\":\"standin-fgl\"");
+            // The first job follows the first info_response or info_changed that lists the printer.
+            app.WaitFor("[server]", "info_", "\"printer_uid\":\"standin-fgl\"");
             app.WaitFor("[printer]", "connection closed: 2 page(s)");
             app.WaitFor("[server]", "print_success");
 
@@ -97,12 +100,22 @@ public class StartedAppTests
             app.WaitFor("[server]", "print_fail", "t-other", "unsafe url host");
             await app.SendJob("token=t-unknown&printer=nope");
             app.WaitFor("[server]", "print_fail", "t-unknown", "no such printer");
+
+            await app.Control("info");
+            app.WaitFor("[server]", "info_response", "\"printer_uid\":\"standin-fgl\"");
+            // A backup file as SettingsPage saves it, with other shared printers.
+            var backup = Path.Combine(dataDir, "backup.ba");
+            File.WriteAllText(backup, """{"settings":{"app_version":"1.0.0.0","shared_printers":"standin-fgl;restored"}}""");
+            await app.Control("restore?file=" + backup);
+            app.WaitFor("Worker restored settings from restore_backup");
+            app.WaitFor("[server]", "info_changed");
+            Assert.Contains("\"SharedPrinters\":\"standin-fgl;restored\"", File.ReadAllText(Path.Combine(dataDir, "preferences.json")));
         }
 
         // After a restart the device uid and the saved printer are still there.
         using var restarted = new StartedApp(serverArgs: "--no-auto", dataDir: dataDir);
         restarted.WaitFor("[server]", "connect_instance " + deviceUid);
-        restarted.WaitFor("[server]", "info_changed", "\"printer_uid\":\"standin-fgl\"");
+        restarted.WaitFor("[server]", "info_", "\"printer_uid\":\"standin-fgl\"");
     }
 
     [Fact]

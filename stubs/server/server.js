@@ -8,10 +8,14 @@
  * It joins the client into the rooms it asks for, serves the PDF given with --pdf from the same
  * origin, sends one print job to the first printer the client reports (or --printer) and prints
  * every event the client sends back and every registration and log upload it receives; it keeps
- * the last settings backup each device posts and gives it back on GET.
+ * the last settings backup each device posts and gives it back on GET. When the device joins its
+ * own room it is asked for its info; the first job follows its info_response or info_changed.
+ * Control requests /info ask again, /restore sends restore_backup with the device's last backup or
+ * the file given by ?file=. The same site is also the update site the client names (its host name
+ * is on the certificate and tunnelled too) and serves the version file with --latest.
  *
  *   node server.js --pdf ticket.pdf [--host local.printhub.example] [--proxy-port 8089]
- *                  [--dir run] [--printer uid] [--no-auto]
+ *                  [--dir run] [--printer uid] [--no-auto] [--latest 1.0.1.0]
  */
 const fs = require('fs');
 const path = require('path');
@@ -30,6 +34,8 @@ for (let i = 2; i < process.argv.length; i++) {
   args[key] = next === undefined || next.startsWith('--') ? true : (i++, next);
 }
 const host = args.host || 'local.printhub.example';
+const updateHost = 'updates.example';
+const latest = args.latest || '1.0.1.0';
 const dir = path.resolve(args.dir || 'run');
 const pdf = args.pdf && path.resolve(args.pdf);
 const log = (...parts) => console.log(new Date().toISOString(), ...parts);
@@ -39,7 +45,7 @@ const keyFile = path.join(dir, 'key.pem');
 const certFile = path.join(dir, 'cert.pem');
 execFileSync('openssl', ['req', '-x509', '-newkey', 'rsa:2048', '-nodes', '-days', '1',
   '-keyout', keyFile, '-out', certFile, '-subj', `/CN=${host}`,
-  '-addext', `subjectAltName=DNS:${host}`], { stdio: 'ignore' });
+  '-addext', `subjectAltName=DNS:${host},DNS:${updateHost}`], { stdio: 'ignore' });
 
 const readBody = (req) => new Promise((resolve) => {
   const chunks = [];
@@ -51,6 +57,12 @@ const backups = new Map();
 const site = https.createServer({ key: fs.readFileSync(keyFile), cert: fs.readFileSync(certFile) },
   async (req, res) => {
     const url = new URL(req.url, `https://${host}`);
+    if (req.headers.host?.split(':')[0] === updateHost) {
+      const found = url.pathname === '/fileadmin/download/print_app/windows/BrineRex_current_x64.version';
+      log('update check', url.pathname, found ? latest : 'not found');
+      res.writeHead(found ? 200 : 404, { 'Content-Type': 'text/plain' });
+      return res.end(found ? latest : '');
+    }
     if (req.method === 'GET' && url.pathname.startsWith('/files/') && pdf) {
       log('file download', url.pathname);
       res.writeHead(200, { 'Content-Type': 'application/pdf' });
@@ -83,6 +95,21 @@ const site = https.createServer({ key: fs.readFileSync(keyFile), cert: fs.readFi
 const io = new Server(site, { path: '/socket', parser: msgpackParser });
 let deviceUid = null;
 let jobSent = !!args['no-auto'];
+
+function askInfo() {
+  if (!deviceUid) return false;
+  log('send info');
+  io.to(deviceUid).emit('server_message', 'info', 'standin-server');
+  return true;
+}
+
+function sendRestore(query) {
+  const backup = query.file ? fs.existsSync(query.file) && fs.readFileSync(query.file, 'utf8') : backups.get(deviceUid);
+  if (!deviceUid || !backup) return false;
+  log('send restore_backup', query.file || 'last posted backup');
+  io.to(deviceUid).emit('server_message', 'restore_backup', { sender_uid: 'standin-server', backup_json: backup });
+  return true;
+}
 
 function sendPrintJob(query) {
   if (!deviceUid) return null;
@@ -119,11 +146,13 @@ io.on('connection', (socket) => {
     rooms.push(room);
     log('connect_instance', room);
     // The client joins its print room first and its device uid second.
-    if (rooms.length === 2) deviceUid = rooms[1];
+    if (rooms.length !== 2) return;
+    deviceUid = rooms[1];
+    askInfo();
   });
   socket.on('push_instance', (target, event, payload) => {
     log('push_instance', target, event, JSON.stringify(payload));
-    if (event !== 'info_changed' || jobSent || !payload) return;
+    if (!['info_changed', 'info_response'].includes(event) || jobSent || !payload) return;
     const printer = args.printer || (payload.printer || [])[0]?.printer_uid;
     if (!printer) return log('no printer reported, no print job sent');
     jobSent = true;
@@ -141,12 +170,18 @@ site.listen(0, '127.0.0.1', () => {
       res.writeHead(job ? 200 : 409, { 'Content-Type': 'application/json' });
       return res.end(JSON.stringify(job || { error: 'no client connected' }));
     }
+    const control = { '/info': askInfo, '/restore': sendRestore }[url.pathname];
+    if (control) {
+      const sent = control(Object.fromEntries(url.searchParams));
+      res.writeHead(sent ? 200 : 409, { 'Content-Type': 'application/json' });
+      return res.end(JSON.stringify(sent ? { sent: url.pathname.slice(1) } : { error: 'no client connected or no backup' }));
+    }
     res.writeHead(404);
     res.end();
   });
   // CONNECT host:443 is tunnelled into the HTTPS site; no other host is reachable.
   proxy.on('connect', (req, socket, head) => {
-    if (req.url.split(':')[0] !== host) {
+    if (![host, updateHost].includes(req.url.split(':')[0])) {
       socket.end('HTTP/1.1 403 Forbidden\r\n\r\n');
       return;
     }
