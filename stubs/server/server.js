@@ -179,7 +179,7 @@ site.listen(0, '127.0.0.1', () => {
     res.writeHead(404);
     res.end();
   });
-  // CONNECT host:443 is tunnelled into the HTTPS site; no other host is reachable.
+  // CONNECT to either host name is tunnelled into the HTTPS site; no other host is reachable.
   proxy.on('connect', (req, socket, head) => {
     if (![host, updateHost].includes(req.url.split(':')[0])) {
       socket.end('HTTP/1.1 403 Forbidden\r\n\r\n');
