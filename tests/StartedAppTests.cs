@@ -131,7 +131,7 @@ public class StartedAppTests
     }
 
     [Fact]
-    public void AnEscPosNetworkPrinterGetsTheServersPdfThroughPrintcore()
+    public async Task AnEscPosNetworkPrinterGetsTheServersPdfThroughPrintcore()
     {
         var dataDir = Directory.CreateTempSubdirectory("brinerex-").FullName;
         File.WriteAllText(Path.Combine(dataDir, "preferences.json"), """
@@ -140,8 +140,12 @@ public class StartedAppTests
              "SavedFGLPrinters":"[{\"uid\":\"standin-escpos\",\"name_id\":\"standin-escpos\",\"name\":\"ESC/POS\",\"model\":\"ESC/POS\",\"color\":false,\"print_protocol\":\"escpos\",\"driver\":{\"ip\":\"127.0.0.1\",\"port\":9100},\"dpi_x\":203.2,\"dpi_y\":203.2,\"native_width\":576,\"native_height\":800,\"offset_x\":0,\"offset_y\":0}]"}
             """);
         using var app = new StartedApp(dataDir: dataDir);
-        // The status checks connect too; the job is the connection that got ESC @ and the PDF.
-        while (!File.ReadAllText(app.WaitFor("[printer]", "connection closed").Split(" in ")[1]).StartsWith("\u001b@%PDF")) { }
         app.WaitFor("[server]", "print_success");
+        // The status checks connect too; the job is the connection that got ESC @ and the PDF. The
+        // printer may log it before or after the server logs the success.
+        bool Printed() => app.Seen.Any(line => line.StartsWith("[printer]") && line.Contains("connection closed")
+            && File.ReadAllText(line.Split(" in ")[1]).StartsWith("\u001b@%PDF"));
+        await InProcessApp.Until(Printed);
+        Assert.True(Printed());
     }
 }
