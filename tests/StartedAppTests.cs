@@ -51,6 +51,14 @@ public sealed class StartedApp : IDisposable
         throw new TimeoutException(string.Join(" ", parts));
     }
 
+    /// <summary>A line so far that matches, in any order with the other lines (the printer and the
+    /// server are two processes), waiting up to ten seconds.</summary>
+    public async Task Saw(Func<string, bool> match)
+    {
+        await InProcessApp.Until(() => Seen.Any(match));
+        Assert.Contains(Seen, line => match(line));
+    }
+
     public Task<string> SendJob(string query) => Control("print?printer=standin-fgl&" + query);
 
     /// <summary>A control request to the stand-in server (print, info, restore).</summary>
@@ -77,8 +85,8 @@ public class StartedAppTests
             app.WaitFor("[server]", "connect_instance standin-print-room-0000000000001");
             // The first job follows the first info_response or info_changed that lists the printer.
             app.WaitFor("[server]", "info_", "\"printer_uid\":\"standin-fgl\"");
-            app.WaitFor("[printer]", "connection closed: 2 page(s)");
             app.WaitFor("[server]", "print_success");
+            await app.Saw(line => line.StartsWith("[printer]") && line.Contains("connection closed: 2 page(s)"));
 
             // A plain job and two later pages of an order at once: the pages wait for page 0.
             await app.SendJob("token=t-plain");
@@ -141,11 +149,8 @@ public class StartedAppTests
             """);
         using var app = new StartedApp(dataDir: dataDir);
         app.WaitFor("[server]", "print_success");
-        // The status checks connect too; the job is the connection that got ESC @ and the PDF. The
-        // printer may log it before or after the server logs the success.
-        bool Printed() => app.Seen.Any(line => line.StartsWith("[printer]") && line.Contains("connection closed")
+        // The status checks connect too; the job is the connection that got ESC @ and the PDF.
+        await app.Saw(line => line.StartsWith("[printer]") && line.Contains("connection closed")
             && File.ReadAllText(line.Split(" in ")[1]).StartsWith("\u001b@%PDF"));
-        await InProcessApp.Until(Printed);
-        Assert.True(Printed());
     }
 }
