@@ -52,11 +52,12 @@ public class LogUploadWorker : BackgroundService
                 // Wait for the next upload interval
                 await Task.Delay(_uploadInterval, stoppingToken);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
             {
                 // Task.Delay throws TaskCanceledException, a subclass of
                 // OperationCanceledException, when the token fires. Catching it here lets shutdown
-                // exit the loop instead of being logged as an error.
+                // exit the loop instead of being logged as an error; an upload's own timeout goes
+                // to the general catch and is retried.
                 break;
             }
             catch (Exception ex)

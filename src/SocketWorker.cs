@@ -69,13 +69,15 @@ public class SocketWorker : BackgroundService
     {
         public TaskCompletionSource ConnectionEstablished { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public volatile bool Obsolete;
+        public volatile bool Connecting;
     }
 
     private SocketClientState? _clientState;
 
     /// <summary>
-    /// The socket client runs its handlers concurrently; server_message takes this first, so the
-    /// messages are handled one at a time, as the page ordering state expects.
+    /// The socket client runs its handlers concurrently; server_message and the timer loop take
+    /// this first, so the messages and deferred releases are handled one at a time, as the page
+    /// ordering state expects.
     /// </summary>
     private readonly SemaphoreSlim _serverMessageLock = new(1, 1);
 
@@ -271,15 +273,14 @@ public class SocketWorker : BackgroundService
         if (printJob.File.StartsWith("data:", StringComparison.InvariantCulture))
         {
             // Everything after the first comma is decoded as base64, whatever media type or marker
-            // precedes it. Invalid base64 makes FromBase64String throw out of PrintAsync, so none
-            // of the failure steps below run for it.
+            // precedes it. Invalid base64 is handled as invalid url-data.
             var commaIndex = printJob.File.IndexOf(',');
+            var bytes = new byte[printJob.File.Length];
             // IndexOf returns -1 when there is no comma, so the else branch handles a data URL
             // with no payload separator.
-            if (commaIndex > 0)
+            if (commaIndex > 0 && System.Convert.TryFromBase64String(printJob.File[(commaIndex + 1)..], bytes, out var length))
             {
-                var bytes = System.Convert.FromBase64String(printJob.File[(commaIndex + 1)..]);
-                await File.WriteAllBytesAsync(tempFilePath, bytes);
+                await File.WriteAllBytesAsync(tempFilePath, bytes[..length]);
                 m_Logger.LogInfo($"Saved print-job {printJob.IdempotencyToken} to {tempFilePath}");
             }
             else
@@ -362,10 +363,34 @@ public class SocketWorker : BackgroundService
                     return;
                 }
 
-                // Network or status errors from GetByteArrayAsync throw out of PrintAsync,
-                // bypassing the failure report and index handling.
+                // Network or status errors and timeouts of the download fail the job under the
+                // same order rule.
                 using var httpClient = new HttpClient();
-                var bytes = await httpClient.GetByteArrayAsync(uri);
+                byte[] bytes;
+                try
+                {
+                    bytes = await httpClient.GetByteArrayAsync(uri);
+                }
+                catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+                {
+                    if (printJob.Options.PageOrderAbortOnError)
+                    {
+                        if (_orderedPrintJobContext is not null)
+                        {
+                            _closedPrintJobContexts.Enqueue(_orderedPrintJobContext);
+                        }
+                        _orderedPrintJobContext = null;
+                    }
+                    else
+                    {
+                        _orderedPrintJobContext?.IncrementIndex();
+                    }
+
+                    SendPrintFailed(printJob, "print-job download failed");
+                    m_Logger.LogError($"print-job {printJob.IdempotencyToken} download failed: {printJob.File}", ex);
+                    await PrintNextDeferredAsync();
+                    return;
+                }
                 await File.WriteAllBytesAsync(tempFilePath, bytes);
                 m_Logger.LogInfo($"Saved print-job {printJob.IdempotencyToken} to {tempFilePath}");
             }
@@ -929,8 +954,8 @@ public class SocketWorker : BackgroundService
     }
 
     /// <summary>
-    /// Starts the deferred-job timer loop, then alternates between connecting the current client if
-    /// it is not connected and handling one channel item. A client created by OnServerDataChanged
+    /// Starts the deferred-job timer loop, then alternates between starting the connect of the
+    /// current client if it is not connected and handling one channel item. A client created by OnServerDataChanged
     /// is connected on the next pass of the loop.
     /// </summary>
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -944,18 +969,47 @@ public class SocketWorker : BackgroundService
             while (!stoppingToken.IsCancellationRequested)
             {
                 await _deferredPrintJobTimeoutTimer.WaitForNextTickAsync(stoppingToken);
-                await PrintNextDeferredAsync();
+                await _serverMessageLock.WaitAsync(stoppingToken);
+                try
+                {
+                    await PrintNextDeferredAsync();
+                }
+                catch (Exception ex)
+                {
+                    m_Logger.LogError($"Worker failed to release a deferred print job: {ex.Message}");
+                }
+                finally
+                {
+                    _serverMessageLock.Release();
+                }
             }
         }, stoppingToken);
 
         while (!stoppingToken.IsCancellationRequested)
         {
             // The connection check runs only at the top of each pass, before waiting for the next
-            // channel item.
-            if (_client is not null && !_client.Connected)
+            // channel item. The connect runs beside the loop, one at a time per client, so an
+            // unreachable server does not hold up the channel items.
+            if (_client is not null && !_client.Connected && _clientState is { Connecting: false } connectingState)
             {
                 m_Logger.LogInfo("Socket Worker connecting to websocket");
-                await _client.ConnectAsync(stoppingToken);
+                var connectingClient = _client;
+                connectingState.Connecting = true;
+                _ = Task.Run(async () =>
+                {
+                    try
+                    {
+                        await connectingClient.ConnectAsync(stoppingToken);
+                    }
+                    catch (Exception ex)
+                    {
+                        m_Logger.LogError($"Socket Worker failed to connect: {ex.Message}");
+                    }
+                    finally
+                    {
+                        connectingState.Connecting = false;
+                    }
+                });
             }
 
             await m_ChannelManager.SocketWorkerChannel.Reader.WaitToReadAsync(stoppingToken);

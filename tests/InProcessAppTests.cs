@@ -428,11 +428,18 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
         await InProcessApp.OnMain(() =>
         {
             InProcessApp.Click(settings, "Reset");
+            directUrl.Text = "brinerex://other.example/x.printhub.example/" + room;
             directUrl.Text = "https://other.example/?printRoom=" + room;
         });
         Assert.True(directUrl.IsEnabled);
         Assert.False(Preferences.ContainsKey("DirectUrl"));
-        await InProcessApp.OnMain(() => directUrl.Text = "https://local.printhub.example/?printRoom=" + room);
+        // A server that can't be reached holds up no later server data.
+        await InProcessApp.OnMain(() => directUrl.Text = "https://down.printhub.example/?printRoom=" + room);
+        await InProcessApp.OnMain(() =>
+        {
+            InProcessApp.Click(settings, "Reset");
+            directUrl.Text = "https://local.printhub.example/?printRoom=" + room;
+        });
         Assert.False(directUrl.IsEnabled);
         Assert.Equal("https://local.printhub.example/?printRoom=" + room, Preferences.Get("DirectUrl", ""));
         app.App.WaitFor("[server]", "connect_instance " + room);

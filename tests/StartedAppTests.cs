@@ -106,6 +106,13 @@ public class StartedAppTests
             app.WaitFor("[server]", "print_fail", "t-http", "invalid url protocol");
             await app.SendJob("token=t-other&file=https://other.example/files/tickets.pdf");
             app.WaitFor("[server]", "print_fail", "t-other", "unsafe url host");
+            // A page whose download fails is reported and counted, so the next page prints.
+            await app.SendJob("token=t-after&order=o2&page_index=1&page_count=2");
+            await app.SendJob("token=t-404&order=o2&page_index=0&page_count=2&file=https://local.printhub.example/missing.pdf");
+            app.WaitFor("[server]", "print_fail", "t-404", "download failed");
+            app.WaitFor("[server]", "print_success", "t-after");
+            await app.SendJob("token=t-base64&file=data:application/pdf;base64,%25%25");
+            app.WaitFor("[server]", "print_fail", "t-base64", "invalid url-data");
             await app.SendJob("token=t-unknown&printer=nope");
             app.WaitFor("[server]", "print_fail", "t-unknown", "no such printer");
 

@@ -52,10 +52,10 @@ namespace BrineRex.Support
       _logger = logger;
     }
 
-    [GeneratedRegex(@"^(https?:\/\/.+\.printhub\.example)\/?\?printRoom=([0-9a-zA-Z\-\.\~_]{28,})$")]
+    [GeneratedRegex(@"^(https?:\/\/[^\/\\?#]+\.printhub\.example)\/?\?printRoom=([0-9a-zA-Z\-\.\~_]{28,})$")]
     private static partial Regex UrlRegex();
 
-    [GeneratedRegex(@"^brinerex:\/\/(.+\.printhub\.example)\/([0-9a-zA-Z\-\.\~_]{28,})$")]
+    [GeneratedRegex(@"^brinerex:\/\/([^\/\\?#]+\.printhub\.example)\/([0-9a-zA-Z\-\.\~_]{28,})$")]
     private static partial Regex ProtocolRegex();
 
     /// <summary>
@@ -168,7 +168,7 @@ namespace BrineRex.Support
       content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
       var response = await httpClient.PostAsync(serverEndpoint, content, cancellationToken);
       // Stored as a UTC file time, the 100-nanosecond count since 1601.
-      Preferences.Set("LastBackupDate", DateTime.Now.ToFileTimeUtc());
+      if (response.IsSuccessStatusCode) Preferences.Set("LastBackupDate", DateTime.Now.ToFileTimeUtc());
       return response.IsSuccessStatusCode;
     }
 
@@ -273,7 +273,7 @@ namespace BrineRex.Support
           Preferences.Set("DeviceUid", uidElement.GetString());
         }
       }
-      catch (JsonException)
+      catch (Exception ex) when (ex is JsonException or FormatException)
       {
         return false;
       }
