@@ -146,9 +146,10 @@ namespace BrineRex
                     // Update selection to match the printer we're editing
                     if (_existingPrinter?.BluetoothAddress == newPrinter.BluetoothAddress)
                     {
-                        // Points the picker at the position of the new entry in Printers when it
-                        // has the edited printer's BluetoothAddress.
-                        BluetoothPicker.SelectedIndex = Printers.Count - 1;
+                        // Lists the new entry in the picker's FilteredPrinters and selects it when
+                        // it has the edited printer's BluetoothAddress; the refresh keeps it.
+                        FilteredPrinters.Add(newPrinter);
+                        BluetoothPicker.SelectedItem = newPrinter;
                     }
                 }
 
@@ -186,6 +187,8 @@ namespace BrineRex
             {
                 FilteredPrinters.Add(printer);
             }
+            // Clearing the bound collection resets the picker, so the selection is set again.
+            BluetoothPicker.SelectedItem = selectedPrinter;
         }
 
         /// <summary>
@@ -441,10 +444,10 @@ namespace BrineRex
             }
 
             var printerName = PrinterNameEntry.Text.Trim();
-            var interHorizontalGapInMm = DpiEntry.Text.Trim().DefaultIfEmpty("203,2").SafeParseFloat();
+            DpiEntry.Text.Trim().DefaultIfEmpty("203,2").TrySafeParseFloat(out var interHorizontalGapInMm);
             var printerProtocol = (string)ProtocolPicker.SelectedItem == "ESCPOS" ? "escpos" : "fgl";
-            var nativeWidth = int.Parse(NativeWidthEntry.Text.Trim().DefaultIfEmpty("812"), CultureInfo.InvariantCulture);
-            var nativeHeight = int.Parse(NativeHeightEntry.Text.Trim().DefaultIfEmpty("1218"), CultureInfo.InvariantCulture);
+            int.TryParse(NativeWidthEntry.Text.Trim().DefaultIfEmpty("812"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var nativeWidth);
+            int.TryParse(NativeHeightEntry.Text.Trim().DefaultIfEmpty("1218"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var nativeHeight);
 
             // ESCPOS printers are always 150dpi resolution
             if (printerProtocol == "escpos")
@@ -507,10 +510,10 @@ namespace BrineRex
             }
 
             var printerName = PrinterNameEntry.Text.Trim();
-            var interHorizontalGapInMm = DpiEntry.Text.Trim().DefaultIfEmpty("203,2").SafeParseFloat();
+            DpiEntry.Text.Trim().DefaultIfEmpty("203,2").TrySafeParseFloat(out var interHorizontalGapInMm);
             var printerProtocol = (string)ProtocolPicker.SelectedItem == "ESCPOS" ? "escpos" : "fgl";
-            var nativeWidth = int.Parse(NativeWidthEntry.Text.Trim().DefaultIfEmpty("812"), CultureInfo.InvariantCulture);
-            var nativeHeight = int.Parse(NativeHeightEntry.Text.Trim().DefaultIfEmpty("1218"), CultureInfo.InvariantCulture);
+            int.TryParse(NativeWidthEntry.Text.Trim().DefaultIfEmpty("812"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var nativeWidth);
+            int.TryParse(NativeHeightEntry.Text.Trim().DefaultIfEmpty("1218"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var nativeHeight);
 
             // ESCPOS printers are always 150dpi resolution
             if (printerProtocol == "escpos")

@@ -310,7 +310,7 @@ public partial class AddNewNetworkPrinter : ContentView
         var name = PrinterNameEntry.Text.Trim();
         var ip = IpAddressEntry.Text.Trim();
         var port = int.Parse(PortEntry.Text.Trim().DefaultIfEmpty("9100"), CultureInfo.InvariantCulture);
-        var dpi = DpiEntry.Text.Trim().DefaultIfEmpty("203,2").SafeParseFloat();
+        DpiEntry.Text.Trim().DefaultIfEmpty("203,2").TrySafeParseFloat(out var dpi);
         
         // Generate NameIdentifier in format: printername<ip:port>
         var nameIdentifier = GenerateNameIdentifier(name, ip, port);
@@ -318,8 +318,8 @@ public partial class AddNewNetworkPrinter : ContentView
         // Determine protocol from selection
         string protocol = (string)ProtocolPicker.SelectedItem == "ESCPOS" ? "escpos" : "fgl";
 
-        var nativeWidth = int.Parse(NativeWidthEntry.Text.Trim().DefaultIfEmpty("812"), CultureInfo.InvariantCulture);
-        var nativeHeight = int.Parse(NativeHeightEntry.Text.Trim().DefaultIfEmpty("1218"), CultureInfo.InvariantCulture);
+        int.TryParse(NativeWidthEntry.Text.Trim().DefaultIfEmpty("812"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var nativeWidth);
+        int.TryParse(NativeHeightEntry.Text.Trim().DefaultIfEmpty("1218"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var nativeHeight);
 
         // Handle ESC/POS specific calculations
         if (protocol == "escpos")
@@ -385,7 +385,7 @@ public partial class AddNewNetworkPrinter : ContentView
         var name = PrinterNameEntry.Text.Trim();
         var ip = IpAddressEntry.Text.Trim();
         var port = int.Parse(PortEntry.Text.Trim().DefaultIfEmpty("9100"), CultureInfo.InvariantCulture);
-        var dpi = DpiEntry.Text.Trim().DefaultIfEmpty("203,2").SafeParseFloat();
+        DpiEntry.Text.Trim().DefaultIfEmpty("203,2").TrySafeParseFloat(out var dpi);
         
         // Generate NameIdentifier in format: printername<ip:port>
         var nameIdentifier = GenerateNameIdentifier(name, ip, port);
@@ -393,8 +393,8 @@ public partial class AddNewNetworkPrinter : ContentView
         // Determine protocol from selection
         string protocol = (string)ProtocolPicker.SelectedItem == "ESCPOS" ? "escpos" : "fgl";
 
-        var nativeWidth = int.Parse(NativeWidthEntry.Text.Trim().DefaultIfEmpty("812"), CultureInfo.InvariantCulture);
-        var nativeHeight = int.Parse(NativeHeightEntry.Text.Trim().DefaultIfEmpty("1218"), CultureInfo.InvariantCulture);
+        int.TryParse(NativeWidthEntry.Text.Trim().DefaultIfEmpty("812"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var nativeWidth);
+        int.TryParse(NativeHeightEntry.Text.Trim().DefaultIfEmpty("1218"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var nativeHeight);
 
         // Handle ESC/POS specific calculations
         if (protocol == "escpos")

@@ -203,14 +203,14 @@ public partial class AddNewUsbPrinter : ContentView {
         var name = PrinterNameEntry.Text.Trim ();
 
         // dpi
-        var dpi = DpiEntry.Text.Trim ().DefaultIfEmpty ("203,2").SafeParseFloat ();
+        DpiEntry.Text.Trim ().DefaultIfEmpty ("203,2").TrySafeParseFloat (out var dpi);
 
         // protocol
         var protocol = (string) ProtocolPicker.SelectedItem == "ESCPOS" ? "escpos" : "fgl";
 
         // width
-        var width = int.Parse (NativeWidthEntry.Text.Trim ().DefaultIfEmpty ("812"), System.Globalization.CultureInfo.InvariantCulture);
-        var height = int.Parse (NativeHeightEntry.Text.Trim ().DefaultIfEmpty ("1218"), System.Globalization.CultureInfo.InvariantCulture);
+        int.TryParse (NativeWidthEntry.Text.Trim ().DefaultIfEmpty ("812"), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var width);
+        int.TryParse (NativeHeightEntry.Text.Trim ().DefaultIfEmpty ("1218"), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var height);
         // For ESC/POS the typed DPI and sizes are discarded: DPI becomes 150, height becomes 0,
         // and width becomes 384 for the second paper width entry or 576 otherwise. For example,
         // choosing "58 mm" stores 150, 384 and 0.
@@ -251,14 +251,14 @@ public partial class AddNewUsbPrinter : ContentView {
         var name = PrinterNameEntry.Text.Trim ();
 
         // dpi
-        var dpi = DpiEntry.Text.Trim ().DefaultIfEmpty ("203,2").SafeParseFloat ();
+        DpiEntry.Text.Trim ().DefaultIfEmpty ("203,2").TrySafeParseFloat (out var dpi);
 
         // protocol
         var protocol = (string) ProtocolPicker.SelectedItem == "ESCPOS" ? "escpos" : "fgl";
 
         // width
-        var width = int.Parse (NativeWidthEntry.Text.Trim ().DefaultIfEmpty ("812"), System.Globalization.CultureInfo.InvariantCulture);
-        var height = int.Parse (NativeHeightEntry.Text.Trim ().DefaultIfEmpty ("1218"), System.Globalization.CultureInfo.InvariantCulture);
+        int.TryParse (NativeWidthEntry.Text.Trim ().DefaultIfEmpty ("812"), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var width);
+        int.TryParse (NativeHeightEntry.Text.Trim ().DefaultIfEmpty ("1218"), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var height);
         if (protocol == "escpos") {
             dpi = 150;
             width = PaperWidth.SelectedIndex == 1 ? 384 : 576;

@@ -125,7 +125,7 @@ public partial class ErrorsPage : ContentPage
     {
         try
         {
-            if (_currentOffset <= 0) return;
+            if (_currentOffset <= 0 || IsLoading) return;
 
             // Clamped at zero: from offset 20 the previous page starts at 10, and from 10 at 0.
             _currentOffset = Math.Max(0, _currentOffset - PageSize);
@@ -157,6 +157,7 @@ public partial class ErrorsPage : ContentPage
     {
         try
         {
+            if (IsLoading) return;
             _currentOffset = 0;  // Zurück zur ersten Seite
             await LoadLogsAsync();
         }

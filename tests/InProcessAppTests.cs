@@ -34,7 +34,7 @@ public sealed class InProcessApp : IDisposable
         var devices = Path.Combine(dataDir, "devices.txt");
         File.WriteAllText(devices, "usb 0x0a43 0x0001 127.0.0.1:9100 Stand-in USB\nbluetooth 00:11:22:33:44:66 127.0.0.1:9100 Stand-in BT\n");
         StartedApp.SetNativeEnvironment("BRINEREX_PRINTCORE_DEVICES", devices);
-        File.WriteAllText(Path.Combine(dataDir, "ble.txt"), "00:11:22:33:44:66 Stand-in BT\n");
+        File.WriteAllText(Path.Combine(dataDir, "ble.txt"), "00:11:22:33:44:77\n00:11:22:33:44:66 Stand-in BT\n");
         Environment.SetEnvironmentVariable("BRINEREX_BLE_DEVICES", Path.Combine(dataDir, "ble.txt"));
         HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:8089", BypassOnLocal: true);
         _host = new Thread(() => typeof(FilePreferences).Assembly.EntryPoint!.Invoke(null, [Array.Empty<string>()]))
@@ -267,6 +267,9 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
         IEnumerable<string?> Listed() => InProcessApp.Printers(mainPage, kind).Select(printer => printer.Name);
         await InProcessApp.OnMain(() => InProcessApp.Click(mainPage, "Bearbeiten", "Added spare", kind));
         var form = (ContentPage)mainPage.Navigation.NavigationStack.Last();
+        // The edited device is selected once it is listed, also behind a hidden unnamed one.
+        var devices = ((ContentView)form.Content).FindByName<Picker>(kind + "Picker");
+        await InProcessApp.Until(() => devices is null or { SelectedItem: not null });
         await InProcessApp.OnMain(() =>
         {
             ((ContentView)form.Content).FindByName<Entry>("PrinterNameEntry").Text = "Added edited";
@@ -368,6 +371,8 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
             fields.FindByName<Picker>("UsbPicker").SelectedIndex = 0;
             fields.FindByName<Picker>("ProtocolPicker").SelectedIndex = 1;
             fields.FindByName<Picker>("PaperWidth").SelectedIndex = 1;
+            // Text left in a hidden field is not parsed for ESC/POS.
+            fields.FindByName<Entry>("NativeWidthEntry").Text = "wide";
             fields.FindByName<Entry>("PrinterNameEntry").Text = "Added ESC/POS USB";
             InProcessApp.Click(form, "Drucker hinzufügen");
         });
@@ -397,9 +402,12 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
         Assert.Equal("Stand-in BT", device.Name);
         await InProcessApp.OnMain(() => InProcessApp.Click(form, "Drucker hinzufügen"));
         await InProcessApp.Alerted("Validierungsfehler: Drucker Protokol ist erforderlich\nDrucker Name ist erforderlich");
+        // Showing the unnamed device keeps the selection.
+        await InProcessApp.Until(() => fields.Printers.Count == 2);
         await InProcessApp.OnMain(() =>
         {
             picker.SelectedItem = device;
+            fields.FindByName<CheckBox>("HideUnnamedDevicesCheckBox").IsChecked = false;
             fields.FindByName<Picker>("ProtocolPicker").SelectedIndex = 0;
             fields.FindByName<Entry>("PrinterNameEntry").Text = "Added BT";
             InProcessApp.Click(form, "Drucker hinzufügen");

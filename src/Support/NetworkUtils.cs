@@ -34,7 +34,7 @@ public static class NetworkUtils
         {
             // Cancelling the token marks the task as cancelled, so the await below throws instead
             // of returning.
-            cancellationToken.Register(() => networkWaitTcs.TrySetCanceled());
+            using var registration = cancellationToken.Register(() => networkWaitTcs.TrySetCanceled());
 
             // Checks again after subscribing, because access may have arrived between the first
             // check and the subscription and no event would then fire.
