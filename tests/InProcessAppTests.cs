@@ -141,11 +141,18 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
         Assert.Contains("600", File.ReadAllText(Path.Combine(app.App.DataDir, "Office", "t-xps.ticket.json")));
     }
 
-    [Fact]
-    public void TextOfASystemQueueJobIsThresholdedWhereItStands()
+    /// <summary>The page fills the Office queue's 5100 x 6600 pixels (stretch), keeps its 600 dpi
+    /// size of 1200 x 3300 in the middle (center), or is scaled to the height and cut (oversize_cut),
+    /// so its 104 point wide box has that width in pixels.</summary>
+    [Theory]
+    [InlineData("stretch", 3683)]
+    [InlineData("center", 867)]
+    [InlineData("oversize_cut", 1733)]
+    public void TextOfASystemQueueJobIsThresholdedWhereItStands(string resizeMode, int boxWidth)
     {
-        var request = app.Request(MauiProgram.SettingsManager.OsPrinters.First().PrinterUid, "t-text");
-        // A grey box in the upper third and a line of grey text below it.
+        var token = "t-text-" + resizeMode;
+        var request = app.Request(MauiProgram.SettingsManager.OsPrinters.First().PrinterUid, token);
+        // A grey box in the upper half and a line of grey text in the lower half.
         File.WriteAllText(request.FilePath, """
             %PDF-1.4
             1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj
@@ -153,29 +160,32 @@ public class InProcessAppTests(InProcessApp app) : IClassFixture<InProcessApp>
             3 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 144 396] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >> endobj
             4 0 obj << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> endobj
             5 0 obj << /Length 67 >> stream
-            0.3 g 20 300 104 60 re f BT /F1 18 Tf 20 200 Td (Grey text) Tj ET
+            0.3 g 20 300 104 60 re f BT /F1 18 Tf 20 080 Td (Grey text) Tj ET
             endstream endobj
             trailer << /Root 1 0 R >>
             %%EOF
             """);
         request.Options.MonochromeAa = "text";
-        request.Options.ResizeMode = "stretch";
+        request.Options.ResizeMode = resizeMode;
         MauiProgram.ChannelManager.GuiChannel.Writer.TryWrite(request);
-        app.App.WaitFor("[server]", "print_success", "t-text");
-        using var xps = System.IO.Compression.ZipFile.OpenRead(Path.Combine(app.App.DataDir, "Office", "t-text.xps"));
-        // The page image as the stand-in GDI+ writes it: one IDAT, every row with filter 0.
+        app.App.WaitFor("[server]", "print_success", token);
+        using var xps = System.IO.Compression.ZipFile.OpenRead(Path.Combine(app.App.DataDir, "Office", token + ".xps"));
+        // The page image as the stand-in GDI+ writes it for the monochrome queue: a palette, one
+        // IDAT, every row with filter 0.
         var png = new MemoryStream();
         xps.Entries.First(entry => entry.FullName.EndsWith(".png")).Open().CopyTo(png);
         var bytes = png.ToArray();
         var width = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(16));
-        var rowLength = 1 + width * (bytes[25] == 2 ? 3 : 1);
+        Assert.Equal(3, bytes[25]);
         var pixels = new MemoryStream();
-        new System.IO.Compression.ZLibStream(new MemoryStream(bytes, 41, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(33))),
+        new System.IO.Compression.ZLibStream(new MemoryStream(bytes, 33 + 12 + 768 + 8, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(33 + 12 + 768))),
             System.IO.Compression.CompressionMode.Decompress).CopyTo(pixels);
-        var rows = pixels.ToArray().Chunk(rowLength).Select(row => row[1..]).ToList();
-        // The box stays grey; the text's pixels are thresholded to black and white.
-        Assert.Contains((byte)77, rows.Take(rows.Count / 3).SelectMany(row => row));
-        var text = rows.Skip(rows.Count / 3).SelectMany(row => row).ToList();
+        // Each index read through the palette's red value.
+        var rows = pixels.ToArray().Chunk(1 + width).Select(row => row[1..].Select(index => bytes[41 + 3 * index]).ToArray()).ToList();
+        // The box stays grey and has its width; the text's pixels are thresholded to black and white.
+        var box = rows.Take(rows.Count / 2).Max(row => row.Count(value => value == 77));
+        Assert.InRange(box, boxWidth - 3, boxWidth + 3);
+        var text = rows.Skip(rows.Count / 2).SelectMany(row => row).ToList();
         Assert.Contains((byte)0, text);
         Assert.All(text, value => Assert.True(value is 0 or 255, $"grey {value}"));
     }

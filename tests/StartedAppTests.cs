@@ -87,6 +87,11 @@ public class StartedAppTests
             app.WaitFor("[server]", "info_", "\"printer_uid\":\"standin-fgl\"");
             app.WaitFor("[server]", "print_success");
             await app.Saw(line => line.StartsWith("[printer]") && line.Contains("connection closed: 2 page(s)"));
+            // Each column's graphic data runs from its first to its last dark pixel.
+            var printed = File.ReadAllText(app.Seen.First(line => line.Contains("connection closed: 2 page(s)")).Split(" bytes in ")[1], System.Text.Encoding.Latin1);
+            var columns = System.Text.RegularExpressions.Regex.Matches(printed, @"<G(\d+)>");
+            Assert.NotEmpty(columns);
+            Assert.All(columns, column => Assert.Equal('\u0001', printed[column.Index + column.Length + int.Parse(column.Groups[1].Value) - 1]));
 
             // A plain job and two later pages of an order at once: the pages wait for page 0.
             await app.SendJob("token=t-plain");

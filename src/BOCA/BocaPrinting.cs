@@ -223,6 +223,7 @@ public class PrintCoreDriverFactoryUsb : IDriverFactory<PrintCoreDriver>, IAsync
 		this.UsbVendorId = usbVendorId;
 		this.UsbProductId = usbProductId;
 		this.PrinterProtocol = printerProtocol;
+		this.printer = printer;
 	}
 
 	[JsonPropertyName("usb_vendor_id")]

@@ -631,7 +631,7 @@ public partial class PrintManager {
                     lastMark--;
                 }
 
-                var dataSpan = row[firstMark..lastMark];
+                var dataSpan = row[firstMark..(lastMark + 1)];
 
                 // build the RC command
                 var commandString = $"<RC{x + networkPrinter.OffsetX},{firstMark + networkPrinter.OffsetY}><G{dataSpan.Length}>";
@@ -831,7 +831,7 @@ public partial class PrintManager {
     /// </summary>
     private IPrintJobInfo PrintDocumentWindows(WindowsPrinter windowsPrinter, PrintJobRequest printJob) {
         try {
-            var printQueue = AcquirePrintQueueForCurrentThread(windowsPrinter.NameIdentifier);
+            using var printQueue = AcquirePrintQueueForCurrentThread(windowsPrinter.NameIdentifier);
             // 600 dpi is used when the printer's native resolution could not be read at listing
             // time.
             var dpiX = windowsPrinter.NativeDpiX ?? 600; // fallback (should never happen)
@@ -961,7 +961,8 @@ public partial class PrintManager {
                         SupportsColor = printCapabilities.OutputColorCapability.Contains(OutputColor.Color),
                     };
                 })
-                .Where(x => x != null);
+                .Where(x => x != null)
+                .ToList();
 
             printServer.Dispose();
 
@@ -1029,10 +1030,10 @@ public partial class PrintManager {
         // An existing file at that path is replaced, since the stream opens with FileMode.Create.
         var xpsFilePath = Path.ChangeExtension(pdfFilePath, ".xps");
         var doc = fpdfview.FPDF_LoadDocument(pdfFilePath, null);
-        var xpsFileStream = new FileStream(xpsFilePath, FileMode.Create, FileAccess.Write);
+        using var xpsFileStream = new FileStream(xpsFilePath, FileMode.Create, FileAccess.Write);
         // leaveOpen lets the archive write its closing data into the stream when it is disposed,
         // before the stream itself is disposed at the end.
-        var archive = new ZipArchive(xpsFileStream, ZipArchiveMode.Create, leaveOpen: true);
+        using var archive = new ZipArchive(xpsFileStream, ZipArchiveMode.Create, leaveOpen: true);
 
         // The package skeleton is written first: the content types, the document sequence, and
         // root relationships that point at the fixed document id.
@@ -1067,11 +1068,11 @@ public partial class PrintManager {
 
             // PDF uses 1/72 of an inch as unit, not 1/96.
             // use common 72 unit from PDF and convert to 1/96 XPS unit and then to printer's dpi
-            var standardHeight = pageHeight * 72F / 96F;
-            var standardWidth = pageWidth * 72F / 96F;
+            var standardHeight = pageHeight * 96F / 72F;
+            var standardWidth = pageWidth * 96F / 72F;
 
-            // Example: an A4 PDF page of 595 x 842 points becomes 446.25 x 631.5 after the 72/96
-            // factor, and at 600 dpi rounds to 2789 x 3947.
+            // Example: an A4 PDF page of 595 x 842 points becomes about 793.3 x 1122.7 after the
+            // 96/72 factor, and at 600 dpi rounds to 4958 x 7017.
             var convertedWidth = (int)Math.Round((double)(standardWidth * scaleX));
             var convertedHeight = (int)Math.Round((double)(standardHeight * scaleY));
 
@@ -1180,14 +1181,14 @@ public partial class PrintManager {
                 // into the already swapped size.
                 fpdfview.FPDF_RenderPageBitmap(bitmapPtr.FpdfBitmap, page, 0, 0, convertedWidth, convertedHeight, rotate90 ? 1 : 0, RenderFlags);
 
-                // Text boxes are computed in target-size pixel coordinates and are later shifted
-                // by the centering padding.
+                // Text boxes are computed in the rendered page's pixel coordinates and are later
+                // shifted by the centering padding.
                 IList<IntRect>? textBounds = null;
                 if (monochromeAa == "text") {
                     textBounds = ConvertPdfTextPositionToPixels(
                         page,
-                        maxWidth,
-                        maxHeight,
+                        convertedWidth,
+                        convertedHeight,
                         rotate90,
                         pdfPageWidth: pageWidth,
                         pdfPageHeight: pageHeight
@@ -1195,15 +1196,15 @@ public partial class PrintManager {
                 }
 
                 if (monochromeAa == "all") {
-                    // "all" replaces any boxes with one rectangle covering the whole target, so
-                    // every pixel is thresholded. SetCount gives the list one default entry, which
-                    // is then written through its span.
+                    // "all" replaces any boxes with one rectangle covering the whole page, so
+                    // every page pixel is thresholded. SetCount gives the list one default entry,
+                    // which is then written through its span.
                     var span = textBounds = new List<IntRect>(1);
                     CollectionsMarshal.SetCount((List<IntRect>)span, 1);
                     var bounds = CollectionsMarshal.AsSpan((List<IntRect>)span);
 
                     // make all pixels bold
-                    bounds[0] = new IntRect(0, 0, maxWidth, maxHeight);
+                    bounds[0] = new IntRect(0, 0, convertedWidth, convertedHeight);
                 }
 
                 pdfImage = GetBitmapSourceFromImageCenter(
@@ -1262,12 +1263,14 @@ public partial class PrintManager {
                 var bitmapPtr = CreateEmptyBitmap(convertedWidth, convertedHeight);
                 fpdfview.FPDF_RenderPageBitmap(bitmapPtr.FpdfBitmap, page, 0, 0, convertedWidth, convertedHeight, rotate90 ? 1 : 0, RenderFlags);
 
+                // Text boxes are computed in the rendered page's pixel coordinates and are later
+                // shifted back by the crop offset.
                 IList<IntRect>? textBounds = null;
                 if (monochromeAa == "text") {
                     textBounds = ConvertPdfTextPositionToPixels(
                         page,
-                        maxWidth,
-                        maxHeight,
+                        convertedWidth,
+                        convertedHeight,
                         rotate90,
                         pdfPageWidth: pageWidth,
                         pdfPageHeight: pageHeight
@@ -1280,7 +1283,7 @@ public partial class PrintManager {
                     var bounds = CollectionsMarshal.AsSpan((List<IntRect>)span);
 
                     // make all pixels bold
-                    bounds[0] = new IntRect(0, 0, maxWidth, maxHeight);
+                    bounds[0] = new IntRect(0, 0, convertedWidth, convertedHeight);
                 }
 
                 // The crop takes the target-sized middle of the rendered bitmap.
@@ -1383,6 +1386,14 @@ public partial class PrintManager {
         var height = image.Height;
 
         var bitmap = new Bitmap(width, height, dstPixelFormat);
+        if (!supportsColor) {
+            // A new indexed image has a colour palette; the luminance bytes index a grey ramp.
+            var palette = bitmap.Palette;
+            for (var i = 0; i < palette.Entries.Length; i++) {
+                palette.Entries[i] = System.Drawing.Color.FromArgb(i, i, i);
+            }
+            bitmap.Palette = palette;
+        }
         var data = bitmap.LockBits(
             new Rectangle(0, 0, width, height),
             ImageLockMode.WriteOnly,
@@ -1459,9 +1470,13 @@ public partial class PrintManager {
         int paddingHeight = targetHeight - image.Height;
 
         Bitmap centered = new Bitmap(targetWidth, targetHeight, supportsColor ? PixelFormat.Format24bppRgb : PixelFormat.Format8bppIndexed);
-        using (Graphics g = Graphics.FromImage(centered)) {
-            g.Clear(System.Drawing.Color.White);
-            g.DrawImage(image, paddingWidth / 2, paddingHeight / 2, image.Width, image.Height);
+        if (supportsColor) {
+            using (Graphics g = Graphics.FromImage(centered)) {
+                g.Clear(System.Drawing.Color.White);
+                g.DrawImage(image, paddingWidth / 2, paddingHeight / 2, image.Width, image.Height);
+            }
+        } else {
+            CopyIndexedIntoWhite(image, new Rectangle(0, 0, image.Width, image.Height), centered, paddingWidth / 2, paddingHeight / 2);
         }
 
         // process bold logic
@@ -1530,6 +1545,31 @@ public partial class PrintManager {
     }
 
     /// <summary>
+    /// GDI+ creates no Graphics on an indexed image, so for one this copies the source window, with
+    /// the source's palette, into the white target at the given position. The part of the window
+    /// outside the source stays white.
+    /// </summary>
+    private static unsafe void CopyIndexedIntoWhite(Bitmap source, Rectangle window, Bitmap target, int targetX, int targetY) {
+        target.Palette = source.Palette;
+        var visible = Rectangle.Intersect(window, new Rectangle(0, 0, source.Width, source.Height));
+        var sourceData = source.LockBits(new Rectangle(0, 0, source.Width, source.Height), ImageLockMode.ReadOnly, PixelFormat.Format8bppIndexed);
+        var targetData = target.LockBits(new Rectangle(0, 0, target.Width, target.Height), ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
+        try {
+            for (var y = 0; y < target.Height; y++) {
+                new Span<byte>((byte*)targetData.Scan0 + y * targetData.Stride, target.Width).Fill(255);
+            }
+            for (var y = 0; y < visible.Height; y++) {
+                var targetRow = (byte*)targetData.Scan0 + (targetY + visible.Y - window.Y + y) * targetData.Stride;
+                new Span<byte>((byte*)sourceData.Scan0 + (visible.Y + y) * sourceData.Stride + visible.X, visible.Width)
+                    .CopyTo(new Span<byte>(targetRow + targetX + visible.X - window.X, visible.Width));
+            }
+        } finally {
+            source.UnlockBits(sourceData);
+            target.UnlockBits(targetData);
+        }
+    }
+
+    /// <summary>
     /// Cuts the middle target-sized window out of a rendered page, then optionally thresholds the
     /// text boxes. The extra width and height are split in half, so a 4667 pixel wide page in a
     /// 4000 pixel target starts its window at column 333.
@@ -1550,11 +1590,15 @@ public partial class PrintManager {
         int paddingHeight = image.Height - targetHeight;
 
         Bitmap centered = new Bitmap(targetWidth, targetHeight, supportsColor ? PixelFormat.Format24bppRgb : PixelFormat.Format8bppIndexed);
-        using (Graphics g = Graphics.FromImage(centered)) {
-            // Despite its name, targetRect is the source window in the larger image; it is drawn
-            // pixel for pixel into the full destination rectangle.
-            var targetRect = new Rectangle(paddingWidth / 2, paddingHeight / 2, targetWidth, targetHeight);
-            g.DrawImage(image, new Rectangle(0, 0, targetWidth, targetHeight), targetRect, GraphicsUnit.Pixel);
+        // Despite its name, targetRect is the source window in the larger image; it is drawn
+        // pixel for pixel into the full destination rectangle.
+        var targetRect = new Rectangle(paddingWidth / 2, paddingHeight / 2, targetWidth, targetHeight);
+        if (supportsColor) {
+            using (Graphics g = Graphics.FromImage(centered)) {
+                g.DrawImage(image, new Rectangle(0, 0, targetWidth, targetHeight), targetRect, GraphicsUnit.Pixel);
+            }
+        } else {
+            CopyIndexedIntoWhite(image, targetRect, centered, 0, 0);
         }
 
         // process bold logic
@@ -1577,17 +1621,17 @@ public partial class PrintManager {
             int textW = bounds.Width;
 
             for (int y = textY; y < textY + textH; y++) {
-                // Box rows are shifted back by the crop offset, and rows that fall before the
+                // Box rows are shifted back by the crop offset, and rows that fall outside the
                 // window are skipped.
                 int targetY = y - paddingY;
-                if (targetY < 0) {
+                if (targetY < 0 || targetY >= targetHeight) {
                     continue;
                 }
 
                 for (int x = textX; x < textX + textW; x++) {
                     // Columns are shifted and skipped the same way as rows.
                     int targetX = x - paddingX;
-                    if (targetX < 0) {
+                    if (targetX < 0 || targetX >= targetWidth) {
                         continue;
                     }
 

@@ -1,7 +1,9 @@
 /*
  * Stand-in for the GDI+ bitmap types of System.Drawing (Windows only): a managed bitmap in 24-bit
- * RGB or 8-bit (grey) form whose pixels LockBits exposes, and that Save writes as a real PNG.
- * Graphics only copies pixels between bitmaps of one format (nearest pixel when sizes differ).
+ * RGB or 8-bit indexed form whose pixels LockBits exposes, and that Save writes as a real PNG. As
+ * in GDI+, a new indexed bitmap has a colour palette, not a grey ramp (here a 6 x 6 x 6 colour
+ * cube), and Graphics refuses an indexed bitmap; it only copies pixels between 24-bit bitmaps
+ * (nearest pixel when sizes differ).
  * PrinterSettings.InstalledPrinters lists the stand-in spooler's queues.
  */
 using System.IO.Compression;
@@ -16,6 +18,17 @@ namespace System.Drawing.Imaging
     public sealed class ImageFormat
     {
         public static ImageFormat Png { get; } = new();
+    }
+
+    public sealed class ColorPalette
+    {
+        internal ColorPalette(Color[] entries) => Entries = entries;
+        public Color[] Entries { get; }
+
+        internal static ColorPalette ColourCube() => new([.. Enumerable.Range(0, 256)
+            .Select(i => i < 216 ? Color.FromArgb(i / 36 * 51, i / 6 % 6 * 51, i % 6 * 51) : Color.Black)]);
+
+        internal ColorPalette Copy() => new((Color[])Entries.Clone());
     }
 
     public sealed class BitmapData
@@ -51,6 +64,10 @@ namespace System.Drawing
         public float VerticalResolution { get; private set; } = 96;
         int BytesPerPixel { get; }
         int Stride { get; }
+        ColorPalette _palette = ColorPalette.ColourCube();
+
+        /// <summary>A copy, as in GDI+; setting it takes a copy of the given entries.</summary>
+        public ColorPalette Palette { get => _palette.Copy(); set => _palette = value.Copy(); }
 
         public void SetResolution(float x, float y) => (HorizontalResolution, VerticalResolution) = (x, y);
 
@@ -66,14 +83,15 @@ namespace System.Drawing
             if (_pin.IsAllocated) _pin.Free();
         }
 
-        /// <summary>Writes a PNG: RGB rows are stored in B, G, R order like GDI+, grey rows as is.</summary>
+        /// <summary>Writes a PNG: RGB rows are stored in B, G, R order like GDI+, indexed rows as is
+        /// after their palette.</summary>
         public void Save(Stream stream, ImageFormat format)
         {
             var header = new byte[13];
             BinaryPrimitives.WriteInt32BigEndian(header, Width);
             BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), Height);
             header[8] = 8;
-            header[9] = (byte)(BytesPerPixel == 3 ? 2 : 0);
+            header[9] = (byte)(BytesPerPixel == 3 ? 2 : 3);
             var raw = new MemoryStream();
             using (var z = new ZLibStream(raw, CompressionLevel.Fastest, leaveOpen: true))
             {
@@ -89,6 +107,7 @@ namespace System.Drawing
             }
             stream.Write([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
             WriteChunk(stream, "IHDR", header);
+            if (BytesPerPixel == 1) WriteChunk(stream, "PLTE", [.. _palette.Entries.SelectMany(c => new[] { c.R, c.G, c.B })]);
             WriteChunk(stream, "IDAT", raw.ToArray());
             WriteChunk(stream, "IEND", []);
         }
@@ -138,7 +157,9 @@ namespace System.Drawing
 
         Graphics(Bitmap target) => _target = target;
 
-        public static Graphics FromImage(Bitmap image) => new(image);
+        public static Graphics FromImage(Bitmap image) => image.PixelFormat == PixelFormat.Format8bppIndexed
+            ? throw new Exception("a Graphics object cannot be created from an indexed image")
+            : new(image);
 
         public void DrawImage(Bitmap image, Rectangle destRect, Rectangle srcRect, GraphicsUnit unit) =>
             _target.CopyFrom(image, destRect, srcRect);

@@ -52,7 +52,7 @@ public sealed class PrintSystemJobInfo
     public bool IsInError { get; init; }
 }
 
-public sealed class PrintQueue
+public sealed class PrintQueue : IDisposable
 {
     internal int Dpi { get; init; }
     internal double Width { get; init; }
@@ -91,6 +91,8 @@ public sealed class PrintQueue
         }));
         return new PrintSystemJobInfo { Name = jobName };
     }
+
+    public void Dispose() { }
 }
 
 public class PrintServer : IDisposable
@@ -100,11 +102,14 @@ public class PrintServer : IDisposable
     public PrintServer(string machine) => _machine = machine;
     protected PrintServer() { }
 
+    bool _disposed;
+
     public PrintQueue GetPrintQueue(string name) =>
-        LocalPrintServer.Queues.FirstOrDefault(q => q.Name == (_machine is null ? name : _machine + @"\" + name))
+        _disposed ? throw new ObjectDisposedException(nameof(PrintServer))
+        : LocalPrintServer.Queues.FirstOrDefault(q => q.Name == (_machine is null ? name : _machine + @"\" + name))
         ?? throw new PrintSystemException($"no print queue {name}");
 
-    public void Dispose() { }
+    public void Dispose() => _disposed = true;
 }
 
 public sealed class LocalPrintServer : PrintServer
