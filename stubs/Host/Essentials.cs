@@ -51,7 +51,7 @@ public sealed class HostDeviceInfo : IDeviceInfo
 public sealed class HostAppInfo : IAppInfo
 {
     public string PackageName => "BrineRex";
-    public string Name => "regy.me Print";
+    public string Name => "BrineRex";
     public string VersionString => Version.ToString();
     public Version Version => typeof(App).Assembly.GetName().Version ?? new Version(1, 0);
     public string BuildString => Version.Build.ToString();

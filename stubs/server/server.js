@@ -1,5 +1,5 @@
 /*
- * Stand-in for the regy.me print server, which commands this client and can't be had here.
+ * Stand-in for the BrineRex print server, which commands this client and can't be had here.
  * A plain socket.io 4 server (MessagePack parser, path /socket) over HTTPS on loopback, with a
  * self-signed certificate for --host made by openssl at its start (trust it for the run only:
  * SSL_CERT_FILE=<dir>/cert.pem). The client reaches the host name through the HTTP proxy that
