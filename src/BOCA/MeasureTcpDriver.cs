@@ -55,10 +55,10 @@ public class MeasureTcpDriver : TcpDriver
         }
         
         var sw = Stopwatch.StartNew();
-        var r = await base.ReadAsync(bufferSize, cancellationToken);
+        var response = await base.ReadAsync(bufferSize, cancellationToken);
         
         _statistics.Add(new Tuple<string, long>("read", sw.ElapsedMilliseconds));
-        return r;
+        return response;
     }
 
     /// <summary>

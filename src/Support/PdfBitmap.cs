@@ -187,7 +187,7 @@ public class PdfBitmap(FpdfBitmapT fpdfBitmap, int width, int height)
 
         // This is the source stride from PDFium, which is separate from the padded destination
         // stride used for writing.
-        int strideBmp = GetStride();
+        int stridePdf = GetStride();
 
         unsafe
         {
@@ -196,7 +196,7 @@ public class PdfBitmap(FpdfBitmapT fpdfBitmap, int width, int height)
             {
                 for (int x = 0; x < Width; x++)
                 {
-                    int i = y * strideBmp + x * bpp;
+                    int i = y * stridePdf + x * bpp;
                     byte b = src[i + 0];
                     byte g = src[i + 1];
                     byte r = src[i + 2];

@@ -40,10 +40,10 @@ public partial class PrintManager {
     /// Logger received in the constructor; all info, warning and error messages of this class,
     /// including caught exceptions, go through it.
     /// </summary>
-    private ISqliteLogger sg;
+    private ISqliteLogger _logger;
 
     public PrintManager(ISqliteLogger logger) {
-        sg = logger;
+        _logger = logger;
     }
 
     /// <summary>
@@ -54,12 +54,12 @@ public partial class PrintManager {
     private bool IsPrinterBlocklistedByName(string name) {
         if (name.Contains("onenote", StringComparison.OrdinalIgnoreCase) ||
             name.Equals("fax", StringComparison.OrdinalIgnoreCase)) {
-            sg.LogInfo($"ignoring blocklisted printer: {name}");
+            _logger.LogInfo($"ignoring blocklisted printer: {name}");
             return true;
         }
 
         if (name.Contains("to pdf", StringComparison.OrdinalIgnoreCase)) {
-            sg.LogInfo($"ignoring blocklisted printer: {name}");
+            _logger.LogInfo($"ignoring blocklisted printer: {name}");
             return true;
         }
 
@@ -148,19 +148,19 @@ public partial class PrintManager {
             return PrintDocumentWindows(windowsPrinter, printJob);
         } else if (printer is NetworkPrinter networkPrinter && networkPrinter.PrinterProtocol == "fgl") {
             return await PrintDocumentFglAsync(networkPrinter, printJob, pageProgressCallback, printWarningCallback);
-        } else if (printer is NetworkPrinter networkPrinter2 && networkPrinter2.PrinterProtocol == "escpos") {
-            return PrintDocumentEscPos(networkPrinter2, printJob);
+        } else if (printer is NetworkPrinter escPosNetworkPrinter && escPosNetworkPrinter.PrinterProtocol == "escpos") {
+            return PrintDocumentEscPos(escPosNetworkPrinter, printJob);
         } else if (printer is UsbPrinter usbPrinter && usbPrinter.PrinterProtocol == "fgl") {
             return await PrintDocumentFglAsync(usbPrinter, printJob, pageProgressCallback, printWarningCallback);
-        } else if (printer is UsbPrinter usbPrinter2 && usbPrinter2.PrinterProtocol == "escpos") {
-            return PrintDocumentEscPos(usbPrinter2, printJob);
+        } else if (printer is UsbPrinter escPosUsbPrinter && escPosUsbPrinter.PrinterProtocol == "escpos") {
+            return PrintDocumentEscPos(escPosUsbPrinter, printJob);
         } else if (printer is BluetoothPrinter bluetoothPrinter && bluetoothPrinter.PrinterProtocol == "fgl") {
             return await PrintDocumentFglAsync(bluetoothPrinter, printJob, pageProgressCallback, printWarningCallback);
-        } else if (printer is BluetoothPrinter bluetoothPrinter2 && bluetoothPrinter2.PrinterProtocol == "escpos") {
-            return PrintDocumentEscPos(bluetoothPrinter2, printJob);
+        } else if (printer is BluetoothPrinter escPosBluetoothPrinter && escPosBluetoothPrinter.PrinterProtocol == "escpos") {
+            return PrintDocumentEscPos(escPosBluetoothPrinter, printJob);
         }
 
-        sg.LogCritical($"printing is not supported for {printer.GetType().Name}");
+        _logger.LogCritical($"printing is not supported for {printer.GetType().Name}");
         throw new NotImplementedException();
     }
 
@@ -246,7 +246,7 @@ public partial class PrintManager {
             // Any other factory type is not handled by printcore and ends the call with an
             // exception after a critical log entry.
             default: {
-                sg.LogCritical($"escpos printing is not supported for this driver");
+                _logger.LogCritical($"escpos printing is not supported for this driver");
                 throw new NotImplementedException();
             }
         }
@@ -260,7 +260,7 @@ public partial class PrintManager {
     /// turned into a failed result, so the method does not throw.
     /// </summary>
     private async Task<PrintJobInfo> PrintDocumentFglAsync<T>(
-        T networkPrinter,
+        T printer,
         PrintJobRequest printJob,
         Action<PrintJobRequest, int> pageProgressCallback,
         Action<PrintJobWarning> printWarningCallback
@@ -269,12 +269,12 @@ public partial class PrintManager {
             var sw = Stopwatch.StartNew();
             // Rendering happens before the driver is opened, so a PDF that cannot be loaded fails
             // without touching the printer connection.
-            var fglPages = GetFglPrintCommands(networkPrinter, printJob);
+            var fglPages = GetFglPrintCommands(printer, printJob);
             sw.Stop();
-            sg.LogInfo($"translated pdf to fgl byte pages in {sw.ElapsedMilliseconds} ms");
+            _logger.LogInfo($"translated pdf to fgl byte pages in {sw.ElapsedMilliseconds} ms");
             // The driver is disposed when the method leaves, whether through success, a failure
             // return or a caught exception.
-            using var driver = await networkPrinter.DriverFactory.CreateAsync();
+            using var driver = await printer.DriverFactory.CreateAsync();
 
             // One 60 second budget covers the readiness check and is restarted for each page. The
             // 10 second tokens below only bound a single read.
@@ -290,7 +290,7 @@ public partial class PrintManager {
             while (!lastStatus.IsReady()) {
                 if (stopwatch.Elapsed >= timeout) {
                     var msg = $"Printer status check timeout after {timeout.TotalSeconds} seconds. Last status: 0x{lastStatus:X2}";
-                    sg.LogWarning(msg);
+                    _logger.LogWarning(msg);
                     return new PrintJobInfo { Failed = true, FailedReason = msg };
                 }
 
@@ -299,13 +299,13 @@ public partial class PrintManager {
                 // The token limits this single read to 10 seconds. A read that returns no bytes is
                 // treated as lost contact and fails the job immediately.
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-                var responseFirst = await driver.ReadAsync(64, cts.Token);
-                if (responseFirst.Length == 0) {
-                    sg.LogWarning("no status response from fgl printer");
+                var response = await driver.ReadAsync(64, cts.Token);
+                if (response.Length == 0) {
+                    _logger.LogWarning("no status response from fgl printer");
                     return new PrintJobInfo { Failed = true, FailedReason = "no status response from fgl printer" };
                 }
 
-                lastStatus = responseFirst[^1];
+                lastStatus = response[^1];
             }
 
             stopwatch.Stop();
@@ -330,7 +330,7 @@ public partial class PrintManager {
                 while (!lastStatus.IsReady()) {
                     if (stopwatch.Elapsed >= timeout) {
                         var msg = $"Printer status check timeout after {timeout.TotalSeconds} seconds. Last status: 0x{lastStatus:X2}";
-                        sg.LogWarning(msg);
+                        _logger.LogWarning(msg);
                         return new PrintJobInfo { Failed = true, FailedReason = msg };
                     }
 
@@ -347,7 +347,7 @@ public partial class PrintManager {
                     var response = await driver.ReadAsync(64, cts.Token);
 
                     if (response.Length == 0) {
-                        sg.LogWarning("no status response from fgl printer");
+                        _logger.LogWarning("no status response from fgl printer");
                         return new PrintJobInfo { Failed = true, FailedReason = "no status response from fgl printer" };
                     }
 
@@ -379,7 +379,7 @@ public partial class PrintManager {
                                 };
                                 printWarningCallback(outOfPaperWarning);
                                 warnings.Add(outOfPaperWarning);
-                                sg.LogWarning("out of paper");
+                                _logger.LogWarning("out of paper");
                             }
 
                             // don't trigger timeout while out of paper
@@ -404,7 +404,7 @@ public partial class PrintManager {
                                 };
                                 printWarningCallback(paperJamWarning);
                                 warnings.Add(paperJamWarning);
-                                sg.LogWarning("paper jam");
+                                _logger.LogWarning("paper jam");
                             }
 
                             // don't trigger timeout while jammed
@@ -429,7 +429,7 @@ public partial class PrintManager {
                                 };
                                 printWarningCallback(cutterJamWarning);
                                 warnings.Add(cutterJamWarning);
-                                sg.LogWarning("cutter jammed");
+                                _logger.LogWarning("cutter jammed");
                             }
 
                             // don't trigger timeout while jammed
@@ -479,7 +479,7 @@ public partial class PrintManager {
             // Any exception is logged with the file name and idempotency token and returned as a
             // failed job carrying the exception message. This includes exceptions from rendering,
             // and from a read if it throws when its token is cancelled.
-            sg.LogError($"failed to print document: {printJob.FileName}, token: {printJob.IdempotencyToken}", e);
+            _logger.LogError($"failed to print document: {printJob.FileName}, token: {printJob.IdempotencyToken}", e);
             return new PrintJobInfo { Failed = true, FailedReason = e.Message };
         }
     }
@@ -506,7 +506,7 @@ public partial class PrintManager {
     /// becomes one command line, and the block ends with a form feed. Pages are processed one at a
     /// time, and their PDFium handles are released before the next page.
     /// </summary>
-    private unsafe List<byte[]> GetFglPrintCommands(INativePixelPrinter networkPrinter, PrintJobRequest printJob) {
+    private unsafe List<byte[]> GetFglPrintCommands(INativePixelPrinter printer, PrintJobRequest printJob) {
         var fglPages = new List<byte[]>();
 
         var doc = fpdfview.FPDF_LoadDocument(printJob.FilePath, null);
@@ -516,14 +516,14 @@ public partial class PrintManager {
 
         // PDF sizes are in points of 1/72 inch, so multiplying by dpi/72 gives printer pixels.
         // Example: a 288 x 432 point page at 203 dpi becomes 812 x 1218 pixels.
-        var scaleX = networkPrinter.DpiX / 72f;
-        var scaleY = networkPrinter.DpiY / 72f;
+        var scaleX = printer.DpiX / 72f;
+        var scaleY = printer.DpiY / 72f;
 
-        var width = networkPrinter.NativeWidth;
-        var height = networkPrinter.NativeHeight;
+        var width = printer.NativeWidth;
+        var height = printer.NativeHeight;
 
-        var pageNums = fpdfview.FPDF_GetPageCount(doc);
-        for (var i = 0; i < pageNums; i++) {
+        var pageCount = fpdfview.FPDF_GetPageCount(doc);
+        for (var i = 0; i < pageCount; i++) {
             var page = fpdfview.FPDF_LoadPage(doc, i);
 
             var pageHeight = fpdfview.FPDF_GetPageHeightF(page);
@@ -534,7 +534,7 @@ public partial class PrintManager {
             var convertedWidth = (int)Math.Round((double)(pageWidth * scaleX));
             var convertedHeight = (int)Math.Round((double)(pageHeight * scaleY));
 
-            sg.LogInfo($"page {i} size {convertedWidth}x{convertedHeight} printable {width}x{height}");
+            _logger.LogInfo($"page {i} size {convertedWidth}x{convertedHeight} printable {width}x{height}");
 
             // rotate 90 if the page better fits on the printable area then
             // rotated 90 degrees
@@ -634,7 +634,7 @@ public partial class PrintManager {
                 var dataSpan = row[firstMark..(lastMark + 1)];
 
                 // build the RC command
-                var commandString = $"<RC{x + networkPrinter.OffsetX},{firstMark + networkPrinter.OffsetY}><G{dataSpan.Length}>";
+                var commandString = $"<RC{x + printer.OffsetX},{firstMark + printer.OffsetY}><G{dataSpan.Length}>";
 
                 // The position is the column index plus the printer's X offset, and the first
                 // marked pixel plus its Y offset; the G value is the byte count of the graphic
@@ -697,7 +697,7 @@ public partial class PrintManager {
 
         var textPage = fpdf_text.FPDFTextLoadPage(page);
         if (textPage == null) {
-            sg.LogWarning("could not read text positions from pdf");
+            _logger.LogWarning("could not read text positions from pdf");
             return [];
         }
 
@@ -707,11 +707,11 @@ public partial class PrintManager {
 
             var status = fpdf_text.FPDFTextGetCharBox(textPage, glyphIndex, ref charLeft, ref charRight, ref charBottom, ref charTop);
             if (status == 0) {
-                sg.LogWarning($"could not read text position {glyphIndex} from pdf");
+                _logger.LogWarning($"could not read text position {glyphIndex} from pdf");
                 continue;
             }
 
-            double tl, tr, bl, br;
+            double x1, x2, y1, y2;
 
             // When the page is rendered turned 90 degrees, the page height maps to the pixel width
             // and the page width to the pixel height. The PDF's vertical coordinates thus become
@@ -720,11 +720,11 @@ public partial class PrintManager {
                 var scaleX = pixelWidth / pdfPageHeight;
                 var scaleY = pixelHeight / pdfPageWidth;
 
-                tl = charBottom * scaleX;
-                tr = charTop * scaleX;
+                x1 = charBottom * scaleX;
+                x2 = charTop * scaleX;
 
-                bl = charRight * scaleY;
-                br = charLeft * scaleY;
+                y1 = charRight * scaleY;
+                y2 = charLeft * scaleY;
             } else {
                 // Example: a 100 x 200 point page mapped to 1000 x 2000 pixels scales by 10. A
                 // glyph with left 10, right 20, top 150 and bottom 140 gives x from 100 to 200
@@ -732,20 +732,20 @@ public partial class PrintManager {
                 var scaleX = pixelWidth / pdfPageWidth;
                 var scaleY = pixelHeight / pdfPageHeight;
 
-                tl = charLeft * scaleX;
-                tr = charRight * scaleX;
+                x1 = charLeft * scaleX;
+                x2 = charRight * scaleX;
 
-                bl = pixelHeight - charTop * scaleY;
-                br = pixelHeight - charBottom * scaleY;
+                y1 = pixelHeight - charTop * scaleY;
+                y2 = pixelHeight - charBottom * scaleY;
             }
 
             // Min and Abs make the rectangle come out the same whichever corner ended up larger.
             // The origin is floored and the size rounded up.
-            var x = (int)Math.Floor(Math.Min(tl, tr));
-            var y = (int)Math.Floor(Math.Min(bl, br));
+            var x = (int)Math.Floor(Math.Min(x1, x2));
+            var y = (int)Math.Floor(Math.Min(y1, y2));
 
-            var width = (int)Math.Ceiling(Math.Abs(tr - tl));
-            var height = (int)Math.Ceiling(Math.Abs(br - bl));
+            var width = (int)Math.Ceiling(Math.Abs(x2 - x1));
+            var height = (int)Math.Ceiling(Math.Abs(y2 - y1));
 
             // add some bleed
             if (x > 0) {
@@ -775,7 +775,7 @@ public partial class PrintManager {
                 intRect.Y + intRect.Height > pixelHeight ||
                 intRect.X < 0 ||
                 intRect.Y < 0) {
-                sg.LogWarning($"text position is outside of the printable area:{tl} {bl} {tr} {br}");
+                _logger.LogWarning($"text position is outside of the printable area:{x1} {y1} {x2} {y2}");
                 continue;
             }
 
@@ -854,13 +854,13 @@ public partial class PrintManager {
             printQueue.CurrentJobSettings.Description = jobDescription;
 
             // send to printer
-            sg.LogInfo($"sending xps file {xpsTempPath} to printer");
+            _logger.LogInfo($"sending xps file {xpsTempPath} to printer");
             var watch = Stopwatch.StartNew();
             // The idempotency token becomes the job name, and the adjusted ticket travels with the
             // job. AddJob returns the queued job's info, whose IsInError state decides the result.
             var info = printQueue.AddJob(printJob.IdempotencyToken, xpsTempPath, true, ticket);
             watch.Stop();
-            sg.LogInfo($"xps sent to printer in {watch.ElapsedMilliseconds} ms");
+            _logger.LogInfo($"xps sent to printer in {watch.ElapsedMilliseconds} ms");
 
             // A job already in error gets an empty failure reason; otherwise the reason stays
             // null.
@@ -870,7 +870,7 @@ public partial class PrintManager {
                 FailedReason = info.IsInError ? "" : null
             };
         } catch (Exception e) {
-            sg.LogError($"failed to print document: {printJob.FileName}, token: {printJob.IdempotencyToken}", e);
+            _logger.LogError($"failed to print document: {printJob.FileName}, token: {printJob.IdempotencyToken}", e);
             return new WindowsPrintJobInfo {
                 Failed = true,
                 FailedReason = "failed to parse input file"
@@ -968,7 +968,7 @@ public partial class PrintManager {
 
             return printers.Cast<IPrinter>().ToImmutableList();
         } catch (Exception e) {
-            sg.LogError("failed to get available printers", e);
+            _logger.LogError("failed to get available printers", e);
             return [];
         }
     }
@@ -979,21 +979,21 @@ public partial class PrintManager {
     /// Normal 600, High 1200 returns 1200, while Normal 300 and Normal 600 alone return 600.
     /// </summary>
     private static PageResolution GetNativeDpi(PrintQueue queue, PrintCapabilities capabilities) {
-        PageResolution? hi = null;
+        PageResolution? high = null;
         PageResolution? fallback = null;
-        foreach (var pr in capabilities.PageResolutionCapability) {
-            if (pr.QualitativeResolution == PageQualitativeResolution.High) {
-                hi = pr;
+        foreach (var resolution in capabilities.PageResolutionCapability) {
+            if (resolution.QualitativeResolution == PageQualitativeResolution.High) {
+                high = resolution;
                 break;
             }
 
-            if (pr.QualitativeResolution == PageQualitativeResolution.Normal) {
-                fallback = pr;
+            if (resolution.QualitativeResolution == PageQualitativeResolution.Normal) {
+                fallback = resolution;
             }
         }
 
-        if (hi != null) {
-            return hi;
+        if (high != null) {
+            return high;
         }
 
         if (fallback != null) {
@@ -1025,7 +1025,7 @@ public partial class PrintManager {
         // monochromeAa can change from "auto" to "text" during the page loop. Once changed it
         // stays "text", and later pages skip the auto check.
         var monochromeAa = options.MonochromeAa;
-        sg.LogInfo($"converting pdf to xps: {pdfFilePath}");
+        _logger.LogInfo($"converting pdf to xps: {pdfFilePath}");
         var sw = Stopwatch.StartNew();
         // An existing file at that path is replaced, since the stream opens with FileMode.Create.
         var xpsFilePath = Path.ChangeExtension(pdfFilePath, ".xps");
@@ -1056,11 +1056,11 @@ public partial class PrintManager {
         var maxWidth = (int)(maxSizeX * scaleX);
         var maxHeight = (int)(maxSizeY * scaleY);
 
-        var pageNums = fpdfview.FPDF_GetPageCount(doc);
-        // The fixed document lists pageNums pages, matching the page entries written in the loop.
-        archive.CreateTextEntry("Documents/1/FixedDocument.fdoc", CompressionLevel.SmallestSize, XpsUtils.GetXpsFixedDocument(pageNums));
+        var pageCount = fpdfview.FPDF_GetPageCount(doc);
+        // The fixed document lists pageCount pages, matching the page entries written in the loop.
+        archive.CreateTextEntry("Documents/1/FixedDocument.fdoc", CompressionLevel.SmallestSize, XpsUtils.GetXpsFixedDocument(pageCount));
 
-        for (var i = 0; i < pageNums; i++) {
+        for (var i = 0; i < pageCount; i++) {
             var page = fpdfview.FPDF_LoadPage(doc, i);
 
             var pageHeight = fpdfview.FPDF_GetPageHeightF(page);
@@ -1076,9 +1076,9 @@ public partial class PrintManager {
             var convertedWidth = (int)Math.Round((double)(standardWidth * scaleX));
             var convertedHeight = (int)Math.Round((double)(standardHeight * scaleY));
 
-            // While usePageQuerying is set, the sizes derived from the PDF page go through the
+            // While usePdfPageSize is set, the sizes derived from the PDF page go through the
             // scaling below; overrides switch it off.
-            bool usePageQuerying = true;
+            bool usePdfPageSize = true;
 
             // rotate 90 if the page better fits on the printable area then
             // rotated 90 degrees
@@ -1100,7 +1100,7 @@ public partial class PrintManager {
             // in either direction crops, exactly equal stretches, and anything else centers.
             // Example: with a 4960 x 7015 target, 4000 x 6000 centers, while 5000 x 6000 crops.
             if (overrideWidth.HasValue && overrideHeight.HasValue) {
-                usePageQuerying = false;
+                usePdfPageSize = false;
 
                 convertedWidth = overrideWidth.Value;
                 convertedHeight = overrideHeight.Value;
@@ -1158,7 +1158,7 @@ public partial class PrintManager {
             // the width and then to the height. Smaller pages keep their size and are padded in
             // GetBitmapSourceFromImageCenter.
             if (resizeMode == "center") {
-                if (usePageQuerying) {
+                if (usePdfPageSize) {
                     /// scale image (oversize) or pad with white (undersize)
                     if (convertedWidth > maxWidth) {
                         // Example: 6000 x 8000 into 4960 x 7015 gives a width ratio of about 1.21
@@ -1176,10 +1176,10 @@ public partial class PrintManager {
                 }
 
                 // render pdf page
-                var bitmapPtr = CreateEmptyBitmap(convertedWidth, convertedHeight);
+                var pageBitmap = CreateEmptyBitmap(convertedWidth, convertedHeight);
                 // A rotate argument of 1 makes PDFium draw the page turned 90 degrees clockwise
                 // into the already swapped size.
-                fpdfview.FPDF_RenderPageBitmap(bitmapPtr.FpdfBitmap, page, 0, 0, convertedWidth, convertedHeight, rotate90 ? 1 : 0, RenderFlags);
+                fpdfview.FPDF_RenderPageBitmap(pageBitmap.FpdfBitmap, page, 0, 0, convertedWidth, convertedHeight, rotate90 ? 1 : 0, RenderFlags);
 
                 // Text boxes are computed in the rendered page's pixel coordinates and are later
                 // shifted by the centering padding.
@@ -1208,7 +1208,7 @@ public partial class PrintManager {
                 }
 
                 pdfImage = GetBitmapSourceFromImageCenter(
-                    bitmapPtr,
+                    pageBitmap,
                     dpiX,
                     dpiY,
                     maxWidth,
@@ -1219,10 +1219,10 @@ public partial class PrintManager {
 
                 // The PDFium bitmap is only needed until the GDI+ copy exists, so it is destroyed
                 // right after.
-                fpdfview.FPDFBitmapDestroy(bitmapPtr.FpdfBitmap);
+                fpdfview.FPDFBitmapDestroy(pageBitmap.FpdfBitmap);
             } else if (resizeMode == "oversize_cut") {
                 /// scale image (oversize) or pad with white (undersize)
-                if (usePageQuerying) {
+                if (usePdfPageSize) {
                     // In oversize_cut mode, a page exceeding the target in both directions is
                     // scaled by the smaller of the two ratios, so one side matches the target and
                     // the other stays larger and gets cropped. Example: 6000 x 9000 into 4000 x
@@ -1260,8 +1260,8 @@ public partial class PrintManager {
                 }
 
                 // render pdf page
-                var bitmapPtr = CreateEmptyBitmap(convertedWidth, convertedHeight);
-                fpdfview.FPDF_RenderPageBitmap(bitmapPtr.FpdfBitmap, page, 0, 0, convertedWidth, convertedHeight, rotate90 ? 1 : 0, RenderFlags);
+                var pageBitmap = CreateEmptyBitmap(convertedWidth, convertedHeight);
+                fpdfview.FPDF_RenderPageBitmap(pageBitmap.FpdfBitmap, page, 0, 0, convertedWidth, convertedHeight, rotate90 ? 1 : 0, RenderFlags);
 
                 // Text boxes are computed in the rendered page's pixel coordinates and are later
                 // shifted back by the crop offset.
@@ -1288,7 +1288,7 @@ public partial class PrintManager {
 
                 // The crop takes the target-sized middle of the rendered bitmap.
                 pdfImage = GetBitmapSourceFromImageCropCenter(
-                    bitmapPtr,
+                    pageBitmap,
                     dpiX,
                     dpiY,
                     maxWidth,
@@ -1297,13 +1297,13 @@ public partial class PrintManager {
                     supportsColor
                 );
 
-                fpdfview.FPDFBitmapDestroy(bitmapPtr.FpdfBitmap);
+                fpdfview.FPDFBitmapDestroy(pageBitmap.FpdfBitmap);
             } else {
                 // render pdf page
-                var bitmapPtr = CreateEmptyBitmap(maxWidth, maxHeight);
+                var pageBitmap = CreateEmptyBitmap(maxWidth, maxHeight);
                 // Any other mode, including stretch, renders directly at target size, so the page
                 // fills the target whatever its aspect ratio.
-                fpdfview.FPDF_RenderPageBitmap(bitmapPtr.FpdfBitmap, page, 0, 0, maxWidth, maxHeight, rotate90 ? 1 : 0, RenderFlags);
+                fpdfview.FPDF_RenderPageBitmap(pageBitmap.FpdfBitmap, page, 0, 0, maxWidth, maxHeight, rotate90 ? 1 : 0, RenderFlags);
 
                 IList<IntRect>? textBounds = null;
                 if (monochromeAa == "text") {
@@ -1326,9 +1326,9 @@ public partial class PrintManager {
                     bounds[0] = new IntRect(0, 0, maxWidth, maxHeight);
                 }
 
-                pdfImage = GetBitmapSourceFromImage(bitmapPtr, dpiX, dpiY, textBounds, supportsColor);
+                pdfImage = GetBitmapSourceFromImage(pageBitmap, dpiX, dpiY, textBounds, supportsColor);
 
-                fpdfview.FPDFBitmapDestroy(bitmapPtr.FpdfBitmap);
+                fpdfview.FPDFBitmapDestroy(pageBitmap.FpdfBitmap);
             }
 
             // Each page image gets a random id that names its PNG resource; the relationships
@@ -1360,7 +1360,7 @@ public partial class PrintManager {
         xpsFileStream.Dispose();
 
         sw.Stop();
-        sg.LogInfo($"conversion completed in {sw.ElapsedMilliseconds} ms");
+        _logger.LogInfo($"conversion completed in {sw.ElapsedMilliseconds} ms");
 
         fpdfview.FPDF_CloseDocument(doc);
         return xpsFilePath;
@@ -1373,10 +1373,9 @@ public partial class PrintManager {
     /// either side can be padded.
     /// </summary>
     private static unsafe Bitmap CreateBitmapFromPdfBitmap(PdfBitmap image, int dpiX, int dpiY, bool supportsColor) {
-        var srcBitsPerPixel = image.GetBytesPerPixel();
-        // srcBitsPerPixel holds a byte count; fewer than three bytes cannot supply the B, G, R
-        // triple read below.
-        if (srcBitsPerPixel < 3) {
+        var srcBytesPerPixel = image.GetBytesPerPixel();
+        // Fewer than three bytes cannot supply the B, G, R triple read below.
+        if (srcBytesPerPixel < 3) {
             throw new NotSupportedException("unsupported image format");
         }
 
@@ -1412,7 +1411,7 @@ public partial class PrintManager {
                     // The source offset uses PDFium's stride and its bytes per pixel, and the
                     // destination offset uses the GDI+ stride with 3 or 1 bytes. This keeps rows
                     // of different padded lengths aligned.
-                    var srcOffset = y * srcStride + x * srcBitsPerPixel;
+                    var srcOffset = y * srcStride + x * srcBytesPerPixel;
                     var dstOffset = y * dstStride + x * dstBytesPerPixel;
 
                     if (supportsColor) {
@@ -1425,9 +1424,9 @@ public partial class PrintManager {
                         var r = srcPtr[srcOffset + 2];
 
                         // calculate luminance
-                        var l = (byte)(0.299 * r + 0.587 * g + 0.114 * b);
+                        var luminance = (byte)(0.299 * r + 0.587 * g + 0.114 * b);
 
-                        dstPtr[dstOffset] = l;
+                        dstPtr[dstOffset] = luminance;
                     }
                 }
             }
@@ -1511,10 +1510,10 @@ public partial class PrintManager {
                         byte r = textDataPtr[offset + 2];
 
                         // calculate luminance
-                        byte l = (byte)(0.299 * r + 0.587 * g + 0.114 * b);
+                        byte luminance = (byte)(0.299 * r + 0.587 * g + 0.114 * b);
 
                         // using 100 instead of 128 for better results
-                        if (l > 100) {
+                        if (luminance > 100) {
                             // Each pixel inside a box becomes pure white above luminance 100 and
                             // pure black at or below it. Example: grey 120,120,120 turns white,
                             // and 90,90,90 turns black.
@@ -1586,32 +1585,32 @@ public partial class PrintManager {
         using Bitmap image = CreateBitmapFromPdfBitmap(pdfImage, dpiX, dpiY, supportsColor);
 
         // center intermediate image in target image
-        int paddingWidth = image.Width - targetWidth;
-        int paddingHeight = image.Height - targetHeight;
+        int extraWidth = image.Width - targetWidth;
+        int extraHeight = image.Height - targetHeight;
 
-        Bitmap centered = new Bitmap(targetWidth, targetHeight, supportsColor ? PixelFormat.Format24bppRgb : PixelFormat.Format8bppIndexed);
-        // Despite its name, targetRect is the source window in the larger image; it is drawn
-        // pixel for pixel into the full destination rectangle.
-        var targetRect = new Rectangle(paddingWidth / 2, paddingHeight / 2, targetWidth, targetHeight);
+        Bitmap cropped = new Bitmap(targetWidth, targetHeight, supportsColor ? PixelFormat.Format24bppRgb : PixelFormat.Format8bppIndexed);
+        // sourceRect is the window in the larger image; it is drawn pixel for pixel into the full
+        // destination rectangle.
+        var sourceRect = new Rectangle(extraWidth / 2, extraHeight / 2, targetWidth, targetHeight);
         if (supportsColor) {
-            using (Graphics g = Graphics.FromImage(centered)) {
-                g.DrawImage(image, new Rectangle(0, 0, targetWidth, targetHeight), targetRect, GraphicsUnit.Pixel);
+            using (Graphics g = Graphics.FromImage(cropped)) {
+                g.DrawImage(image, new Rectangle(0, 0, targetWidth, targetHeight), sourceRect, GraphicsUnit.Pixel);
             }
         } else {
-            CopyIndexedIntoWhite(image, targetRect, centered, 0, 0);
+            CopyIndexedIntoWhite(image, sourceRect, cropped, 0, 0);
         }
 
         // process bold logic
         if (textBounds is null) {
-            return centered;
+            return cropped;
         }
 
-        var textData = centered.LockBits(new Rectangle(0, 0, centered.Width, centered.Height), ImageLockMode.ReadWrite, supportsColor ? PixelFormat.Format24bppRgb : PixelFormat.Format8bppIndexed);
+        var textData = cropped.LockBits(new Rectangle(0, 0, cropped.Width, cropped.Height), ImageLockMode.ReadWrite, supportsColor ? PixelFormat.Format24bppRgb : PixelFormat.Format8bppIndexed);
 
         var bytesPerPixel = supportsColor ? 3 : 1;
         var textDataPtr = (byte*)textData.Scan0;
-        int paddingX = paddingWidth / 2;
-        int paddingY = paddingHeight / 2;
+        int cropX = extraWidth / 2;
+        int cropY = extraHeight / 2;
         int textDataStride = textData.Stride;
 
         foreach (var bounds in textBounds) {
@@ -1623,14 +1622,14 @@ public partial class PrintManager {
             for (int y = textY; y < textY + textH; y++) {
                 // Box rows are shifted back by the crop offset, and rows that fall outside the
                 // window are skipped.
-                int targetY = y - paddingY;
+                int targetY = y - cropY;
                 if (targetY < 0 || targetY >= targetHeight) {
                     continue;
                 }
 
                 for (int x = textX; x < textX + textW; x++) {
                     // Columns are shifted and skipped the same way as rows.
-                    int targetX = x - paddingX;
+                    int targetX = x - cropX;
                     if (targetX < 0 || targetX >= targetWidth) {
                         continue;
                     }
@@ -1642,10 +1641,10 @@ public partial class PrintManager {
                         byte r = textDataPtr[offset + 2];
 
                         // calculate luminance
-                        byte l = (byte)(0.299 * r + 0.587 * g + 0.114 * b);
+                        byte luminance = (byte)(0.299 * r + 0.587 * g + 0.114 * b);
 
                         // using 100 instead of 128 for better results
-                        if (l > 100) {
+                        if (luminance > 100) {
                             textDataPtr[offset] = 255;
                             textDataPtr[offset + 1] = 255;
                             textDataPtr[offset + 2] = 255;
@@ -1665,9 +1664,9 @@ public partial class PrintManager {
             }
         }
 
-        centered.UnlockBits(textData);
+        cropped.UnlockBits(textData);
 
-        return centered;
+        return cropped;
     }
 
     /// <summary>
@@ -1716,10 +1715,10 @@ public partial class PrintManager {
                         var r = dstPtr[dstOffset + 2];
 
                         // calculate luminance
-                        var l = (byte)(0.299 * r + 0.587 * g + 0.114 * b);
+                        var luminance = (byte)(0.299 * r + 0.587 * g + 0.114 * b);
 
                         // using 100 instead of 128 for better results
-                        if (l < 100) {
+                        if (luminance < 100) {
                             // black
                             dstPtr[dstOffset] = 0;
                             dstPtr[dstOffset + 1] = 0;

@@ -378,12 +378,12 @@ class FfiConverterTypePrinterErrorFFI : FfiConverterRustBuffer<PrinterErrorFfi>,
     /// </summary>
     public override int AllocationSize(PrinterErrorFfi value) {
         switch (value) {
-            case PrinterErrorFfi.Io _v1:
-                return 4 + FfiConverterString.INSTANCE.AllocationSize(_v1.v1);
-            case PrinterErrorFfi.Input _v1:
-                return 4 + FfiConverterString.INSTANCE.AllocationSize(_v1.v1);
-            case PrinterErrorFfi.InvalidResponse _v1:
-                return 4 + FfiConverterString.INSTANCE.AllocationSize(_v1.v1);
+            case PrinterErrorFfi.Io error:
+                return 4 + FfiConverterString.INSTANCE.AllocationSize(error.v1);
+            case PrinterErrorFfi.Input error:
+                return 4 + FfiConverterString.INSTANCE.AllocationSize(error.v1);
+            case PrinterErrorFfi.InvalidResponse error:
+                return 4 + FfiConverterString.INSTANCE.AllocationSize(error.v1);
             default:
                 throw new InternalException(String.Format("invalid error value '{0}' in FfiConverterTypePrinterErrorFFI.AllocationSize()", value));
         }
@@ -395,17 +395,17 @@ class FfiConverterTypePrinterErrorFFI : FfiConverterRustBuffer<PrinterErrorFfi>,
     /// </summary>
     public override void Write(PrinterErrorFfi value, BigEndianStream stream) {
         switch (value) {
-            case PrinterErrorFfi.Io _v1:
+            case PrinterErrorFfi.Io error:
                 stream.WriteInt(1);
-                FfiConverterString.INSTANCE.Write(_v1.v1, stream);
+                FfiConverterString.INSTANCE.Write(error.v1, stream);
                 break;
-            case PrinterErrorFfi.Input _v1:
+            case PrinterErrorFfi.Input error:
                 stream.WriteInt(2);
-                FfiConverterString.INSTANCE.Write(_v1.v1, stream);
+                FfiConverterString.INSTANCE.Write(error.v1, stream);
                 break;
-            case PrinterErrorFfi.InvalidResponse _v1:
+            case PrinterErrorFfi.InvalidResponse error:
                 stream.WriteInt(3);
-                FfiConverterString.INSTANCE.Write(_v1.v1, stream);
+                FfiConverterString.INSTANCE.Write(error.v1, stream);
                 break;
             default:
                 throw new InternalException(String.Format("invalid error value '{0}' in FfiConverterTypePrinterErrorFFI.Write()", value));
