@@ -123,13 +123,13 @@ namespace BrineRex
         {
             // Builds one BluetoothPrinter per discovered, connected and bonded device; bonded
             // devices come first in the combined list.
-            var devices = _bleAdapter.DiscoveredDevices.Select(BluetoothPrinter.FromBluetoothDeviceInfo);
-            var pairedDevices = _bleAdapter.ConnectedDevices.Select(BluetoothPrinter.FromBluetoothDeviceInfo);
+            var discoveredDevices = _bleAdapter.DiscoveredDevices.Select(BluetoothPrinter.FromBluetoothDeviceInfo);
+            var connectedDevices = _bleAdapter.ConnectedDevices.Select(BluetoothPrinter.FromBluetoothDeviceInfo);
             var bondedDevices = _bleAdapter.BondedDevices != null
                 ? _bleAdapter.BondedDevices.Select(BluetoothPrinter.FromBluetoothDeviceInfo)
                 : [];
 
-            var availableDevices = bondedDevices.Concat(pairedDevices).Concat(devices).ToList();
+            var availableDevices = bondedDevices.Concat(connectedDevices).Concat(discoveredDevices).ToList();
 
             // This query is lazy and is first run inside the main-thread loop below, so each
             // Printers.All check sees entries added earlier in the same loop; a device listed both
@@ -444,7 +444,7 @@ namespace BrineRex
             }
 
             var printerName = PrinterNameEntry.Text.Trim();
-            DpiEntry.Text.Trim().DefaultIfEmpty("203,2").TrySafeParseFloat(out var interHorizontalGapInMm);
+            DpiEntry.Text.Trim().DefaultIfEmpty("203,2").TrySafeParseFloat(out var dpi);
             var printerProtocol = (string)ProtocolPicker.SelectedItem == "ESCPOS" ? "escpos" : "fgl";
             int.TryParse(NativeWidthEntry.Text.Trim().DefaultIfEmpty("812"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var nativeWidth);
             int.TryParse(NativeHeightEntry.Text.Trim().DefaultIfEmpty("1218"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var nativeHeight);
@@ -452,7 +452,7 @@ namespace BrineRex
             // ESCPOS printers are always 150dpi resolution
             if (printerProtocol == "escpos")
             {
-                interHorizontalGapInMm = 150;
+                dpi = 150;
                 // ESCPOS ignores the DPI and pixel entries: index 1 (58 mm) gives 384 pixels,
                 // anything else gives 576, both at 150 DPI.
                 nativeWidth = PaperWidth.SelectedIndex == 1 ? 384 : 576;
@@ -460,8 +460,8 @@ namespace BrineRex
             }
 
             selectedPrinterData.PrinterProtocol = printerProtocol;
-            selectedPrinterData.DpiX = interHorizontalGapInMm;
-            selectedPrinterData.DpiY = interHorizontalGapInMm;
+            selectedPrinterData.DpiX = dpi;
+            selectedPrinterData.DpiY = dpi;
             selectedPrinterData.NativeWidth = nativeWidth;
             selectedPrinterData.NativeHeight = nativeHeight;
             selectedPrinterData.Name = printerName;
@@ -510,7 +510,7 @@ namespace BrineRex
             }
 
             var printerName = PrinterNameEntry.Text.Trim();
-            DpiEntry.Text.Trim().DefaultIfEmpty("203,2").TrySafeParseFloat(out var interHorizontalGapInMm);
+            DpiEntry.Text.Trim().DefaultIfEmpty("203,2").TrySafeParseFloat(out var dpi);
             var printerProtocol = (string)ProtocolPicker.SelectedItem == "ESCPOS" ? "escpos" : "fgl";
             int.TryParse(NativeWidthEntry.Text.Trim().DefaultIfEmpty("812"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var nativeWidth);
             int.TryParse(NativeHeightEntry.Text.Trim().DefaultIfEmpty("1218"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var nativeHeight);
@@ -518,15 +518,15 @@ namespace BrineRex
             // ESCPOS printers are always 150dpi resolution
             if (printerProtocol == "escpos")
             {
-                interHorizontalGapInMm = 150;
+                dpi = 150;
                 nativeWidth = PaperWidth.SelectedIndex == 1 ? 384 : 576;
                 nativeHeight = 0; // Dynamic length for thermal rolls
             }
 
             // Update the existing printer object
             _existingPrinter.PrinterProtocol = printerProtocol;
-            _existingPrinter.DpiX = interHorizontalGapInMm;
-            _existingPrinter.DpiY = interHorizontalGapInMm;
+            _existingPrinter.DpiX = dpi;
+            _existingPrinter.DpiY = dpi;
             _existingPrinter.NativeWidth = nativeWidth;
             _existingPrinter.NativeHeight = nativeHeight;
             _existingPrinter.Name = printerName;
@@ -567,16 +567,16 @@ namespace BrineRex
         {
             PairBluetoothPrinter(printer);
 
-            var existingPrinters = Microsoft.Maui.Storage.Preferences.Get("SavedBlePrinters", "[]");
+            var savedPrintersJson = Microsoft.Maui.Storage.Preferences.Get("SavedBlePrinters", "[]");
             var savedPrinters = JsonSerializer.Deserialize<List<BluetoothPrinter>>(
-                existingPrinters,
+                savedPrintersJson,
                 DriverFactoryConverter.GetSerializerOptions()) ?? [];
 
             // Warns when the stored text was neither missing nor "[]" yet gave no printers, for
             // example the stored value "null".
-            if (savedPrinters.Count == 0 && existingPrinters != "[]")
+            if (savedPrinters.Count == 0 && savedPrintersJson != "[]")
             {
-                _logger.LogWarning("(SavePrinterToPreferences) Invalid saved printers: " + existingPrinters, null);
+                _logger.LogWarning("(SavePrinterToPreferences) Invalid saved printers: " + savedPrintersJson, null);
             }
 
             // Appends with no check for an existing entry for the same device, then writes the

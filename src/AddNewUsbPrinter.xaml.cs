@@ -52,12 +52,12 @@ public partial class AddNewUsbPrinter : ContentView {
 
         // The device list is read once, so devices plugged in while the dialog is open do not
         // appear until a new instance is built.
-        var usb = uniffi.printcore.PrintcoreMethods.ListUsbDevices ()
+        var usbPrinters = uniffi.printcore.PrintcoreMethods.ListUsbDevices ()
             .Select (UsbPrinter.FromUsbDeviceInfo);
 
         // Materialised as a List, which SetEditMode relies on when it casts ItemsSource to
         // IList<UsbPrinter>.
-        UsbPicker.ItemsSource = usb.ToList ();
+        UsbPicker.ItemsSource = usbPrinters.ToList ();
     }
     #endregion
 

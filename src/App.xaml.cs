@@ -25,9 +25,9 @@ public partial class App : IDisposable
 	private static Task _printWorkerHostTask;
 	private static Task _logUploadWorkerHostTask;
 
-	private static CancellationTokenSource _socketWorkerCancelToken;
-	private static CancellationTokenSource _printWorkerCancelToken;
-	private static CancellationTokenSource _logUploadCancelToken;
+	private static CancellationTokenSource _socketWorkerCts;
+	private static CancellationTokenSource _printWorkerCts;
+	private static CancellationTokenSource _logUploadCts;
 
 	private readonly ChannelManager _channelManager;
 	private readonly SettingsManager _settingsManager;
@@ -158,8 +158,8 @@ public partial class App : IDisposable
 		LoggingConfiguration.ConfigureLogging(hostBuilder.Logging);
 		IHost host = hostBuilder.Build();
 
-		_socketWorkerCancelToken = new CancellationTokenSource();
-		_socketWorkerHostTask = host.RunAsync(_socketWorkerCancelToken.Token);
+		_socketWorkerCts = new CancellationTokenSource();
+		_socketWorkerHostTask = host.RunAsync(_socketWorkerCts.Token);
 		// The continuation runs however the host task ended (completed, faulted or cancelled) and
 		// calls Quit on the UI synchronization context.
 		_socketWorkerHostTask.ContinueWith(_ => Quit(), TaskScheduler.FromCurrentSynchronizationContext());
@@ -172,8 +172,8 @@ public partial class App : IDisposable
 		LoggingConfiguration.ConfigureLogging(printWorkerHostBuilder.Logging);
 		IHost printWorkerHost = printWorkerHostBuilder.Build();
 
-		_printWorkerCancelToken = new CancellationTokenSource();
-		_printWorkerHostTask = printWorkerHost.RunAsync(_printWorkerCancelToken.Token);
+		_printWorkerCts = new CancellationTokenSource();
+		_printWorkerHostTask = printWorkerHost.RunAsync(_printWorkerCts.Token);
 		_printWorkerHostTask.ContinueWith(_ => Quit(), TaskScheduler.FromCurrentSynchronizationContext());
 
 		var logUploadWorkerHostBuilder = Host.CreateApplicationBuilder();
@@ -183,8 +183,8 @@ public partial class App : IDisposable
 		LoggingConfiguration.ConfigureLogging(logUploadWorkerHostBuilder.Logging);
 		IHost logUploadWorkerHost = logUploadWorkerHostBuilder.Build();
 
-		_logUploadCancelToken = new CancellationTokenSource();
-		_logUploadWorkerHostTask = logUploadWorkerHost.RunAsync(_logUploadCancelToken.Token);
+		_logUploadCts = new CancellationTokenSource();
+		_logUploadWorkerHostTask = logUploadWorkerHost.RunAsync(_logUploadCts.Token);
 		_logUploadWorkerHostTask.ContinueWith(_ => Quit(), TaskScheduler.FromCurrentSynchronizationContext());
 
 		return new Window(new AppShell());
@@ -198,18 +198,18 @@ public partial class App : IDisposable
 	{
 		if (_socketWorkerHostTask is not null
 		    && !_socketWorkerHostTask.IsCanceled
-		    && _socketWorkerCancelToken is not null)
-			_socketWorkerCancelToken.Cancel();
+		    && _socketWorkerCts is not null)
+			_socketWorkerCts.Cancel();
 
 		if (_printWorkerHostTask is not null
 		    && !_printWorkerHostTask.IsCanceled
-		    && _printWorkerCancelToken is not null)
-			_printWorkerCancelToken.Cancel();
+		    && _printWorkerCts is not null)
+			_printWorkerCts.Cancel();
 
 		if (_logUploadWorkerHostTask is not null
 		    && !_logUploadWorkerHostTask.IsCanceled
-		    && _logUploadCancelToken is not null)
-			_logUploadCancelToken.Cancel();
+		    && _logUploadCts is not null)
+			_logUploadCts.Cancel();
 
 		Current?.Quit();
 	}

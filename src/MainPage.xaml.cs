@@ -54,12 +54,12 @@ public partial class MainPage : ContentPage
     public MainPage(
         ISqliteLogger logger,
         ChannelManager channelManager,
-        PrintManager manager,
+        PrintManager printManager,
         SettingsManager settingsManager
     )
     {
         _logger = logger;
-        _printManager = manager;
+        _printManager = printManager;
         _channelManager = channelManager;
         _settingsManager = settingsManager;
 
@@ -174,12 +174,12 @@ public partial class MainPage : ContentPage
             return;
         }
 
-        if (bindableObject.BindingContext is not IPrinter context)
+        if (bindableObject.BindingContext is not IPrinter printer)
         {
             return;
         }
 
-        context.Share = true;
+        printer.Share = true;
         OnSharedPrintersChanged();
     }
 
@@ -194,12 +194,12 @@ public partial class MainPage : ContentPage
             return;
         }
 
-        if (bindableObject.BindingContext is not IPrinter context)
+        if (bindableObject.BindingContext is not IPrinter printer)
         {
             return;
         }
 
-        context.Share = false;
+        printer.Share = false;
         OnSharedPrintersChanged();
     }
 
@@ -217,12 +217,12 @@ public partial class MainPage : ContentPage
                 return;
             }
 
-            if (bindableObject.BindingContext is not IPrinter context)
+            if (bindableObject.BindingContext is not IPrinter printer)
             {
                 return;
             }
 
-            await TestPrintAsync(context);
+            await TestPrintAsync(printer);
         }
         catch (Exception ex)
         {
@@ -415,7 +415,7 @@ public partial class MainPage : ContentPage
     /// </summary>
     private void OnSharedPrintersChanged()
     {
-        var result = new PrintersChanged()
+        var printersChanged = new PrintersChanged()
         {
             Printers = _settingsManager
                 .AllPrinters.Where(x => x.Share)
@@ -493,11 +493,11 @@ public partial class MainPage : ContentPage
         // TryWrite does not wait. It returns false when the channel cannot take the item at once,
         // for example when a bounded channel is full or the writer has been completed. The message
         // is then only logged, not retried.
-        bool success = _channelManager.SocketWorkerChannel.Writer.TryWrite(result);
+        bool success = _channelManager.SocketWorkerChannel.Writer.TryWrite(printersChanged);
         if (!success)
         {
             _logger.LogError(
-                $"channel write failed, type: {result.GetType().Name}"
+                $"channel write failed, type: {printersChanged.GetType().Name}"
             );
         }
 
@@ -515,12 +515,12 @@ public partial class MainPage : ContentPage
     {
         try
         {
-            if (sender is not BindableObject context)
+            if (sender is not BindableObject bindableObject)
             {
                 return;
             }
 
-            if (context.BindingContext is not IPrinter printer)
+            if (bindableObject.BindingContext is not IPrinter printer)
             {
                 return;
             }
@@ -577,11 +577,11 @@ public partial class MainPage : ContentPage
                 $"(RemoveNetworkPrinterFromPreferences) Invalid saved printers: {serializedPrinters}"
             );
         }
-        string storage = JsonSerializer.Serialize(
+        string updatedJson = JsonSerializer.Serialize(
             savedPrinters.Where(x => x.PrinterUid != printer.PrinterUid).ToList(),
             DriverFactoryConverter.GetSerializerOptions()
         );
-        Preferences.Set("SavedUsbPrinters", storage);
+        Preferences.Set("SavedUsbPrinters", updatedJson);
     }
 
     /// <summary>
@@ -592,12 +592,12 @@ public partial class MainPage : ContentPage
     {
         try
         {
-            if (sender is not BindableObject context)
+            if (sender is not BindableObject bindableObject)
             {
                 return;
             }
 
-            if (context.BindingContext is not IPrinter printer)
+            if (bindableObject.BindingContext is not IPrinter printer)
             {
                 return;
             }
@@ -647,11 +647,11 @@ public partial class MainPage : ContentPage
                 $"(RemoveNetworkPrinterFromPreferences) Invalid saved printers: {serializedPrinters}"
             );
         }
-        string storage = JsonSerializer.Serialize(
+        string updatedJson = JsonSerializer.Serialize(
             savedPrinters.Where(x => x.PrinterUid != printer.PrinterUid).ToList(),
             DriverFactoryConverter.GetSerializerOptions()
         );
-        Preferences.Set("SavedBlePrinters", storage);
+        Preferences.Set("SavedBlePrinters", updatedJson);
     }
 
     /// <summary>
@@ -661,12 +661,12 @@ public partial class MainPage : ContentPage
     {
         try
         {
-            if (sender is not BindableObject context)
+            if (sender is not BindableObject bindableObject)
             {
                 return;
             }
 
-            if (context.BindingContext is not IPrinter printer)
+            if (bindableObject.BindingContext is not IPrinter printer)
             {
                 return;
             }
@@ -714,11 +714,11 @@ public partial class MainPage : ContentPage
                 $"(RemoveNetworkPrinterFromPreferences) Invalid saved printers: {serializedPrinters}"
             );
         }
-        string storage = JsonSerializer.Serialize(
+        string updatedJson = JsonSerializer.Serialize(
             savedPrinters.Where(x => x.PrinterUid != printer.PrinterUid).ToList(),
             DriverFactoryConverter.GetSerializerOptions()
         );
-        Preferences.Set("SavedFGLPrinters", storage);
+        Preferences.Set("SavedFGLPrinters", updatedJson);
     }
 
     /// <summary>
@@ -730,12 +730,12 @@ public partial class MainPage : ContentPage
     {
         try
         {
-            if (sender is not BindableObject context)
+            if (sender is not BindableObject bindableObject)
             {
                 return;
             }
 
-            if (context.BindingContext is not UsbPrinter printer)
+            if (bindableObject.BindingContext is not UsbPrinter printer)
             {
                 return;
             }
@@ -773,12 +773,12 @@ public partial class MainPage : ContentPage
     {
         try
         {
-            if (sender is not BindableObject context)
+            if (sender is not BindableObject bindableObject)
             {
                 return;
             }
 
-            if (context.BindingContext is not BluetoothPrinter printer)
+            if (bindableObject.BindingContext is not BluetoothPrinter printer)
             {
                 return;
             }
@@ -814,12 +814,12 @@ public partial class MainPage : ContentPage
     {
         try
         {
-            if (sender is not BindableObject context)
+            if (sender is not BindableObject bindableObject)
             {
                 return;
             }
 
-            if (context.BindingContext is not NetworkPrinter printer)
+            if (bindableObject.BindingContext is not NetworkPrinter printer)
             {
                 return;
             }

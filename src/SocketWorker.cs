@@ -37,9 +37,9 @@ public class SocketWorker : BackgroundService
     /// </summary>
     private static readonly TimeSpan NewClientOnlineTimeout = TimeSpan.FromMinutes(2);
 
-    private readonly ISqliteLogger m_Logger;
-    private readonly ChannelManager m_ChannelManager;
-    private readonly SettingsManager m_Settings;
+    private readonly ISqliteLogger _logger;
+    private readonly ChannelManager _channelManager;
+    private readonly SettingsManager _settingsManager;
     private const string AppId = "brinerex_desktop";
     /// <summary>
     /// Current Socket.IO client. It is null until server data with URL, room and device uid
@@ -109,9 +109,9 @@ public class SocketWorker : BackgroundService
 
     public SocketWorker(ISqliteLogger logger, ChannelManager channelManager, SettingsManager settingsManager)
     {
-        m_Logger = logger;
-        m_ChannelManager = channelManager;
-        m_Settings = settingsManager;
+        _logger = logger;
+        _channelManager = channelManager;
+        _settingsManager = settingsManager;
         _printers = [];
 
         _closedPrintJobContexts = new Queue<OrderedPrintJobContext>();
@@ -281,7 +281,7 @@ public class SocketWorker : BackgroundService
             if (commaIndex > 0 && System.Convert.TryFromBase64String(printJob.File[(commaIndex + 1)..], bytes, out var length))
             {
                 await File.WriteAllBytesAsync(tempFilePath, bytes[..length]);
-                m_Logger.LogInfo($"Saved print-job {printJob.IdempotencyToken} to {tempFilePath}");
+                _logger.LogInfo($"Saved print-job {printJob.IdempotencyToken} to {tempFilePath}");
             }
             else
             {
@@ -305,7 +305,7 @@ public class SocketWorker : BackgroundService
                 // SendPrintFailed is async void and not awaited, so the report is sent while the
                 // steps below continue.
                 SendPrintFailed(printJob, "print-job contains invalid url-data");
-                m_Logger.LogError($"print-job {printJob.IdempotencyToken} contains invalid url-data: {printJob.File}");
+                _logger.LogError($"print-job {printJob.IdempotencyToken} contains invalid url-data: {printJob.File}");
                 // Lets a page that was waiting behind this failed one proceed.
                 await PrintNextDeferredAsync();
                 return;
@@ -334,7 +334,7 @@ public class SocketWorker : BackgroundService
                     }
 
                     SendPrintFailed(printJob, "print-job contains invalid url protocol");
-                    m_Logger.LogError($"print-job {printJob.IdempotencyToken} contains invalid url protocol: {printJob.File}");
+                    _logger.LogError($"print-job {printJob.IdempotencyToken} contains invalid url protocol: {printJob.File}");
                     await PrintNextDeferredAsync();
                     return;
                 }
@@ -358,7 +358,7 @@ public class SocketWorker : BackgroundService
                     }
 
                     SendPrintFailed(printJob, "print-job contains unsafe url host");
-                    m_Logger.LogError($"print-job {printJob.IdempotencyToken} contains unsafe url host: {printJob.File}");
+                    _logger.LogError($"print-job {printJob.IdempotencyToken} contains unsafe url host: {printJob.File}");
                     await PrintNextDeferredAsync();
                     return;
                 }
@@ -387,12 +387,12 @@ public class SocketWorker : BackgroundService
                     }
 
                     SendPrintFailed(printJob, "print-job download failed");
-                    m_Logger.LogError($"print-job {printJob.IdempotencyToken} download failed: {printJob.File}", ex);
+                    _logger.LogError($"print-job {printJob.IdempotencyToken} download failed: {printJob.File}", ex);
                     await PrintNextDeferredAsync();
                     return;
                 }
                 await File.WriteAllBytesAsync(tempFilePath, bytes);
-                m_Logger.LogInfo($"Saved print-job {printJob.IdempotencyToken} to {tempFilePath}");
+                _logger.LogInfo($"Saved print-job {printJob.IdempotencyToken} to {tempFilePath}");
             }
             else
             {
@@ -410,7 +410,7 @@ public class SocketWorker : BackgroundService
                 }
 
                 SendPrintFailed(printJob, "print-job contains invalid url");
-                m_Logger.LogError($"print-job {printJob.IdempotencyToken} contains invalid url: {printJob.File}");
+                _logger.LogError($"print-job {printJob.IdempotencyToken} contains invalid url: {printJob.File}");
                 await PrintNextDeferredAsync();
                 return;
             }
@@ -450,7 +450,7 @@ public class SocketWorker : BackgroundService
 
         // The printer is looked up in the settings' full list, not in the _printers snapshot
         // reported to the server.
-        var printer = m_Settings.AllPrinters.FirstOrDefault(x => x.PrinterUid == printJob.PrinterUid);
+        var printer = _settingsManager.AllPrinters.FirstOrDefault(x => x.PrinterUid == printJob.PrinterUid);
         if (printer is null)
         {
             if (printJob.Options.PageOrderAbortOnError)
@@ -467,13 +467,13 @@ public class SocketWorker : BackgroundService
             }
 
             // An unknown printer uid fails the job under the same order rule as a bad URL.
-            m_Logger.LogWarning($"received print job for {printJob.PrinterUid}, but no such printer is known");
+            _logger.LogWarning($"received print job for {printJob.PrinterUid}, but no such printer is known");
             SendPrintFailed(printJob, "no such printer");
             await PrintNextDeferredAsync();
             return;
         }
 
-        var worker = new PrintWorkerPrintJob
+        var printWorkerPrintJob = new PrintWorkerPrintJob
         {
             Printer = printer,
             Request = request
@@ -482,7 +482,7 @@ public class SocketWorker : BackgroundService
         // Printing happens elsewhere, keyed by idempotency token. Results come back through
         // SocketWorkerChannel as PrintJobSuccess, PrintJobFailed, PrintJobPageProgress or
         // PrintJobWarning.
-        m_ChannelManager.PrintQueue.Enqueue(printJob.IdempotencyToken, worker);
+        _channelManager.PrintQueue.Enqueue(printJob.IdempotencyToken, printWorkerPrintJob);
 
         // print_start here means queued for printing, not printed.
         SendPrintStarted(printJob);
@@ -521,7 +521,7 @@ public class SocketWorker : BackgroundService
         }
         catch (Exception ex)
         {
-            m_Logger.LogError($"SendPrintStarted failed: {ex.Message}");
+            _logger.LogError($"SendPrintStarted failed: {ex.Message}");
         }
     }
 
@@ -552,7 +552,7 @@ public class SocketWorker : BackgroundService
         }
         catch (Exception ex)
         {
-            m_Logger.LogError($"SendPrintFailed failed: {ex.Message}");
+            _logger.LogError($"SendPrintFailed failed: {ex.Message}");
         }
     }
 
@@ -583,7 +583,7 @@ public class SocketWorker : BackgroundService
         }
         catch (Exception ex)
         {
-            m_Logger.LogError($"SendPrintFailed failed: {ex.Message}");
+            _logger.LogError($"SendPrintFailed failed: {ex.Message}");
         }
     }
 
@@ -601,7 +601,7 @@ public class SocketWorker : BackgroundService
             if (string.IsNullOrEmpty(printJobSuccess.SenderUid))
                 return;
 
-            var failure = new SocketPrintSuccess
+            var success = new SocketPrintSuccess
             {
                 FileName = printJobSuccess.FileName,
                 IdempotencyToken = printJobSuccess.IdempotencyToken,
@@ -609,12 +609,12 @@ public class SocketWorker : BackgroundService
                 ReceiverUid = printJobSuccess.ReceiverUid
             };
 
-            await _client.EmitAsync("push_instance", [printJobSuccess.SenderUid, "print_success", failure])
+            await _client.EmitAsync("push_instance", [printJobSuccess.SenderUid, "print_success", success])
                 .ConfigureAwait(false);
         }
         catch (Exception ex)
         {
-            m_Logger.LogError($"SendPrintSuccess failed: {ex.Message}");
+            _logger.LogError($"SendPrintSuccess failed: {ex.Message}");
         }
     }
 
@@ -642,14 +642,14 @@ public class SocketWorker : BackgroundService
                 PrintedPage = pageProgress.PrintedPage,
             };
 
-            m_Logger.LogInfo($"Send print-page-progress {pageProgress.IdempotencyToken} to {pageProgress.SenderUid}, page {pageProgress.PrintedPage}");
+            _logger.LogInfo($"Send print-page-progress {pageProgress.IdempotencyToken} to {pageProgress.SenderUid}, page {pageProgress.PrintedPage}");
 
             await _client.EmitAsync("push_instance", [pageProgress.SenderUid, "print_page_progress", progress])
                 .ConfigureAwait(false);
         }
         catch (Exception ex)
         {
-            m_Logger.LogError($"SendPrintPageProgress failed: {ex.Message}");
+            _logger.LogError($"SendPrintPageProgress failed: {ex.Message}");
         }
     }
 
@@ -685,7 +685,7 @@ public class SocketWorker : BackgroundService
         }
         catch (Exception ex)
         {
-            m_Logger.LogError($"SendPrintJobWarning failed: {ex.Message}");
+            _logger.LogError($"SendPrintJobWarning failed: {ex.Message}");
         }
     }
 
@@ -694,13 +694,13 @@ public class SocketWorker : BackgroundService
     /// and host, ignoring case, and ignores ports, so two URLs that differ only in port count as
     /// the same origin.
     /// </summary>
-    private static bool IsSameUriOrigin(string host, Uri uri)
+    private static bool IsSameUriOrigin(string serverUrl, Uri uri)
     {
-        if (!Uri.TryCreate(host, UriKind.Absolute, out var hostUri))
+        if (!Uri.TryCreate(serverUrl, UriKind.Absolute, out var serverUri))
             return false;
 
-        var sameScheme = string.Equals(hostUri.Scheme, uri.Scheme, StringComparison.OrdinalIgnoreCase);
-        var sameHost = string.Equals(hostUri.Host, uri.Host, StringComparison.OrdinalIgnoreCase);
+        var sameScheme = string.Equals(serverUri.Scheme, uri.Scheme, StringComparison.OrdinalIgnoreCase);
+        var sameHost = string.Equals(serverUri.Host, uri.Host, StringComparison.OrdinalIgnoreCase);
 
         return sameScheme && sameHost;
     }
@@ -739,7 +739,7 @@ public class SocketWorker : BackgroundService
         }
         catch (Exception ex)
         {
-            m_Logger.LogError($"OnPrintersChanged failed: {ex.Message}");
+            _logger.LogError($"OnPrintersChanged failed: {ex.Message}");
         }
     }
 
@@ -806,7 +806,7 @@ public class SocketWorker : BackgroundService
                 // them keeps a job from being handled by two clients.
                 if (state.Obsolete)
                 {
-                    m_Logger.LogInfo($"Ignoring server_message '{command}' on obsolete socket client");
+                    _logger.LogInfo($"Ignoring server_message '{command}' on obsolete socket client");
                     return;
                 }
 
@@ -828,7 +828,7 @@ public class SocketWorker : BackgroundService
                         // dedupe before entering any print/defer logic
                         if (!TryMarkPrintJobTokenSeen(printJob.IdempotencyToken))
                         {
-                            m_Logger.LogWarning($"Ignoring duplicate print job {printJob.IdempotencyToken}, already received");
+                            _logger.LogWarning($"Ignoring duplicate print job {printJob.IdempotencyToken}, already received");
                             break;
                         }
 
@@ -841,12 +841,12 @@ public class SocketWorker : BackgroundService
                     {
                         // Deserialize backup payload
                         var restoreBackup = response.GetValue<SocketRestoreBackup>(1);
-                        m_Logger.LogInfo($"Worker received restore_backup command from {restoreBackup.SenderUid}");
-                        m_Logger.LogInfo($"Worker received restore_backup json: {restoreBackup.BackupJson}");
+                        _logger.LogInfo($"Worker received restore_backup command from {restoreBackup.SenderUid}");
+                        _logger.LogInfo($"Worker received restore_backup json: {restoreBackup.BackupJson}");
                         // Apply restored settings
-                        if (m_Settings.RestoreSettingsFromJson(restoreBackup.BackupJson))
+                        if (_settingsManager.RestoreSettingsFromJson(restoreBackup.BackupJson))
                         {
-                            m_Logger.LogInfo($"Worker restored settings from restore_backup");
+                            _logger.LogInfo($"Worker restored settings from restore_backup");
                             // Re-send device info to room to refresh remote state
                             var deviceInfo = GetCurrentSocketPrinterDeviceInfo();
                             // A successful restore can change printers and settings, so the
@@ -855,18 +855,18 @@ public class SocketWorker : BackgroundService
                         }
                         else
                         {
-                            m_Logger.LogInfo($"Worker failed to restore settings from restore_backup");
+                            _logger.LogInfo($"Worker failed to restore settings from restore_backup");
                         }
                         break;
                     }
                     default:
-                        m_Logger.LogInfo($"Worker unknown server_message command received: {command}");
+                        _logger.LogInfo($"Worker unknown server_message command received: {command}");
                         break;
                 }
             }
             catch (Exception ex)
             {
-                m_Logger.LogError($"Worker failed to handle server_message command: {ex.Message}");
+                _logger.LogError($"Worker failed to handle server_message command: {ex.Message}");
             }
             finally
             {
@@ -886,7 +886,7 @@ public class SocketWorker : BackgroundService
             await client.EmitAsync("connect_instance", printRoom).ConfigureAwait(false);
             await client.EmitAsync("connect_instance", deviceUid).ConfigureAwait(false);
             state.ConnectionEstablished.TrySetResult();
-        }, m_Logger);
+        }, _logger);
     }
 
     /// <summary>
@@ -924,14 +924,14 @@ public class SocketWorker : BackgroundService
                     {
                         var onlineTask = newState.ConnectionEstablished.Task;
                         if (await Task.WhenAny(onlineTask, Task.Delay(NewClientOnlineTimeout)) != onlineTask)
-                            m_Logger.LogWarning($"new socket client did not come online within {NewClientOnlineTimeout}, disconnecting obsolete client anyway");
+                            _logger.LogWarning($"new socket client did not come online within {NewClientOnlineTimeout}, disconnecting obsolete client anyway");
                     }
 
                     await Task.Delay(ObsoleteClientDisconnectDelay);
                 }
                 catch (Exception ex)
                 {
-                    m_Logger.LogError($"error while waiting for new socket client: {ex.Message}");
+                    _logger.LogError($"error while waiting for new socket client: {ex.Message}");
                 }
                 finally
                 {
@@ -944,7 +944,7 @@ public class SocketWorker : BackgroundService
                     }
                     catch (Exception ex)
                     {
-                        m_Logger.LogError($"failed to disconnect obsolete socket client: {ex.Message}");
+                        _logger.LogError($"failed to disconnect obsolete socket client: {ex.Message}");
                     }
 
                     obsoleteClient.Dispose();
@@ -960,7 +960,7 @@ public class SocketWorker : BackgroundService
     /// </summary>
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        m_Logger.LogInfo("Socket Worker started");
+        _logger.LogInfo("Socket Worker started");
 
         // When stoppingToken is cancelled, WaitForNextTickAsync throws OperationCanceledException,
         // which ends this background loop.
@@ -976,7 +976,7 @@ public class SocketWorker : BackgroundService
                 }
                 catch (Exception ex)
                 {
-                    m_Logger.LogError($"Worker failed to release a deferred print job: {ex.Message}");
+                    _logger.LogError($"Worker failed to release a deferred print job: {ex.Message}");
                 }
                 finally
                 {
@@ -992,7 +992,7 @@ public class SocketWorker : BackgroundService
             // unreachable server does not hold up the channel items.
             if (_client is not null && !_client.Connected && _clientState is { Connecting: false } connectingState)
             {
-                m_Logger.LogInfo("Socket Worker connecting to websocket");
+                _logger.LogInfo("Socket Worker connecting to websocket");
                 var connectingClient = _client;
                 connectingState.Connecting = true;
                 _ = Task.Run(async () =>
@@ -1003,7 +1003,7 @@ public class SocketWorker : BackgroundService
                     }
                     catch (Exception ex)
                     {
-                        m_Logger.LogError($"Socket Worker failed to connect: {ex.Message}");
+                        _logger.LogError($"Socket Worker failed to connect: {ex.Message}");
                     }
                     finally
                     {
@@ -1012,8 +1012,8 @@ public class SocketWorker : BackgroundService
                 });
             }
 
-            await m_ChannelManager.SocketWorkerChannel.Reader.WaitToReadAsync(stoppingToken);
-            var item = await m_ChannelManager.SocketWorkerChannel.Reader.ReadAsync(stoppingToken);
+            await _channelManager.SocketWorkerChannel.Reader.WaitToReadAsync(stoppingToken);
+            var item = await _channelManager.SocketWorkerChannel.Reader.ReadAsync(stoppingToken);
 
             // Handlers other than OnServerDataChanged are async void and run without being
             // awaited, so the loop moves straight on to the next item.
@@ -1033,7 +1033,7 @@ public class SocketWorker : BackgroundService
                 await Task.Delay(100, stoppingToken);
         }
 
-        m_Logger.LogInfo("Socket Worker stopped");
+        _logger.LogInfo("Socket Worker stopped");
     }
 
     /// <summary>

@@ -75,13 +75,13 @@ namespace BrineRex.Support
         RegisterDevice(PrintRoom);
         return true;
       }
-      var match2 = ProtocolRegex().Match(text);
-      if (match2.Success)
+      var protocolMatch = ProtocolRegex().Match(text);
+      if (protocolMatch.Success)
       {
         if (!fromPreferences) Preferences.Set("DirectUrl", text);
         // The protocol form always maps to HTTPS.
-        BaseUrl = "https://" + match2.Groups[1].Captures[0].Value;
-        PrintRoom = match2.Groups[2].Captures[0].Value;
+        BaseUrl = "https://" + protocolMatch.Groups[1].Captures[0].Value;
+        PrintRoom = protocolMatch.Groups[2].Captures[0].Value;
         RegisterDevice(PrintRoom);
         return true;
       }
