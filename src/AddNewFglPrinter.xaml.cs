@@ -144,7 +144,7 @@ public partial class AddNewFglPrinter : ContentView
             if (string.IsNullOrWhiteSpace(ip))
                 errors.Add("IP Adresse ist erforderlich");
 
-            if (string.IsNullOrWhiteSpace(portString) || !int.TryParse(portString, out int port))
+            if (string.IsNullOrWhiteSpace(portString) || !int.TryParse(portString, out _))
                 errors.Add("Gültiger Port ist erforderlich");
 
             if (errors.Count > 0)
@@ -231,19 +231,19 @@ public partial class AddNewFglPrinter : ContentView
             errors.Add("IP Adresse ist erforderlich");
 
         // Validate port
-        if (string.IsNullOrWhiteSpace(PortEntry.Text) || !int.TryParse(PortEntry.Text, out int port))
+        if (string.IsNullOrWhiteSpace(PortEntry.Text) || !int.TryParse(PortEntry.Text, out _))
             errors.Add("Gültiger Port ist erforderlich");
 
         // Validate DPI
-        if (string.IsNullOrWhiteSpace(DpiEntry.Text) || !DpiEntry.Text.TrySafeParseFloat(out var dpi))
+        if (string.IsNullOrWhiteSpace(DpiEntry.Text) || !DpiEntry.Text.TrySafeParseFloat(out _))
             errors.Add("Gültiger DPI Wert ist erforderlich");
 
         // Validate dimensions
-        if (string.IsNullOrWhiteSpace(NativeWidthEntry.Text) || !int.TryParse(NativeWidthEntry.Text, out int width))
+        if (string.IsNullOrWhiteSpace(NativeWidthEntry.Text) || !int.TryParse(NativeWidthEntry.Text, out _))
             errors.Add("Gültige Breite ist erforderlich");
 
         // Zero and negative sizes pass, because only integer parsing is checked.
-        if (string.IsNullOrWhiteSpace(NativeHeightEntry.Text) || !int.TryParse(NativeHeightEntry.Text, out int height))
+        if (string.IsNullOrWhiteSpace(NativeHeightEntry.Text) || !int.TryParse(NativeHeightEntry.Text, out _))
             errors.Add("Gültige Höhe ist erforderlich");
 
         // Show errors or continue

@@ -432,10 +432,10 @@ public partial class MainPage : ContentPage
                             PrinterModel = x.PrinterModel,
                             PrinterType = zebraCardPrinter.PrinterProtocol,
                             Extensions = new[] { "progress", "ordered", "warning" },
-                            NativeDpiX = (double?)zebraCardPrinter.DpiX,
-                            NativeDpiY = (double?)zebraCardPrinter.DpiY,
-                            NativeWidth = (double?)zebraCardPrinter.NativeWidth,
-                            NativeHeight = (double?)zebraCardPrinter.NativeHeight,
+                            NativeDpiX = zebraCardPrinter.DpiX,
+                            NativeDpiY = zebraCardPrinter.DpiY,
+                            NativeWidth = zebraCardPrinter.NativeWidth,
+                            NativeHeight = zebraCardPrinter.NativeHeight,
                             SupportsColor = x.SupportsColor,
                         };
                     }
@@ -451,8 +451,8 @@ public partial class MainPage : ContentPage
                             PrinterModel = x.PrinterModel,
                             PrinterType = "generic",
                             Extensions = new[] { "resize", "override_size", "monochrome", "ordered", "warning" },
-                            NativeDpiX = (double?)winPrinter.NativeDpiX,
-                            NativeDpiY = (double?)winPrinter.NativeDpiY,
+                            NativeDpiX = winPrinter.NativeDpiX,
+                            NativeDpiY = winPrinter.NativeDpiY,
                             NativeWidth = winPrinter.NativeWidth,
                             NativeHeight = winPrinter.NativeHeight,
                             SupportsColor = x.SupportsColor,
@@ -469,10 +469,10 @@ public partial class MainPage : ContentPage
                             PrinterType = networkPrinter.PrinterProtocol,
                             Extensions = new[] { "progress", "ordered", "warning" },
                             SupportsColor = x.SupportsColor,
-                            NativeDpiX = (double?)networkPrinter.DpiX,
-                            NativeDpiY = (double?)networkPrinter.DpiY,
-                            NativeWidth = (double?)networkPrinter.NativeWidth,
-                            NativeHeight = (double?)networkPrinter.NativeHeight,
+                            NativeDpiX = networkPrinter.DpiX,
+                            NativeDpiY = networkPrinter.DpiY,
+                            NativeWidth = networkPrinter.NativeWidth,
+                            NativeHeight = networkPrinter.NativeHeight,
                         };
                     }
 

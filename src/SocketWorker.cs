@@ -191,7 +191,7 @@ public class SocketWorker : BackgroundService
             // Only the exact next page of the open order qualifies. If it has not arrived yet, the
             // method stops and the timer retries later.
             var nextPrintJob = _deferredPrintJobs.FirstOrDefault(x => x.Options.PageOrderUid == _orderedPrintJobContext.Uid && x.Options.PageOrderIndex == _orderedPrintJobContext.CurrentIndex);
-            if (nextPrintJob is (null))
+            if (nextPrintJob is null)
             {
                 return;
             }

@@ -59,8 +59,7 @@ public class PrintCoreDriver : IDriver
 		if (_printerStreamHandle is null)
 			return [];
 
-		var result = _printerStreamHandle.Read((ulong)bufferSize);
-		return result;
+		return _printerStreamHandle.Read((ulong)bufferSize);
 	}
 
 	/// <summary>

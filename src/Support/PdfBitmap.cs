@@ -140,7 +140,7 @@ public class PdfBitmap(FpdfBitmapT fpdfBitmap, int width, int height)
 
         // Rounds the row length up to a multiple of 4. For example, a Width of 101 gives 104 bytes
         // per row.
-        int stride = (((Width + 3) & ~3) + 3) & ~3; // Align Width to 4 bytes
+        int stride = (Width + 3) & ~3; // Align Width to 4 bytes
         int pixelDataSize = checked(stride * Height);
 
         // Total file size: 14 (BITMAPFILEHEADER) + 40 (BITMAPINFOHEADER) + 1024 (palette) + data
@@ -232,14 +232,14 @@ public class PdfBitmap(FpdfBitmapT fpdfBitmap, int width, int height)
         int channels = withAlpha ? bpp : 3;
         int bufferSize = checked(stride * Height);
 
-        // 1. copy raw pixels out of native memory
+        // copy raw pixels out of native memory
         byte[] src = new byte[bufferSize];
         // Copies the entire native buffer, padding included, so the rows below are read from
         // managed memory.
         Marshal.Copy(buffer, src, 0, bufferSize);
         using (var ms = new MemoryStream())
         {
-            // 3. write BMP
+            // write BMP
             int rowSize = checked((Width * channels + 3) / 4 * 4);
             int pixelDataSize = checked(rowSize * Height);
             // 54 is the file header plus the info header, with no palette.
@@ -264,7 +264,7 @@ public class PdfBitmap(FpdfBitmapT fpdfBitmap, int width, int height)
                 bw.Write(0);
                 bw.Write(0);
 
-                // 4. row-by-row copy (true bottom-up)
+                // row-by-row copy (true bottom-up)
                 for (int y = Height - 1; y >= 0; y--)
                 {
                     // Iterating from the last source row writes the bottom of the image first.

@@ -17,7 +17,6 @@ using ImageFormat = System.Drawing.Imaging.ImageFormat;
 using System.Globalization;
 using System.IO.Compression;
 using System.Printing;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -282,7 +281,7 @@ public partial class PrintManager {
             var stopwatch = Stopwatch.StartNew();
 
             // status char emitted while querying status
-            byte lastStatus = 0x13;
+            byte lastStatus = (byte)BocaStatus.Busy;
 
             // Before any data is sent, status queries repeat until a reply ends in a ready byte.
             // Only the last byte of each reply counts here, so a reply holding several status
@@ -325,7 +324,7 @@ public partial class PrintManager {
                 var warnings = new List<PrintJobWarning>();
                 // The seed is reset so that this page's wait starts fresh instead of inheriting
                 // the status that ended the previous wait loop.
-                lastStatus = 0x13;
+                lastStatus = (byte)BocaStatus.Busy;
 
                 while (!lastStatus.IsReady()) {
                     if (stopwatch.Elapsed >= timeout) {
@@ -358,13 +357,11 @@ public partial class PrintManager {
                         lastStatus = response[0];
                     } else {
                         // multiple statuses in a single response message
-                        var lastOsUpdate = response;
-
                         // While any byte reports no paper, the warning is raised once per page and
                         // the stopwatch restarts so the 60 second timeout cannot fire. The loop
                         // then waits one second before the next query, so a printer that stays out
                         // of paper keeps the job waiting for as long as it reports that state.
-                        if (lastOsUpdate.Any(x => x.IsOutOfPaper())) {
+                        if (response.Any(x => x.IsOutOfPaper())) {
                             if (warnings.All(x => x.Message != "out of paper")) {
                                 var outOfPaperWarning = new PrintJobWarning {
                                     Severity = "warning",
@@ -389,7 +386,7 @@ public partial class PrintManager {
 
                         // Paper jams follow the same pattern as missing paper: one warning per
                         // page, the timeout held off, and a one second pause per poll.
-                        if (lastOsUpdate.Any(x => x.IsPaperJam())) {
+                        if (response.Any(x => x.IsPaperJam())) {
                             if (warnings.All(x => x.Message != "paper jam")) {
                                 var paperJamWarning = new PrintJobWarning {
                                     Severity = "warning",
@@ -414,7 +411,7 @@ public partial class PrintManager {
 
                         // Cutter jams are handled like paper jams; a reply can raise several of
                         // these warnings in one pass, each adding its own one second pause.
-                        if (lastOsUpdate.Any(x => x.IsCutterJam())) {
+                        if (response.Any(x => x.IsCutterJam())) {
                             if (warnings.All(x => x.Message != "cutter jammed")) {
                                 var cutterJamWarning = new PrintJobWarning {
                                     Severity = "warning",
@@ -440,11 +437,11 @@ public partial class PrintManager {
                         // An acknowledgement anywhere in a multi-byte reply ends this page's wait
                         // at once, even when it is not the last byte. The break leaves the while
                         // loop, not only this if.
-                        if (lastOsUpdate.Any(x => x.IsTicketAck())) {
+                        if (response.Any(x => x.IsTicketAck())) {
                             break;
                         }
 
-                        lastStatus = lastOsUpdate[^1];
+                        lastStatus = response[^1];
                     }
 
                     // This check mainly serves single-byte replies, because multi-byte replies
@@ -531,8 +528,8 @@ public partial class PrintManager {
 
             // These converted sizes only feed the rotation decision and the log line; the
             // rendering below always uses the native width and height.
-            var convertedWidth = (int)Math.Round((double)(pageWidth * scaleX));
-            var convertedHeight = (int)Math.Round((double)(pageHeight * scaleY));
+            var convertedWidth = (int)Math.Round(pageWidth * scaleX);
+            var convertedHeight = (int)Math.Round(pageHeight * scaleY);
 
             _logger.LogInfo($"page {i} size {convertedWidth}x{convertedHeight} printable {width}x{height}");
 
@@ -664,8 +661,7 @@ public partial class PrintManager {
                 position += packet.Length;
             }
 
-            // The spread copies the page array into a new one before it is stored.
-            fglPages.Add([.. fglPageBytes]);
+            fglPages.Add(fglPageBytes);
 
             // Bitmap and page handles are released for each page, and the document is closed after
             // the loop.
@@ -850,8 +846,7 @@ public partial class PrintManager {
             var xpsTempPath = ConvertPdfToXps(printJob.FilePath, ticket, printJob.Options, windowsPrinter.SupportsColor);
 
             // overwrite file name because auto-detection will set UUID random file name
-            var jobDescription = printJob.FileName;
-            printQueue.CurrentJobSettings.Description = jobDescription;
+            printQueue.CurrentJobSettings.Description = printJob.FileName;
 
             // send to printer
             _logger.LogInfo($"sending xps file {xpsTempPath} to printer");
@@ -1073,8 +1068,8 @@ public partial class PrintManager {
 
             // Example: an A4 PDF page of 595 x 842 points becomes about 793.3 x 1122.7 after the
             // 96/72 factor, and at 600 dpi rounds to 4958 x 7017.
-            var convertedWidth = (int)Math.Round((double)(standardWidth * scaleX));
-            var convertedHeight = (int)Math.Round((double)(standardHeight * scaleY));
+            var convertedWidth = (int)Math.Round(standardWidth * scaleX);
+            var convertedHeight = (int)Math.Round(standardHeight * scaleY);
 
             // While usePdfPageSize is set, the sizes derived from the PDF page go through the
             // scaling below; overrides switch it off.
@@ -1197,14 +1192,9 @@ public partial class PrintManager {
 
                 if (monochromeAa == "all") {
                     // "all" replaces any boxes with one rectangle covering the whole page, so
-                    // every page pixel is thresholded. SetCount gives the list one default entry,
-                    // which is then written through its span.
-                    var span = textBounds = new List<IntRect>(1);
-                    CollectionsMarshal.SetCount((List<IntRect>)span, 1);
-                    var bounds = CollectionsMarshal.AsSpan((List<IntRect>)span);
-
+                    // every page pixel is thresholded.
                     // make all pixels bold
-                    bounds[0] = new IntRect(0, 0, convertedWidth, convertedHeight);
+                    textBounds = [new IntRect(0, 0, convertedWidth, convertedHeight)];
                 }
 
                 pdfImage = GetBitmapSourceFromImageCenter(
@@ -1248,7 +1238,7 @@ public partial class PrintManager {
                             // larger in only one direction is left unscaled.
                             var ratioW = (float)maxWidth / convertedWidth;
                             var ratioH = (float)maxHeight / convertedHeight;
-                            if (ratioW <= (ratioH)) {
+                            if (ratioW <= ratioH) {
                                 convertedHeight = (int)Math.Round(convertedHeight * ratioW);
                                 convertedWidth = maxWidth;
                             } else {
@@ -1278,12 +1268,8 @@ public partial class PrintManager {
                 }
 
                 if (monochromeAa == "all") {
-                    var span = textBounds = new List<IntRect>(1);
-                    CollectionsMarshal.SetCount((List<IntRect>)span, 1);
-                    var bounds = CollectionsMarshal.AsSpan((List<IntRect>)span);
-
                     // make all pixels bold
-                    bounds[0] = new IntRect(0, 0, convertedWidth, convertedHeight);
+                    textBounds = [new IntRect(0, 0, convertedWidth, convertedHeight)];
                 }
 
                 // The crop takes the target-sized middle of the rendered bitmap.
@@ -1318,12 +1304,8 @@ public partial class PrintManager {
                 }
 
                 if (monochromeAa == "all") {
-                    var span = textBounds = new List<IntRect>(1);
-                    CollectionsMarshal.SetCount((List<IntRect>)span, 1);
-                    var bounds = CollectionsMarshal.AsSpan((List<IntRect>)span);
-
                     // make all pixels bold
-                    bounds[0] = new IntRect(0, 0, maxWidth, maxHeight);
+                    textBounds = [new IntRect(0, 0, maxWidth, maxHeight)];
                 }
 
                 pdfImage = GetBitmapSourceFromImage(pageBitmap, dpiX, dpiY, textBounds, supportsColor);
@@ -1634,7 +1616,7 @@ public partial class PrintManager {
                         continue;
                     }
 
-                    int offset = (targetY + 0) * textDataStride + (targetX + 0) * bytesPerPixel;
+                    int offset = targetY * textDataStride + targetX * bytesPerPixel;
                     if (supportsColor) {
                         byte b = textDataPtr[offset];
                         byte g = textDataPtr[offset + 1];

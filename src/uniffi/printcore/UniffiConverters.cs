@@ -478,7 +478,7 @@ class FfiConverterOptionalString: FfiConverterRustBuffer<string?> {
         if (value == null) {
             return 1;
         } else {
-            return 1 + FfiConverterString.INSTANCE.AllocationSize((string)value);
+            return 1 + FfiConverterString.INSTANCE.AllocationSize(value);
         }
     }
 
@@ -487,7 +487,7 @@ class FfiConverterOptionalString: FfiConverterRustBuffer<string?> {
             stream.WriteByte(0);
         } else {
             stream.WriteByte(1);
-            FfiConverterString.INSTANCE.Write((string)value, stream);
+            FfiConverterString.INSTANCE.Write(value, stream);
         }
     }
 }
